@@ -10,6 +10,8 @@ internal sealed class BearerHandler : DelegatingHandler
 {
     private readonly Func<CancellationToken, Task<string>> _bearer;
 
+    public BearerHandler(Func<CancellationToken, Task<string>> bearer) => _bearer = bearer;
+
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         // The token is fetched on every request, so a cached source can renew it between parts of
