@@ -125,7 +125,7 @@ public sealed class GoogleDriveStorageProvider : IStorageProvider, IDisposable
         // when the returned stream is committed and disposed.
         var parentId = ResolveDirId(parent, create: true)
             ?? throw new IOException("Google Drive: could not resolve folder for '" + Normalize(path) + "'.");
-        return new DriveUploadOnCloseStream(TempFile(), _svc, parentId, name);
+        return new DriveUploadOnCloseStream(TempFile(), this, parentId, name);
     }
 
     public void Delete(string path)
@@ -439,6 +439,7 @@ public sealed class GoogleDriveStorageProvider : IStorageProvider, IDisposable
     private sealed class DriveUploadOnCloseStream : FileStream, ICommittableStream
     {
         private readonly DriveService _svc;
+        private readonly GoogleDriveStorageProvider _owner;
         private readonly string _parentId;
         private readonly string _name;
         private readonly string _tempPath;
@@ -446,11 +447,12 @@ public sealed class GoogleDriveStorageProvider : IStorageProvider, IDisposable
         private bool _committed;
         private CancellationToken _ct;
 
-        public DriveUploadOnCloseStream(string tempPath, DriveService svc, string parentId, string name)
+        public DriveUploadOnCloseStream(string tempPath, GoogleDriveStorageProvider owner, string parentId, string name)
             : base(tempPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None)
         {
             _tempPath = tempPath;
-            _svc = svc;
+            _owner = owner;
+            _svc = owner._svc;
             _parentId = parentId;
             _name = name;
         }
@@ -500,6 +502,9 @@ public sealed class GoogleDriveStorageProvider : IStorageProvider, IDisposable
                 // so a failed upload is turned into an exception here.
                 if (progress.Status == UploadStatus.Failed)
                     throw progress.Exception ?? new IOException("Google Drive upload failed.");
+                // The new upload replaces any older file of the same name (reads find the oldest).
+                foreach (var old in _owner.ListChildren(_parentId).Where(f => f.Name == _name && f.MimeType != FolderMime && f.Id != create.ResponseBody?.Id).ToList())
+                    WithRetry(() => _svc.Files.Delete(old.Id).Execute());
             }
             catch (OperationCanceledException) { throw; }
             finally

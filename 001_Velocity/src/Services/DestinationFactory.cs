@@ -90,13 +90,13 @@ namespace Velocity.Services
         {
             return System.Text.Json.JsonSerializer.Serialize(new
             {
-                FolderName = Get(config, "folder", ""),
+                folder = Get(config, "folder", ""),
                 Scope = "drive.file",
                 AuthMode = "oauth",
                 LoginHint = Get(config, "account", ""),
                 ClientId = Get(config, "clientid", ""),
                 ClientSecret = Get(config, "clientsecret", ""),
-                ServiceAccountJson = Get(config, "sajson", "")
+                sajson = Get(config, "sajson", "")
             });
         }
 

@@ -30,7 +30,7 @@ public static class GoogleDriveAuth
             {
                 ClientSecrets = secrets,
                 Scopes = Scopes
-            }), new LoopbackBrowserCodeReceiver())
+            }), new LocalServerCodeReceiver())
             .AuthorizeAsync("user", ct).ConfigureAwait(false);
         // BuildService can only reconnect later from a refresh token, so a sign-in without one is
         // refused.
