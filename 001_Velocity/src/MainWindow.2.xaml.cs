@@ -482,7 +482,7 @@ public partial class MainWindow : Window
         try
         {
             // Opened read-only, because only the migration version is read.
-            using var cn = VelocityDb.Open(VelocityPaths.WorkspaceDb, writable: false, noPool: false);
+            using var cn = VelocityDb.Open(VelocityPaths.WorkspaceDb, readOnly: true);
             cn.Open();
             using var cmd = cn.CreateCommand();
             cmd.CommandText = "SELECT COALESCE(MAX(version),0) FROM schema_migrations;";

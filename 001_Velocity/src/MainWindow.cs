@@ -184,7 +184,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            using var cn = VelocityDb.Open(VelocityPaths.WorkspaceDb, readOnly: true, foreignKeys: false);
+            using var cn = VelocityDb.Open(VelocityPaths.WorkspaceDb, readOnly: true);
             cn.Open();
             using var cmd = cn.CreateCommand();
             // When a job has several endpoints for the role, the one with the lowest sort_order is

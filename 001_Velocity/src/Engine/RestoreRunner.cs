@@ -1,5 +1,4 @@
 using System.IO;
-using SharpSevenZip;
 using Velocity.Services;
 
 namespace Velocity.Engine;

@@ -120,7 +120,7 @@ public static class JobDependencyStore
 
     private static SqliteConnection Open()
     {
-        var conn = VelocityDb.Open(Db, readOnly: false, create: false);
+        var conn = VelocityDb.Open(Db, readOnly: false);
         conn.Open();
         // In SQLite foreign_keys is a per-connection setting, so it has to be turned on at every
         // open.

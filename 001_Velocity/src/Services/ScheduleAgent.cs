@@ -359,14 +359,14 @@ public sealed class ScheduleAgent
         try
         {
             // includeMissing=true only on the ownership handoff; same-owner ticks pass false so they do not reclaim another worker's live run.
-            var reclaimed = RunSpool.ReclaimOrphansDetailed(_dbPath, thresholdMinutes: 20, includeMissing: includeMissing);
+            var reclaimed = RunSpool.ReclaimOrphansDetailed(_dbPath, staleSeconds: 20, includeMissing: includeMissing);
             foreach (var (jid, acted) in reclaimed)
                 _runLog.Warn("reclaim",
                     acted ? "Recovered a run stranded by a stopped agent/service; marked interrupted and queued to run again in 3 minutes."
                           : "Recovered a run stranded by a stopped agent/service; marked interrupted (not re-run: stop was requested or no attempts left).",
                     jobId: jid);
             // Job 4 requeued and job 7 not requeued read "[4+requeued,7]".
-            if (reclaimed.Count > 0) _scheduler.Note($"reclaimed {reclaimed.Count} orphaned run(s): [{string.Join(",", reclaimed.ConvertAll(r => r.JobId + (r.Acted ? "+requeued" : "")))}]");
+            if (reclaimed.Count > 0) _scheduler.Note($"reclaimed {reclaimed.Count} orphaned run(s): [{string.Join(",", reclaimed.ConvertAll(r => r.jobId + (r.retried ? "+requeued" : "")))}]");
         }
         catch (Exception ex) { _scheduler.Note("reclaim error: " + ex.Message); }
     }

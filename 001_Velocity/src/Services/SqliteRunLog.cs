@@ -19,7 +19,7 @@ public sealed class SqliteRunLog : IRunLog
 
     private SqliteConnection Open()
     {
-        var con = VelocityDb.Open(_dbPath, readOnly: false, createIfMissing: false);
+        var con = VelocityDb.Open(_dbPath, readOnly: false);
         con.Open();
         using (SqliteCommand cmd = con.CreateCommand())
         {

@@ -272,7 +272,7 @@ namespace Velocity.ViewModels
             {
                 var dbPath = VelocityPaths.WorkspaceDb;
                 if (!System.IO.File.Exists(dbPath)) return false;
-                using var conn = VelocityDb.Open(dbPath, writable: false);
+                using var conn = VelocityDb.Open(dbPath, readOnly: true);
                 conn.Open();
                 using var cmd = conn.CreateCommand();
                 // The IS NOT NULL test yields 1 or 0 for a matching row; with no matching row

@@ -1,0 +1,2 @@
+// The namespace SqliteJobWriter imports for the workspace database layer.
+namespace Velocity.Services.Db { }
