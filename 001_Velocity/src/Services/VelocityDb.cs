@@ -33,9 +33,12 @@ public static class VelocityDb
         }
     }
 
+    // A connection string refuses NUL characters; a key holding them is handed to SQLCipher as hex text.
+    private static string Password => Key.Contains('\0') ? Convert.ToHexString(Encoding.UTF8.GetBytes(Key)) : Key;
+
     public static string ConnectionString(string? path = null, bool readOnly = false, bool sharedCache = false)
     {
-        var b = new SqliteConnectionStringBuilder { DataSource = path ?? VelocityPaths.WorkspaceDb, Password = Key };
+        var b = new SqliteConnectionStringBuilder { DataSource = path ?? VelocityPaths.WorkspaceDb, Password = Password };
         if (readOnly) b.Mode = SqliteOpenMode.ReadOnly;
         if (sharedCache) b.Cache = SqliteCacheMode.Shared;
         return b.ToString();
@@ -108,7 +111,7 @@ public static class VelocityDb
                 {
                     at.CommandText = "ATTACH DATABASE $p AS encrypted KEY $k;";
                     at.Parameters.AddWithValue("$p", tmp);
-                    at.Parameters.AddWithValue("$k", Key);
+                    at.Parameters.AddWithValue("$k", Password);
                     at.ExecuteNonQuery();
                 }
                 using (var ex = c.CreateCommand())
