@@ -24,9 +24,17 @@ public sealed class WorkspaceFixture : IDisposable
     public WorkspaceFixture()
     {
         Move(VelocityPaths.WorkspaceDb, _keep);
-        FirstEnsureFoundExisting = DatabaseBootstrap.Ensure();
-        // Compliance rows read the site settings here; no public-IP lookups from tests.
-        SettingsStore.SetBool(VelocityPaths.WorkspaceDb, RunContextProbe.KeyGeoLookup, false);
+        try
+        {
+            FirstEnsureFoundExisting = DatabaseBootstrap.Ensure();
+            // Compliance rows read the site settings here; no public-IP lookups from tests.
+            SettingsStore.SetBool(VelocityPaths.WorkspaceDb, RunContextProbe.KeyGeoLookup, false);
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
     }
 
     /// <summary>A private copy of the bootstrapped workspace database.</summary>
