@@ -130,7 +130,7 @@ public class DatabaseTests
         Assert.False(_ws.FirstEnsureFoundExisting);
         Assert.True(VelocityDb.IsEncryptedWithOurKey(db));
         Assert.False(OpensWithoutKey(db));
-        Assert.Equal(17L, Count(db, "SELECT MAX(version) FROM schema_migrations;"));
+        Assert.Equal(18L, Count(db, "SELECT MAX(version) FROM schema_migrations;"));
         Assert.Equal(1L, Count(db, "SELECT COUNT(*) FROM sqlite_master WHERE name='announcements';"));
         Assert.Equal(1L, Count(db, "SELECT COUNT(*) FROM retry_policy_global WHERE id=1;"));
 
@@ -161,7 +161,7 @@ public class DatabaseTests
             Assert.False(OpensWithoutKey(db));
             Assert.True(File.Exists(db + ".plain.bak"));
             Assert.Equal("plain", SettingsStore.Get(db, "k"));
-            Assert.Equal(17L, Count(db, "SELECT MAX(version) FROM schema_migrations;"));
+            Assert.Equal(18L, Count(db, "SELECT MAX(version) FROM schema_migrations;"));
         }
         finally
         {

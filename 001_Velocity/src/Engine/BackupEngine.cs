@@ -265,8 +265,12 @@ public sealed class BackupEngine
             }
 
             // Built from every scanned item, not just the packed ones, so the next run compares
-            // against the whole tree.
-            var manifest = BackupManifest.Build(items);
+            // against the whole tree. A file left out at pack time keeps only the baseline's entry
+            // (the copy the chain already holds), so the next run packs it.
+            var notPacked = new HashSet<string>(skips.Where(s => s.Stage == "pack").Select(s => s.Path));
+            var manifest = BackupManifest.Build(items.Where(i => !notPacked.Contains(i.RelativePath)).ToList());
+            if (normalized != "full" && prev != null)
+                foreach (var rel in notPacked) if (prev.Files.TryGetValue(rel, out var old)) manifest.Files[rel] = old;
             var manifestJson = manifest.ToJson();
             // A non-full run whose baseline has no chain id gets a fresh one.
             var chainId = normalized == "full" ? System.Guid.NewGuid().ToString("n") : (baseline.ChainId ?? System.Guid.NewGuid().ToString("n"));

@@ -26,15 +26,22 @@ public sealed class RestoreEngine
             var localArchive = req.ArchivePath;
             // A null or Local provider means ArchivePath is read directly from disk, so only that
             // case checks for existence here.
-            if (req.ArchiveProvider is not null && req.ArchiveProvider.Kind != StorageProviderKind.Local)
+            if (req.ArchiveProvider is not null && req.ArchiveProvider.Kind != StorageKind.Local)
             {
                 req.Log.Info("restore", $"Fetching {Path.GetFileName(req.ArchivePath)} from remote storage", req.ExecutionId, req.JobId);
                 // The temp copy keeps the original extension, which the rest of the method still
                 // relies on to pick the container type.
                 tempLocal = Path.Combine(Path.GetTempPath(), "Velocity_restore_" + Guid.NewGuid().ToString("n") + ext);
-                using (var src = req.ArchiveProvider.OpenRead(req.ArchivePath))
-                using (var dst = new FileStream(tempLocal, FileMode.Create, FileAccess.Write, FileShare.None))
-                    src.CopyTo(dst);
+                // A split archive (.001) comes down with all its later parts, named alike, so the
+                // archiver finds them beside the first.
+                for (int seq = 0; seq == 0 || ChunkSplitter.IsPartPath(req.ArchivePath); seq++)
+                {
+                    var key = seq == 0 ? req.ArchivePath : req.ArchivePath[..^4] + ChunkSplitter.SuffixFor(seq);
+                    if (seq > 0 && !req.ArchiveProvider.Exists(key)) break;
+                    using (var src = req.ArchiveProvider.OpenRead(key))
+                    using (var dst = new FileStream(seq == 0 ? tempLocal : tempLocal[..^4] + ChunkSplitter.SuffixFor(seq), FileMode.Create, FileAccess.Write, FileShare.None))
+                        src.CopyTo(dst);
+                }
                 localArchive = tempLocal;
             }
             else if (!File.Exists(localArchive)) { throw new FileNotFoundException("Backup archive not found: " + localArchive); }
@@ -119,7 +126,9 @@ public sealed class RestoreEngine
         {
             // Runs on every outcome, including cancellation and failure. Delete errors are
             // swallowed so cleanup can't replace the result being returned.
-            if (tempLocal is not null) { try { File.Delete(tempLocal); } catch { /* ignore */ } }
+            if (tempLocal is not null)
+                foreach (var f in Directory.GetFiles(Path.GetTempPath(), Path.GetFileNameWithoutExtension(tempLocal) + ".*"))
+                    try { File.Delete(f); } catch { /* ignore */ }
         }
     }
 
@@ -143,7 +152,7 @@ public sealed class RestoreEngine
         {
             // Any failure while locating or reading the sidecar skips the check instead of
             // blocking the restore.
-            manifest = req.ArchiveProvider is not null && req.ArchiveProvider.Kind != StorageProviderKind.Local
+            manifest = req.ArchiveProvider is not null && req.ArchiveProvider.Kind != StorageKind.Local
                 ? BackupSidecar.TryRead(req.ArchiveProvider, req.ArchiveProvider.ChangeExtension(req.ArchivePath, ".manifest.json"))
                 : BackupSidecar.TryRead(BackupSidecar.PathFor(req.ArchivePath));
         }

@@ -252,7 +252,7 @@ public sealed class SqlServerRestoreEngine
     /// <c>ADODB.Stream</c>. That needs the target's "Ole Automation Procedures"
     /// option enabled, holds the full file in SQL Server's memory and
     /// tempdb, and so is only used when the path can be reached no other
-    /// way. Setting the "staging.path" preference is preferred because the
+    /// way. Setting the staging folder ("temp.staging_path") is preferred because the
     /// server reads the file in place at normal speed and without any of
     /// this.
     /// </remarks>
@@ -277,7 +277,7 @@ public sealed class SqlServerRestoreEngine
                     "Restoring to a remote SQL Server needs the backup file on the server. Velocity can upload it, " +
                     "but the server has 'Ole Automation Procedures' disabled. Enable it on the server " +
                     "(sp_configure 'Ole Automation Procedures',1; RECONFIGURE;), or restore to a local SQL Server, " +
-                    "or set Velocity's 'staging.path' to a folder both machines can access.");
+                    "or set Velocity's Temp / staging folder (Settings) to a folder both machines can access.");
         }
 
         // Any leftover table of the same name on this session is dropped first.
@@ -352,7 +352,7 @@ public sealed class SqlServerRestoreEngine
             throw new IOException(
                 "Could not write the backup file onto the remote SQL Server (" + ex.Message + "). " +
                 "This route holds the whole file in SQL Server's memory and tempdb, so large backups (about 2 GB and up) fail: " +
-                "set the 'staging.path' setting to a shared folder that both SQL Server and this machine can reach.", ex);
+                "set Velocity's Temp / staging folder (Settings) to a shared folder that both SQL Server and this machine can reach.", ex);
         }
         log.Info("restore", $"Uploaded backup to server: {Path.GetFileName(serverPath)} ({sent:n0} bytes)", jobId: jobId);
     }
@@ -561,13 +561,13 @@ public sealed class SqlServerRestoreEngine
     /// Where to stage the backup for the target server.
     /// </summary>
     /// <remarks>
-    /// Fallback order: the "staging.path" setting → the instance's own
+    /// Fallback order: the "temp.staging_path" setting → the instance's own
     /// configured default backup directory → a <c>staging</c> subfolder of
     /// this machine's workspace.
     /// </remarks>
     private static string ResolveServerStagingBase(string connStr)
     {
-        string? setting = SettingsStore.Get(VelocityPaths.WorkspaceDb, "staging.path");
+        string? setting = SettingsStore.Get(VelocityPaths.WorkspaceDb, VelocityPaths.StagingPathKey);
         // Trailing separators are trimmed so the caller can append the subfolder uniformly.
         if (!string.IsNullOrWhiteSpace(setting)) return setting.TrimEnd('\\', '/');
         try

@@ -1,8 +1,5 @@
 namespace Velocity.Engine;
 
-/// <summary>Where a storage location keeps its files.</summary>
-public enum StorageKind { Local, Aup, Ftp, Sftp, S3 }
-
 /// <summary>A configured storage share or server, as the UI describes it.</summary>
 public sealed class StorageLocation
 {

@@ -222,13 +222,7 @@ namespace Velocity.Engine
 
         private IReadOnlyList<SourceItem> SeedFullWalk(string reason, string sig)
         {
-            var items = _inner.Enumerate();
-            // Skip reports from the wrapped source reflect the same files we just enumerated — copy
-            // rather than alias so a later Clear() on the inner source doesn't change what we report.
-            _skipped.Clear();
-            // Copied rather than aliased.
-            _skipped.AddRange(_inner.Skipped);
-
+            // Checkpoints are read before the walk, so a change made during it is read again next time.
             var checkpoints = new List<(string, long, long)>();
             foreach (var e in _inner.Entries)
             {
@@ -244,6 +238,13 @@ namespace Velocity.Engine
                 }
                 catch { }
             }
+
+            var items = _inner.Enumerate();
+            // Skip reports from the wrapped source reflect the same files we just enumerated — copy
+            // rather than alias so a later Clear() on the inner source doesn't change what we report.
+            _skipped.Clear();
+            // Copied rather than aliased.
+            _skipped.AddRange(_inner.Skipped);
 
             _stagedSnapshot = JobFileSnapshot.From(items);
             _stagedSnapshot.SourceSig = sig;

@@ -83,7 +83,7 @@ namespace Velocity.Services
         {
             string enc = Get(config, "encryption", "Auto");
             bool validateAnyCert = string.Equals(Get(config, "validateAnyCert", "false"), "true", StringComparison.OrdinalIgnoreCase);
-            return System.Text.Json.JsonSerializer.Serialize(new { Encryption = enc, ValidateAnyCert = validateAnyCert });
+            return System.Text.Json.JsonSerializer.Serialize(new { encryption = enc, validateAnyCert });
         }
 
         private static string BuildDriveConfigJson(IDictionary<string, string> config)
