@@ -238,7 +238,7 @@ public static class InstallIdentity
     {
         try
         {
-            using var conn = VelocityDb.Open(VelocityPaths.WorkspaceDb, write: false);
+            using var conn = VelocityDb.Open(VelocityPaths.WorkspaceDb, readOnly: true);
             conn.Open();
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT install_id FROM install_identity WHERE id = 1;";
@@ -255,7 +255,7 @@ public static class InstallIdentity
     {
         try
         {
-            using var conn = VelocityDb.Open(VelocityPaths.WorkspaceDb, write: false);
+            using var conn = VelocityDb.Open(VelocityPaths.WorkspaceDb);
             conn.Open();
             using var cmd = conn.CreateCommand();
             // Inserts or replaces the row, so the stored hash is always the one
@@ -286,7 +286,7 @@ ON CONFLICT(id) DO UPDATE SET install_id = $id, v2_hash = $h, last_healed_at = $
     {
         try
         {
-            using var conn = VelocityDb.Open(VelocityPaths.WorkspaceDb, write: false);
+            using var conn = VelocityDb.Open(VelocityPaths.WorkspaceDb);
             conn.Open();
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "UPDATE install_identity SET last_healed_at = $t WHERE id = 1;";

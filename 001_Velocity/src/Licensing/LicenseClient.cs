@@ -488,9 +488,11 @@ public sealed class LicenseClient
         // Reactive fail-safe (one round-trip extra): refresh once and retry a fresh request.
         if (!await TryRefreshAsync(ct))
         {
-            // A synthetic 401 with no body. ReadErrorAsync turns it into http_error with the
-            // message "HTTP 401".
-            return new HttpResponseMessage(System.Net.HttpStatusCode.Unauthorized);
+            // A synthetic 401 whose body ReadErrorAsync reads as the server's "unauthorized".
+            return new HttpResponseMessage(System.Net.HttpStatusCode.Unauthorized)
+            {
+                Content = JsonContent.Create(new ApiErrorDto { Code = "unauthorized" }),
+            };
         }
 
         using var retry = build();

@@ -9,7 +9,7 @@ namespace Velocity.Licensing;
 public enum LicenseStatus
 {
     /// <summary>
-    /// Implicit values run 0 to 4 in declaration order, so default(LicenseStatus) is Valid.
+    /// Implicit values run 0 to 5 in declaration order, so default(LicenseStatus) is Valid.
     /// </summary>
     Valid,
     TrialValid,
@@ -19,5 +19,10 @@ public enum LicenseStatus
     /// <summary>
     /// A hard refusal: the release must not run at all.
     /// </summary>
-    Blocked
+    Blocked,
+
+    /// <summary>
+    /// A paid licence past its expiry date.
+    /// </summary>
+    Expired
 }
