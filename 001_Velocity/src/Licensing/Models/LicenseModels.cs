@@ -93,19 +93,24 @@ public sealed class AnnouncementDto
 
 // ── Request bodies ──────────────────────────────────────────────────
 
-public sealed class ActivateRequest
+/// <summary>What every activate, trial, reset and heartbeat body says about this machine.</summary>
+public abstract class MachineRequest
 {
-    public string ProductCode { get; set; } = "";
-    public string LicenseKey { get; set; } = "";
-    public string MachineHash { get; set; } = "";
     public string MachineName { get; set; } = "";
     public string MachineIp { get; set; } = "";
     public CorroboratorSet? Corroborators { get; set; }
     public string ClientVersion { get; set; } = "";
+}
+
+public sealed class ActivateRequest : MachineRequest
+{
+    public string ProductCode { get; set; } = "";
+    public string LicenseKey { get; set; } = "";
+    public string MachineHash { get; set; } = "";
     public bool ReplaceExisting { get; set; }
 }
 
-public sealed class TrialRequest
+public sealed class TrialRequest : MachineRequest
 {
     public string ProductCode { get; set; } = "";
     public string MachineHash { get; set; } = "";
@@ -113,33 +118,21 @@ public sealed class TrialRequest
     public string FullName { get; set; } = "";
     public string Phone { get; set; } = "";
     public string? CompanyName { get; set; }
-    public string MachineName { get; set; } = "";
-    public string MachineIp { get; set; } = "";
-    public CorroboratorSet? Corroborators { get; set; }
-    public string ClientVersion { get; set; } = "";
 }
 
-public sealed class ResetRequest
+public sealed class ResetRequest : MachineRequest
 {
     public string ProductCode { get; set; } = "";
     public string LicenseKey { get; set; } = "";
     public string MachineHash { get; set; } = "";
-    public string MachineName { get; set; } = "";
-    public string MachineIp { get; set; } = "";
-    public CorroboratorSet? Corroborators { get; set; }
-    public string ClientVersion { get; set; } = "";
     public string? RequesterName { get; set; }
     public string? RequesterEmail { get; set; }
     public string? RequesterPhone { get; set; }
     public string? RequesterNote { get; set; }
 }
 
-public sealed class HeartbeatRequest
+public sealed class HeartbeatRequest : MachineRequest
 {
-    public string MachineName { get; set; } = "";
-    public string MachineIp { get; set; } = "";
-    public CorroboratorSet? Corroborators { get; set; }
-    public string ClientVersion { get; set; } = "";
     public string? CurrentAnnouncementId { get; set; }
     public DateTime? AnnouncementFetchedUtc { get; set; }
 }
