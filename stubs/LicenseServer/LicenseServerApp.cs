@@ -1,7 +1,10 @@
-// Stands in for the licence server that Velocity's LicenseClient (ApiConfig.BaseUrl + v1/license/*) and
-// Weltalio.Drive.Client's StorageTokenSource (v1/storage/token) call. It holds no licences, offers no
-// trials and has issued no tokens, so it refuses every request with the error body the client reads
-// ({code, message, requestId, details}). It never licenses anything. It listens on 127.0.0.1 only.
+// Stands in for the licence server that Velocity's LicenseClient (ApiConfig.BaseUrl + v1/license/*),
+// its remote-task runner (v1/tasks/*) and Weltalio.Drive.Client's StorageTokenSource (v1/storage/token)
+// call. It holds no licences, offers no trials and has issued no tokens, so it refuses every request
+// with the error body the client reads ({code, message, requestId, details}). It never licenses
+// anything and hands out no task. It also stands in for the update server's manifest route
+// (v1/updates/{product}/manifest): it serves the manifest published as <releases>/<product>.json, or
+// 404 when none is. It listens on 127.0.0.1 only.
 using System.Text.Json;
 
 namespace Velocity.Stubs.LicenseServer;
@@ -12,11 +15,12 @@ public static class LicenseServerApp
     {
         var i = Array.IndexOf(args, "--port");
         var port = i >= 0 && i + 1 < args.Length ? int.Parse(args[i + 1]) : 5080;
-        Build(port).Run();
+        var r = Array.IndexOf(args, "--releases");
+        Build(port, r >= 0 && r + 1 < args.Length ? args[r + 1] : null).Run();
     }
 
-    /// <summary>The stand-in on http://127.0.0.1:{port}/, not yet started.</summary>
-    public static WebApplication Build(int port)
+    /// <summary>The stand-in on http://127.0.0.1:{port}/, not yet started; release manifests from <paramref name="releases"/>.</summary>
+    public static WebApplication Build(int port, string? releases = null)
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
@@ -43,6 +47,17 @@ public static class LicenseServerApp
             Missing(body, "refreshToken")
             ?? Refuse(401, "unauthorized", "This refresh token was not issued by this server."));
         app.MapPost("/v1/storage/token", (HttpRequest r) => Unauthorized(r));
+        app.MapGet("/v1/tasks/pending", (HttpRequest r) => Unauthorized(r));
+        app.MapPost("/v1/tasks/{id}/result", (HttpRequest r, string id) => Unauthorized(r));
+
+        app.MapGet("/v1/updates/{product}/manifest", (string product) =>
+        {
+            var file = releases is null || product.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0 || product.Contains("..")
+                ? null : Path.Combine(releases, product + ".json");
+            return file is not null && File.Exists(file)
+                ? Results.Text(File.ReadAllText(file), "application/json")
+                : Refuse(404, "no_release", "No release of this product is published here.");
+        });
 
         return app;
     }

@@ -59,7 +59,7 @@ public static class VelocityPaths
         try { if (IsElevatedOrSystem()) GrantWorkspaceWriteAccess(); } catch { }
     }
 
-    private static bool IsElevatedOrSystem()
+    internal static bool IsElevatedOrSystem()
     {
         try
         {
