@@ -44,6 +44,9 @@ public partial class App : Application
         // keeps running.
         DispatcherUnhandledException += OnDispatcherUnhandledException;
 
+        // --crashtest <kind>: crash on purpose, after the handlers above are in place.
+        if (CrashTest.MaybeRun(e, this)) return;
+
         try { DatabaseBootstrap.Ensure(); }
         catch (Exception ex)
         {

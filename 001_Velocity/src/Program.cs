@@ -34,6 +34,9 @@ public static class Program
         // clear, plain-English answer instead of a stack trace.
         if (!EnforceOsFloor(args)) return;
 
+        // --crashtest <kind>: every kind but "ui" crashes here; "ui" goes on to App.
+        if (CrashTest.RunFromMain(args)) return;
+
         // Service verbs match exactly and case-sensitively, unlike the switches below. They are
         // tested before --service, so they win when both are given. Throughout this chain the
         // first switch in code order wins, whatever its position in args.
