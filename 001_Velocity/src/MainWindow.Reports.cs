@@ -308,7 +308,7 @@ public partial class MainWindow
                 {
                     Name     = "Dashboard",
                     Title    = "Velocity — Command Intelligence",
-                    Subtitle = $"Last 30 days · generated {System.DateTime.Now:dd MMM yyyy HH:mm}",
+                    Subtitle = $"{_fromDate:dd MMM yyyy} – {_toDate:dd MMM yyyy} · generated {System.DateTime.Now:dd MMM yyyy HH:mm}",
                     Headers  = new[] { "Metric", "Value" },
                     Rows     = rows
                 };

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
+using Velocity.Reports;
 using Velocity.Services;
 
 namespace Velocity.Dialogs;
@@ -167,32 +168,29 @@ public partial class LogView : DialogControl
             string sub = string.IsNullOrWhiteSpace(_subtitle)
                 ? $"Exported {DateTime.Now:dd MMM yyyy · HH:mm}  ·  {_filtered.Count} entries"
                 : $"{_subtitle}  ·  {_filtered.Count} entries";
-            SimpleXlsx.Sheet sheet;
+            ReportSheet sheet;
+            var rows = new List<IReadOnlyList<object?>>();
             if (_showJob)
             {
-                sheet = new SimpleXlsx.Sheet
+                sheet = new ReportSheet
                 {
-                    Name = "Log", Title = _title, Subtitle = sub,
-                    Columns = new[] { "Job", "Timestamp", "Level", "Category", "Message" },
-                    ColumnWidths = new[] { 26.0, 20, 10, 16, 80 },
-                    IsErrorRow = r => r.Length > 2 && (string.Equals(r[2], "ERROR", StringComparison.OrdinalIgnoreCase) || string.Equals(r[2], "FATAL", StringComparison.OrdinalIgnoreCase)),
+                    Name = "Log", Title = _title, Subtitle = sub, Rows = rows,
+                    Headers = new[] { "Job", "Timestamp", "Level", "Category", "Message" },
                 };
                 foreach (var r in _filtered)
-                    sheet.Rows.Add(new[] { string.IsNullOrEmpty(r.Job) ? "—" : r.Job, r.Ts, r.Level.ToUpperInvariant(), r.Category, r.Message });
+                    rows.Add(new[] { string.IsNullOrEmpty(r.Job) ? "—" : r.Job, r.Ts, r.Level.ToUpperInvariant(), r.Category, r.Message });
             }
             else
             {
-                sheet = new SimpleXlsx.Sheet
+                sheet = new ReportSheet
                 {
-                    Name = "Log", Title = _title, Subtitle = sub,
-                    Columns = new[] { "Timestamp", "Level", "Category", "Message" },
-                    ColumnWidths = new[] { 20.0, 10, 16, 95 },
-                    IsErrorRow = r => r.Length > 1 && (string.Equals(r[1], "ERROR", StringComparison.OrdinalIgnoreCase) || string.Equals(r[1], "FATAL", StringComparison.OrdinalIgnoreCase)),
+                    Name = "Log", Title = _title, Subtitle = sub, Rows = rows,
+                    Headers = new[] { "Timestamp", "Level", "Category", "Message" },
                 };
                 foreach (var r in _filtered)
-                    sheet.Rows.Add(new[] { r.Ts, r.Level.ToUpperInvariant(), r.Category, r.Message });
+                    rows.Add(new[] { r.Ts, r.Level.ToUpperInvariant(), r.Category, r.Message });
             }
-            SimpleXlsx.Write(dlg.FileName, sheet);
+            ExcelExporter.Save(dlg.FileName, sheet);
         }
         catch (Exception ex)
         {

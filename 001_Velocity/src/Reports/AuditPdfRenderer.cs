@@ -111,9 +111,9 @@ public static class AuditPdfRenderer
             {
                 // The summary is one wide table of every operation and is laid out in landscape; the detailed
                 // report is sectioned and reads better upright.
-                page.Size(rep.ReportType == ReportType.Summary ? PageSizes.A4.Landscape() : PageSizes.A4);
+                page.Size(rep.ReportType == AuditReportType.Summary ? PageSizes.A4.Landscape() : PageSizes.A4);
                 // The summary's wide table gets narrower margins to keep its usable width.
-                page.Margin(rep.ReportType == ReportType.Summary ? 20 : 28);
+                page.Margin(rep.ReportType == AuditReportType.Summary ? 20 : 28);
                 page.DefaultTextStyle(t => t.FontSize(Body).FontColor(Ink).FontFamily("Lato"));
 
                 // QuestPDF repeats the header and footer on every page; only Content flows across
@@ -126,7 +126,7 @@ public static class AuditPdfRenderer
                 var wm = VelocityBrand.Watermark(0.08);
                 if (wm != null)
                     page.Background().AlignCenter().AlignMiddle()
-                        .Width(rep.ReportType == ReportType.Summary ? 420 : 320).Image(wm);
+                        .Width(rep.ReportType == AuditReportType.Summary ? 420 : 320).Image(wm);
             });
         });
     }
@@ -209,7 +209,7 @@ public static class AuditPdfRenderer
         {
             // The logo is slightly narrower on the summary, which has less vertical space above
             // its table.
-            row.ConstantItem(rep.ReportType == ReportType.Summary ? 132 : 148)
+            row.ConstantItem(rep.ReportType == AuditReportType.Summary ? 132 : 148)
                 .AlignLeft().AlignMiddle()
                 .Image(logo);
             row.RelativeItem();
@@ -219,7 +219,7 @@ public static class AuditPdfRenderer
     private static void Content(IContainer c, AuditReport rep, string digest)
     {
         // Both documents open with the same masthead.
-        if (rep.ReportType == ReportType.Summary)
+        if (rep.ReportType == AuditReportType.Summary)
         {
             c.PaddingTop(8).Column(col =>
             {

@@ -255,4 +255,7 @@ namespace Velocity.Reports
         /// </summary>
         public double SuccessRatePct => Total == 0 ? 0 : 100.0 * Succeeded / Total;
     }
+
+    /// <summary>The PDF layout: one landscape register of all operations, or the sectioned portrait report.</summary>
+    public enum AuditReportType { Summary, Detailed }
 }

@@ -34,7 +34,7 @@ namespace Velocity.Reports
         /// stored timestamps begin with the same zero-padded year-month-day hour:minute:second
         /// layout.
         /// </summary>
-        private static string Stamp(DateTime utc) => utc.ToString("yyyy-MM-dd HH:mm:ss");
+        private static string Stamp(DateTime utc) => utc.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
         // ---------------- Dashboard KPIs ----------------
 
@@ -127,7 +127,7 @@ namespace Velocity.Reports
             // last one stays zero because the query's upper bound is exclusive.
             for (DateTime d = fromUtc.Date; d < toUtc.Date.AddDays(1); d = d.AddDays(1))
             {
-                string key = d.ToString("yyyy-MM-dd");
+                string key = d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 byDay[key] = new TrendDay { Date = key };
             }
 
@@ -220,8 +220,8 @@ namespace Velocity.Reports
                 case "backup": // Backup Health
                     // The inner join drops runs that have no job, whereas the activity report
                     // shows them as "(ad-hoc)".
-                    return Table("Backup Health", "Recent backup executions (last 30 days)",
-                        new[] { "Job", "Status", "Started", "Duration", "Size", "Throughput", "Archive" },
+                    return Table("Backup Health", "Recent backup executions",
+                        new[] { "Job", "Status", "Started", "Duration", "Size", "Throughput", "Message" },
                         @"SELECT j.name, e.status, e.started_at, e.duration_ms, e.bytes_total, e.throughput_mbps, COALESCE(e.message,'')
                           FROM executions e JOIN jobs j ON j.id = e.job_id
                           WHERE e.direction='backup' AND e.started_at >= $from AND e.started_at < $to
@@ -230,7 +230,7 @@ namespace Velocity.Reports
                         r => new object[] { Str(r,0), Cap(Str(r,1)), Ts(r,2), Dur(r,3), Bytes(r,4), Mbps(r,5), Str(r,6) });
 
                 case "restore": // Restore & Recovery
-                    return Table("Restore & Recovery", "Restore history (last 30 days)",
+                    return Table("Restore & Recovery", "Restore history",
                         new[] { "Job", "Status", "Started", "Finished", "Target", "Message" },
                         @"SELECT COALESCE(j.name,'(ad-hoc)'), rh.status, rh.started_at, rh.finished_at, COALESCE(te.name,''), COALESCE(rh.message,'')
                           FROM restore_history rh
@@ -260,7 +260,7 @@ namespace Velocity.Reports
                         r => new object[] { Str(r,0), Str(r,1), Bytes(r,2), Ts(r,3), string.IsNullOrEmpty(Str(r,4)) ? "—" : "✓ Verified" });
 
                 case "security": // Security & Audit
-                    return Table("Security & Audit", "Audit log (last 30 days)",
+                    return Table("Security & Audit", "Audit log",
                         new[] { "Time", "Category", "Actor", "Action", "Target", "Level" },
                         @"SELECT ts, category, COALESCE(actor,''), action, COALESCE(target,''), level
                           FROM audit_log WHERE ts >= $from AND ts < $to
@@ -294,7 +294,7 @@ namespace Velocity.Reports
                     var summary = new TableReport
                     {
                         Title = "Executive Summary",
-                        Subtitle = "Last 30 days",
+                        Subtitle = "Selected period",
                         Headers = new[] { "Metric", "Value" },
                     };
                     summary.Rows.Add(new object[] { "Backup Success Rate", $"{k.SuccessRatePct:0.0}%" });
@@ -771,7 +771,7 @@ namespace Velocity.Reports
         {
             var keys = new List<string>();
             for (DateTime d = fromUtc.Date; d < toUtc.Date.AddDays(1); d = d.AddDays(1))
-                keys.Add(d.ToString("yyyy-MM-dd"));
+                keys.Add(d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             // If toUtc's date is before fromUtc's there are no keys, yet every array still gets
             // one zero slot, so the sparklines are never empty. All six arrays always share the
             // same length.

@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-namespace Velocity.Reports;
+namespace Velocity.Branding;
 
 /// <summary>
 /// The Velocity logo, read from the app itself.
@@ -57,7 +57,9 @@ internal static class VelocityBrand
             // same thread, so this does not deadlock.
             if (_watermarkTried) return _watermark;
             _watermarkTried = true;
-            _watermark = TryFade(opacity);
+            // Where WPF is absent (off Windows) TryFade cannot even be compiled; that failure
+            // surfaces here, outside its own catch, and leaves no watermark.
+            try { _watermark = TryFade(opacity); } catch { }
             return _watermark;
         }
     }
@@ -67,10 +69,10 @@ internal static class VelocityBrand
     {
         try
         {
-            var info = Application.GetResourceStream(new Uri(PackUri, UriKind.Absolute));
-            if (info?.Stream != null)
+            var packed = PackStream();
+            if (packed != null)
             {
-                using (var stream = info.Stream)
+                using (var stream = packed)
                 using (var ms = new MemoryStream())
                 {
                     stream.CopyTo(ms);
@@ -99,6 +101,13 @@ internal static class VelocityBrand
         // Watermark must handle it.
         return null;
     }
+
+    /// <summary>
+    /// The pack resource's stream. A method of its own, so that where WPF is absent the failure to
+    /// load it is raised at the call inside TryReadRaw's try, which then reads the file instead.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static Stream PackStream() => Application.GetResourceStream(new Uri(PackUri, UriKind.Absolute))?.Stream;
 
     /// <summary>
     /// The logo, faded.
