@@ -418,26 +418,26 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
         var localType = (scope.BackupType ?? "full").ToLowerInvariant();
         var type = localType switch
         {
-            "incremental" => BackupSetType.Incremental,
-            "differential" => BackupSetType.Differential,
-            "log" => BackupSetType.Log,
-            _ => BackupSetType.Full,
+            "incremental" => SetTypes.Incremental,
+            "differential" => SetTypes.Differential,
+            "log" => SetTypes.SqlLog,
+            _ => SetTypes.Full,
         };
 
         // A backup that is not full builds on the remote run of this job's own parent set;
         // without one it becomes a full backup.
-        var baseRun = type != BackupSetType.Full && scope.ParentSetId is { } p ? RunKeyOfLocalSet(p) : null;
+        var baseRun = type != SetTypes.Full && scope.ParentSetId is { } p ? RunKeyOfLocalSet(p) : null;
         // With no remote run key for the parent, the set is opened as full, even if the engine
         // asked for incremental, differential or log.
-        if (baseRun == null) type = BackupSetType.Full;
+        if (baseRun == null) type = SetTypes.Full;
 
         var job = new JobRef("velocity-" + scope.JobId, !string.IsNullOrWhiteSpace(scope.JobName) ? Cut(scope.JobName!, 120) : "Job " + scope.JobId,
-             scope.IsDatabase ? JobKind.Database : JobKind.File);
+             scope.IsDatabase ? JobKinds.SqlServer : JobKinds.Files, null, null);
         // The run key is "e" plus the execution id, the same form RunKeyOfLocalSet returns, so
         // HasBase can match this set later.
         var set = Run(() => Api.BeginSetAsync(new BeginSetRequest(
             job, "e" + scope.ExecutionId, type, baseRun, Cut(scope.ChainId, 64), MiB,
-            Math.Max(0L, scope.SourceBytes), Math.Max(0, scope.FileCount)), ct));
+            Math.Max(0L, scope.SourceBytes), Math.Max(0, scope.FileCount), null, null), ct));
 
         // A set of this run that is still open is resumed; a closed one cannot be written again.
         if (set.State != 1)
@@ -575,7 +575,7 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
 
     // ---- reporting to Weltalio Drive ------------------------------------------------------
 
-    public long? ReportRestoreStarted(IReadOnlyList<string> chainKeys, long executionId, byte kind, byte targetKind, string targetPath, string summary, long jobId = 0)
+    public long? ReportRestoreStarted(IReadOnlyList<string> chainKeys, long executionId, byte driver, byte role, string target, string files, long jobId = 0)
     {
         _logJob = jobId;
         _logExec = executionId;
@@ -593,7 +593,7 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
             if (sets.Count == 0) return null;
 
             var report = Run(() => Api.StartRestoreAsync(new StartRestoreRequest(
-                sets[^1], sets.ToArray(), "r" + executionId, kind, targetKind, Cut(targetPath, 400), Cut(summary, 200))));
+                sets[^1], sets.ToArray(), "r" + executionId, driver, role, Cut(target, 400), Cut(files, 200))));
             Note($"Weltalio Drive {WeltalioDriveConnection.ApiUrl}: restore {report.RestoreId} reported; reading {sets.Count} set(s): {string.Join(", ", sets)}");
             return report.RestoreId;
         }
@@ -624,15 +624,15 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
     /// Reports a backup run to Weltalio Drive. When this provider committed the run's set, the
     /// run log is attached to that set; otherwise the run is reported on its own.
     /// </summary>
-    public void ReportBackupRun(long jobId, string jobName, bool isDatabase, long executionId, string backupType, bool? success, string message, int files, long bytes, DateTime? startedUtc = null)
+    public void ReportBackupRun(long jobId, string jobName, bool isDatabase, long logId, string backupType, bool? success = null, string? message = null, int filesTotal = 0, long bytesTotal = 0, DateTime? startedUtc = null)
     {
         try
         {
-            var log = executionId > 0 ? new SqliteRunLog().GetForExecution(executionId) : Array.Empty<RunLogEntry>();
-            var lines = CollectLog(log, executionId);
+            var log = logId > 0 ? new SqliteRunLog().GetForExecution(logId) : Array.Empty<RunLogEntry>();
+            var lines = CollectLog(log, logId);
 
             // The set that committed this run takes its log; no second report.
-            if (executionId > 0 && _lastSetId > 0 && _lastRunKey == "e" + executionId)
+            if (logId > 0 && _lastSetId > 0 && _lastRunKey == "e" + logId)
             {
                 var staged = _lastSetId;
                 Run(() => Api.SetLogAsync(staged, new RunLogUpload(lines)));
@@ -645,20 +645,20 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
 
             var type = (backupType ?? "full").ToLowerInvariant() switch
             {
-                "incremental" => BackupSetType.Incremental,
-                "differential" => BackupSetType.Differential,
-                "log" => BackupSetType.Log,
-                _ => BackupSetType.Full,
+                "incremental" => SetTypes.Incremental,
+                "differential" => SetTypes.Differential,
+                "log" => SetTypes.SqlLog,
+                _ => SetTypes.Full,
             };
             // Without an execution id, the run key comes from the UTC time to the millisecond. The
             // "f" prefix keeps it apart from "e" keys.
-            var runKey = executionId > 0 ? "e" + executionId : "f" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff");
+            var runKey = logId > 0 ? "e" + logId : "f" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff");
 
             var job = new JobRef("velocity-" + jobId, string.IsNullOrWhiteSpace(jobName) ? "Job " + jobId : Cut(jobName!, 120),
-                 isDatabase ? JobKind.Database : JobKind.File);
+                 isDatabase ? JobKinds.SqlServer : JobKinds.Files, null, null);
             Run(() => Api.RunReportAsync(new RunReportRequest(
-                job, runKey, type, ok ? RunExecResult.Ok : RunExecResult.Bad,
-                Cut(message, 400), startedUtc, Math.Max(0, files), Math.Max(0L, bytes), lines)));
+                job, runKey, type, ok ? RunOutcomes.NoChanges : RunOutcomes.FailedBeforeUpload,
+                Cut(message, 400), startedUtc, Math.Max(0, filesTotal), Math.Max(0L, bytesTotal), lines)));
         }
         catch
         {
@@ -1006,7 +1006,7 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
         // Volumes that an earlier attempt already stored are kept and skipped: the retry
         // uploads only what is missing.
         var done = archive.Volumes
-            .Where(v => v.State is VolumeState.Stored or VolumeState.Locked)
+            .Where(v => v.State is VolumeStates.Uploaded or VolumeStates.Verified)
             .Select(v => v.Seq).ToHashSet();
 
         for (int seq = 0; seq < count; seq++)
