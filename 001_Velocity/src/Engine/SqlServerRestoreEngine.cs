@@ -628,7 +628,7 @@ public sealed class SqlServerRestoreEngine
         catch { return false; } // no permission: the caller falls back to the staging base folder
     }
 
-    private static void TryDeleteServerFile(string connStr, string path, IRunLog log, long jobId)
+    internal static void TryDeleteServerFile(string connStr, string path, IRunLog log, long jobId)
     {
         // A failure here is worth a warning: the uploaded copy is about the
         // size of the database and would otherwise accumulate on the server.
@@ -645,7 +645,7 @@ public sealed class SqlServerRestoreEngine
         }
         catch (Exception ex)
         {
-            log.Warn("restore", $"Could not remove staged restore file {Path.GetFileName(path)} ({ex.Message}).", jobId: jobId);
+            log.Warn("restore", $"Could not remove staged backup file {Path.GetFileName(path)} ({ex.Message}).", jobId: jobId);
         }
     }
 

@@ -5,6 +5,17 @@ using Velocity.Engine;
 
 namespace Velocity.Services
 {
+    /// <summary>Where a bundle's database list came from; None until something could be read.</summary>
+    public enum BundleSource { None, Workspace, Sidecar, ArchiveNames }
+
+    /// <summary>One database a bundle holds: its name, the .bak member (when known) and its size.</summary>
+    public sealed class BundleDatabase
+    {
+        public string Database { get; set; } = "";
+        public string FileName { get; set; } = "";
+        public long Size { get; set; }
+    }
+
     /// <summary>What a Restore job's backup bundle actually contains.</summary>
     public sealed class BundleInspection
     {
@@ -514,11 +525,12 @@ ORDER BY bs.id DESC LIMIT 1;";
             (string key, string name, string type, string stamp)? baseFull = null;
             foreach (var c in candidates)
             {
-                // A copy-only backup is accepted as the base, the same as a full. Stamps are
+                // A copy-only backup is accepted as the base of a log chain, the same as a full;
+                // it is never a differential base. Stamps are
                 // fixed-width, so CompareOrdinal is chronological. For a selection stamped
                 // 20260510_234153, fulls at 20260509_203645 and 20260510_203645 both qualify and
                 // the later one wins, while a full at 20260511_010000 does not.
-                if ((c.type == "full" || c.type == "copyonly") &&
+                if ((c.type == "full" || (c.type == "copyonly" && type == "log")) &&
                     string.CompareOrdinal(c.stamp, stamp) <= 0)
                 {
                     if (baseFull == null || string.CompareOrdinal(c.stamp, baseFull.Value.stamp) > 0)

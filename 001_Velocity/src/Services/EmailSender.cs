@@ -279,8 +279,8 @@ namespace Velocity.Services
             string text = BuildText(rep, outcome);
 
             var images = new List<InlineImage>();
-            if (velLogo is not null) images.Add(new InlineImage { ContentId = VelocityCid,  Bytes = velLogo.Value.bytes, MediaType = velLogo.Value.mediaType });
-            if (dlLogo  is not null) images.Add(new InlineImage { ContentId = CalbeTorCid, Bytes = dlLogo.Value.bytes,  MediaType = dlLogo.Value.mediaType });
+            if (velLogo is not null) images.Add(new InlineImage { ContentId = VelocityCid,  Bytes = velLogo.Value.Bytes, MediaType = velLogo.Value.Mime });
+            if (dlLogo  is not null) images.Add(new InlineImage { ContentId = CalbeTorCid, Bytes = dlLogo.Value.Bytes,  MediaType = dlLogo.Value.Mime });
 
             var (ok, err) = TrySendRich(cfg, to, subject, html, text, images);
             return ok ? null : "alert email to " + to + " failed: " + err;

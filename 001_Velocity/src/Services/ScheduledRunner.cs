@@ -232,12 +232,13 @@ public sealed class ScheduledRunner
       // Weltalio Drive only: log this run (size + duration) for admin reporting. No-op for
       // other destinations.
       if (destination.Provider is WeltalioDrive.WeltalioDriveStorageProvider dd)
-        dd.ReportBackupRun(jobId, name, isDatabase: false, logId: executionId, backupType: outcome.BackupType,
-          success: outcome.Success, message: wasCancelled ? "Cancelled by user" : outcome.Message, filesTotal: outcome.FilesTotal, bytesTotal: outcome.BytesTotal,
+        dd.ReportBackupRun(jobId, name, isDatabase: false, executionId: executionId, backupType: outcome.BackupType,
+          success: outcome.Success, message: wasCancelled ? "Cancelled by user" : outcome.Message, files: outcome.FilesTotal, bytes: outcome.BytesTotal,
           startedUtc: DateTime.UtcNow - outcome.Elapsed);
 
-      // RunResult arguments: success, execution id, message, cancelled, fatal, partial.
-      return new RunResult(outcome.Success, executionId, wasCancelled ? "Cancelled by user" : outcome.Message ?? "", wasCancelled, false, toastPartial);
+      // RunResult arguments: success, execution id, message, cancelled, fatal, and RetryVss: a
+      // success left partial by the VSS issue (locked files skipped), which the agent retries once.
+      return new RunResult(outcome.Success, executionId, wasCancelled ? "Cancelled by user" : outcome.Message ?? "", wasCancelled, false, RetryVss: toastPartial);
     }
     catch (OperationCanceledException)
     {
@@ -311,6 +312,9 @@ public sealed class ScheduledRunner
     var createdBundles = new List<string>();
     IStorageProvider? provider = null;
     IRunScopedProvider? activeRun = null;
+    string dbBackupType = "full";
+    var archives = new List<ArchiveResult>();
+    long totalBytes = 0;
     try
     {
       var srcCfg = srcEpId.HasValue ? ReadConfig(srcEpId.Value) : null;
@@ -332,7 +336,7 @@ public sealed class ScheduledRunner
 
       // The value is lower-cased. Only "differential", "log" and "incremental" are treated as
       // deltas; every other value follows the full path.
-      string dbBackupType = srcCfg.TryGetValue("backuptype", out var b0) && !string.IsNullOrWhiteSpace(b0) ? b0.Trim().ToLowerInvariant() : "full";
+      dbBackupType = srcCfg.TryGetValue("backuptype", out var b0) && !string.IsNullOrWhiteSpace(b0) ? b0.Trim().ToLowerInvariant() : "full";
       // Compression is on unless the value is "false" (trimmed, any case). A missing key means on.
       bool compression = !srcCfg.TryGetValue("compression", out var ce) || !"false".Equals(ce?.Trim(), StringComparison.OrdinalIgnoreCase);
       string sqlServer = srcCfg.TryGetValue("host", out var inst) ? (inst ?? "") : "";
@@ -557,10 +561,8 @@ public sealed class ScheduledRunner
         runLog.Warn("db", $"Low disk space for staging: {free / 1.073741824e9:0.0} GB free on {Path.GetPathRoot(disk)}; " +
           $"this job's last archive was {lastArchive / 1.073741824e9:0.0} GB and staging needs about three times that.", executionId, jobId);
 
-      var archives = new List<ArchiveResult>();
       var manifestBundles = new List<object>();
       var failures = new List<string>();
-      long totalBytes = 0;
       int n = 0;
 
       foreach (var db in pending)
@@ -779,7 +781,7 @@ public sealed class ScheduledRunner
         Archives = archives,
         Partial = !allDone,
         Message = dbFailMsg,
-        BackupType = dbBackupType == "differential" ? "differential" : "full",
+        BackupType = dbBackupType,
         ManifestJson = manifest,
         ParentSetId = parentSetId,
         ChainId = chainId
@@ -828,7 +830,8 @@ public sealed class ScheduledRunner
       }
       // Weltalio Drive: report the run whatever its outcome.
       if (provider is WeltalioDrive.WeltalioDriveStorageProvider dd)
-        dd.ReportBackupRun(jobId, name, isDatabase: true, logId: executionId, backupType: "full");
+        dd.ReportBackupRun(jobId, name, isDatabase: true, executionId: executionId, backupType: dbBackupType,
+          success: executionId != 0 && recorder.GetLatestExecution(jobId)?.Status is "success" or "partial", message: "", files: archives.Count, bytes: totalBytes);
       try { provider?.Dispose(); } catch { }
       // These repeat the per-database cleanup for any staging left after an exception.
       foreach (var p in createdStagings) { try { if (Directory.Exists(p)) Directory.Delete(p, true); } catch { } }
@@ -1016,10 +1019,10 @@ public sealed class ScheduledRunner
       recorder.WriteMilestone(executionId, "fetch", "Preparing restore…", 0, null);
       if (ddReporter != null)
       {
-        ddReportId = ddReporter.ReportRestoreStarted(chain, executionId, driver: 1,
-          role: remoteTarget ? (byte)2 : (byte)1,
-          target: remoteTarget ? $"{targetRef}:{targetRelUrl}" : restoreRoot!,
-          files: chain.Count == 1 ? "1 archive" : $"{chain.Count} archives (chain)", jobId);
+        ddReportId = ddReporter.ReportRestoreStarted(chain, executionId, kind: 1,
+          targetKind: remoteTarget ? (byte)2 : (byte)1,
+          targetPath: remoteTarget ? $"{targetRef}:{targetRelUrl}" : restoreRoot!,
+          summary: chain.Count == 1 ? "1 archive" : $"{chain.Count} archives (chain)", jobId);
       }
 
       var runLog = new SqliteRunLog(null);
@@ -1912,7 +1915,9 @@ public sealed class ScheduledRunner
           FilesTotal = p.FilesTotal,
           CurrentFile = p.CurrentFile,
           UpdatedUtc = DateTime.UtcNow.ToString("o"),
-          Active = !terminal
+          // The run is in flight until the runner's finally clears this file (retention and reports
+          // follow Done), so the agent's orphan reclaim never takes a finishing run for a dead one.
+          Active = true
         });
 
         // Ship the cargo window alongside.
