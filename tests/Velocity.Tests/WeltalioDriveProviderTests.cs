@@ -40,7 +40,7 @@ public sealed class WeltalioDriveProviderTests : EngineTestBase
         // The runner's gate sees the refusal as an error, and its reports back to Drive never throw.
         Assert.Null(await WeltalioDriveConnection.StatusAsync(TimeSpan.Zero));
         Assert.Contains("not activated", WeltalioDriveConnection.LastError);
-        drive.ReportBackupRun(Job, "Files", isDatabase: false, logId: run.ExecutionId, backupType: "full", success: false, message: run.Message);
-        Assert.Null(drive.ReportRestoreStarted(new[] { "jobs/files.7z" }, run.ExecutionId, driver: 1, role: 1, target: "/tmp/x", files: "1 archive", Job));
+        drive.ReportBackupRun(Job, "Files", isDatabase: false, executionId: run.ExecutionId, backupType: "full", success: false, message: run.Message, files: 0, bytes: 0);
+        Assert.Null(drive.ReportRestoreStarted(new[] { "jobs/files.7z" }, run.ExecutionId, kind: 1, targetKind: 1, targetPath: "/tmp/x", summary: "1 archive", Job));
     }
 }

@@ -575,7 +575,7 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
 
     // ---- reporting to Weltalio Drive ------------------------------------------------------
 
-    public long? ReportRestoreStarted(IReadOnlyList<string> chainKeys, long executionId, byte driver, byte role, string target, string files, long jobId = 0)
+    public long? ReportRestoreStarted(IReadOnlyList<string> chainKeys, long executionId, byte kind, byte targetKind, string targetPath, string summary, long jobId = 0)
     {
         _logJob = jobId;
         _logExec = executionId;
@@ -593,7 +593,7 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
             if (sets.Count == 0) return null;
 
             var report = Run(() => Api.StartRestoreAsync(new StartRestoreRequest(
-                sets[^1], sets.ToArray(), "r" + executionId, driver, role, Cut(target, 400), Cut(files, 200))));
+                sets[^1], sets.ToArray(), "r" + executionId, kind, targetKind, Cut(targetPath, 400), Cut(summary, 200))));
             Note($"Weltalio Drive {WeltalioDriveConnection.ApiUrl}: restore {report.RestoreId} reported; reading {sets.Count} set(s): {string.Join(", ", sets)}");
             return report.RestoreId;
         }
@@ -624,15 +624,15 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
     /// Reports a backup run to Weltalio Drive. When this provider committed the run's set, the
     /// run log is attached to that set; otherwise the run is reported on its own.
     /// </summary>
-    public void ReportBackupRun(long jobId, string jobName, bool isDatabase, long logId, string backupType, bool? success = null, string? message = null, int filesTotal = 0, long bytesTotal = 0, DateTime? startedUtc = null)
+    public void ReportBackupRun(long jobId, string jobName, bool isDatabase, long executionId, string backupType, bool? success, string message, int files, long bytes, DateTime? startedUtc = null)
     {
         try
         {
-            var log = logId > 0 ? new SqliteRunLog().GetForExecution(logId) : Array.Empty<RunLogEntry>();
-            var lines = CollectLog(log, logId);
+            var log = executionId > 0 ? new SqliteRunLog().GetForExecution(executionId) : Array.Empty<RunLogEntry>();
+            var lines = CollectLog(log, executionId);
 
             // The set that committed this run takes its log; no second report.
-            if (logId > 0 && _lastSetId > 0 && _lastRunKey == "e" + logId)
+            if (executionId > 0 && _lastSetId > 0 && _lastRunKey == "e" + executionId)
             {
                 var staged = _lastSetId;
                 Run(() => Api.SetLogAsync(staged, new RunLogUpload(lines)));
@@ -652,13 +652,13 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
             };
             // Without an execution id, the run key comes from the UTC time to the millisecond. The
             // "f" prefix keeps it apart from "e" keys.
-            var runKey = logId > 0 ? "e" + logId : "f" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff");
+            var runKey = executionId > 0 ? "e" + executionId : "f" + DateTime.UtcNow.ToString("yyyyMMddHHmmssfff");
 
             var job = new JobRef("velocity-" + jobId, string.IsNullOrWhiteSpace(jobName) ? "Job " + jobId : Cut(jobName!, 120),
                  isDatabase ? JobKinds.SqlServer : JobKinds.Files, null, null);
             Run(() => Api.RunReportAsync(new RunReportRequest(
                 job, runKey, type, ok ? RunOutcomes.NoChanges : RunOutcomes.FailedBeforeUpload,
-                Cut(message, 400), startedUtc, Math.Max(0, filesTotal), Math.Max(0L, bytesTotal), lines)));
+                Cut(message, 400), startedUtc, Math.Max(0, files), Math.Max(0L, bytes), lines)));
         }
         catch
         {
