@@ -63,7 +63,7 @@ public partial class JobSettingsTabsView : DialogControl
         ArchiveHost.DataContext = ViewModel;
         SeedPassword();
 
-        RetryVm = new RetryPolicyEditViewModel(showInherit: false);
+        RetryVm = new RetryPolicyEditViewModel(isGlobal: false);
         RetryHost.DataContext = RetryVm;
         // RetryVm must exist before seeding, because SeedRetry writes straight into it.
         SeedRetry();

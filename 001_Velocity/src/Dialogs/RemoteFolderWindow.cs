@@ -149,7 +149,7 @@ namespace Velocity.Dialogs
 
                 // Total counts every non-hidden entry, files included. It drives the "Only files
                 // here" message in folder mode.
-                var raw = _provider.List(target, includeHidden: false).ToList();
+                var raw = _provider.List(target, recursive: false).ToList();
                 // Folders first (the pickable container), sorted by name.
                 var folders = raw
                     .Where(e => e.IsDirectory && e.Name != "." && e.Name != "..")

@@ -5,7 +5,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 
-using Velocity.Services.BundleInspector;
+using static Velocity.Services.BundleInspector;
 
 namespace Velocity.Dialogs;
 

@@ -66,7 +66,7 @@ namespace Velocity.Dialogs
             TxtMaxWorkers.Text = ClampWorkers(SettingsStore.Get(VelocityPaths.WorkspaceDb, "worker.max", "3")).ToString();
             // Each keystroke must parse as an integer. A "-" or a letter is rejected, and
             // MaxLength limits the box to one digit.
-            TxtMaxWorkers.PreviewTextInput += (_, e) => e.Handled = !int.TryParse(e.Text, out _);
+            TxtMaxWorkers.PreviewTextInput += (s, e) => e.Handled = !int.TryParse(e.Text, out _);
             // Pasted text does not raise PreviewTextInput, so this clamp on focus loss, and the
             // one again in Save, is what enforces the range. A typed "0" becomes 1 and a "9"
             // becomes 5.
@@ -729,7 +729,7 @@ namespace Velocity.Dialogs
             {
                 var (ok, err) = WindowsServiceManager.SetStartWithWindows(ViewModel.StartWithWindows);
                 // A failure is not reported when the service is not installed.
-                if (!ok && WindowsServiceManager.GetState() != WindowsServiceManager.SvcState.NotInstalled)
+                if (!ok && WindowsServiceManager.GetState() != VelocityServiceState.NotInstalled)
                     ThemedMessageBox.Show($"Couldn't change the service startup type:\n\n{err}", "Velocity", MessageBoxButton.OK, MessageBoxImage.Warning);
                 // Updated even when the change failed, so another Save in this session does not
                 // retry it.
@@ -879,7 +879,7 @@ namespace Velocity.Dialogs
             // dispatcher, so the controls below can be updated directly. The button stays disabled
             // until then, so sends never overlap.
             var (ok, err) = await System.Threading.Tasks.Task.Run(() => Services.EmailSender.TrySend(cfg, to, "Velocity test email",
-                "This is a test message from Velocity (Settings → Email).\r\n\r\nIf you are reading this, the SMTP settings you entered can send mail.", isBodyHtml: false));
+                "This is a test message from Velocity (Settings → Email).\r\n\r\nIf you are reading this, the SMTP settings you entered can send mail.", isHtml: false));
             BtnTestEmail.IsEnabled = true;
             SetEmailTestStatus(ok ? $"Test email sent to {to}." : $"Failed: {err ?? "unknown error"}", ok);
         }

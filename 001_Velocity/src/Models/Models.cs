@@ -39,10 +39,10 @@ public class FileNode : ObservableObject
     private bool _isExpanded;
     private bool _isSelected;
 
-    public FileNode(string name, bool isFolder)
+    public FileNode(string name, bool isDirectory)
     {
         _name = name;
-        IsFolder = isFolder;
+        IsFolder = isDirectory;
     }
 
     public string Name { get => _name; set => SetProperty(ref _name, value); }

@@ -30,7 +30,7 @@ public static class GoogleDriveAuth
             {
                 ClientSecrets = secrets,
                 Scopes = Scopes
-            }), new LocalServerCodeReceiver())
+            }), new LoopbackBrowserCodeReceiver())
             .AuthorizeAsync("user", ct).ConfigureAwait(false);
         // BuildService can only reconnect later from a refresh token, so a sign-in without one is
         // refused.
@@ -168,4 +168,19 @@ public static class GoogleDriveAuth
     /// </summary>
     private static string GetCfg(IReadOnlyDictionary<string, string> c, string key, string fallback)
         => c != null && c.TryGetValue(key, out var v) && v != null ? v : fallback;
+}
+
+/// <summary>Google's loopback sign-in receiver, opening the consent page through BrowserLauncher
+/// so a machine without a browser surfaces as <see cref="BrowserUnavailableException"/> (the base
+/// class wraps whatever OpenBrowser throws in a NotSupportedException).</summary>
+internal sealed class LoopbackBrowserCodeReceiver : LocalServerCodeReceiver, ICodeReceiver
+{
+    protected override bool OpenBrowser(string url) { BrowserLauncher.OpenUrl(url); return true; }
+
+    async Task<AuthorizationCodeResponseUrl> ICodeReceiver.ReceiveCodeAsync(
+        Google.Apis.Auth.OAuth2.Requests.AuthorizationCodeRequestUrl url, CancellationToken ct)
+    {
+        try { return await base.ReceiveCodeAsync(url, ct).ConfigureAwait(false); }
+        catch (NotSupportedException e) when (e.InnerException is BrowserUnavailableException b) { throw b; }
+    }
 }
