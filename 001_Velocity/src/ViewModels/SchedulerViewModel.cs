@@ -31,6 +31,10 @@ public class SchedulerViewModel : ObservableObject
         for (int d = 1; d <= 31; d++) MonthDays.Add(new CheckItem(d.ToString(), false));
         Times.Add("15:00:00");
         Times.Add("19:00:00");
+        // Summary is computed, so every input it reads raises it.
+        Times.CollectionChanged += (_, _) => OnPropertyChanged(nameof(Summary));
+        foreach (var c in Weekdays.Concat(MonthDays)) c.PropertyChanged += (_, _) => OnPropertyChanged(nameof(Summary));
+        PropertyChanged += (_, e) => { if (e.PropertyName is nameof(Frequency) or nameof(Ordinal) or nameof(NthWeekday)) OnPropertyChanged(nameof(Summary)); };
     }
 
     private string _frequency = "Weekly";
