@@ -144,10 +144,10 @@ public partial class StorageLocationsView : DialogControl
             UserBox.Text = cfg.GetValueOrDefault("user", "");
             RootBox.Text = cfg.GetValueOrDefault("root", "/");
             SelectComboByContent(EncBox, cfg.GetValueOrDefault("encryption", "Auto"));
-            // The box is unchecked only when the stored value is "false", ignoring case. A missing
-            // or other value keeps it checked, and a JSON boolean false also arrives as "false"
-            // through ParseConfig.
-            ValidateCertBox.IsChecked = !string.Equals(cfg.GetValueOrDefault("validateAnyCert", "true"), "false", StringComparison.OrdinalIgnoreCase);
+            // The box (check the certificate) is unchecked only when the stored validateAnyCert is
+            // "true", ignoring case. A missing or other value keeps it checked, and a JSON boolean
+            // true also arrives as "true" through ParseConfig.
+            ValidateCertBox.IsChecked = !string.Equals(cfg.GetValueOrDefault("validateAnyCert", "false"), "true", StringComparison.OrdinalIgnoreCase);
             _editingCredentialRef = cfg.GetValueOrDefault("credentialRef", "");
             // The stored password is never loaded back into the box. A blank box on save means the
             // saved password is kept.
@@ -362,7 +362,7 @@ public partial class StorageLocationsView : DialogControl
             cfg["user"] = (UserBox.Text ?? "").Trim();
             cfg["root"] = string.IsNullOrWhiteSpace(RootBox.Text) ? "/" : RootBox.Text.Trim();
             cfg["encryption"] = SelectedEncryption();
-            cfg["validateAnyCert"] = ValidateCertBox.IsChecked == true ? "true" : "false";
+            cfg["validateAnyCert"] = ValidateCertBox.IsChecked == true ? "false" : "true";
 
             // Password: a newly typed one is encrypted into CredentialStore and only its
             // reference is kept in the config JSON. Blank keeps whatever is already saved.
@@ -618,7 +618,7 @@ public partial class StorageLocationsView : DialogControl
         root = string.IsNullOrWhiteSpace(RootBox.Text) ? "/" : RootBox.Text.Trim();
         // The dictionary holds validateAnyCert as text, but it is serialized here as a JSON
         // boolean.
-        var cfg = new Dictionary<string, string> { ["encryption"] = SelectedEncryption(), ["validateAnyCert"] = ValidateCertBox.IsChecked == true ? "true" : "false" };
+        var cfg = new Dictionary<string, string> { ["encryption"] = SelectedEncryption(), ["validateAnyCert"] = ValidateCertBox.IsChecked == true ? "false" : "true" };
         return new StorageLocation
         {
             Kind = StorageKind.Ftp,

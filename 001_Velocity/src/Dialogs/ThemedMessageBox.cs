@@ -54,8 +54,8 @@ public sealed class ThemedMessageBox : Window
         else
             box.WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
-        // If the window closes without a button or key, _result keeps the Enter default set in the
-        // constructor, e.g. Yes for YesNo.
+        // If the window closes without a button or key (Alt+F4), _result keeps the Escape answer
+        // set in the constructor, e.g. No for YesNo.
         box.ShowDialog();
         return box._result;
     }
@@ -88,7 +88,7 @@ public sealed class ThemedMessageBox : Window
         ShowInTaskbar = false;
         SizeToContent = SizeToContent.WidthAndHeight;
 
-        _result       = DefaultResultFor(button);
+        _result       = EscapeResultFor(button);
         // Enter gives the result of the primary button, which is always placed rightmost.
         _enterResult  = DefaultResultFor(button);
         _escapeResult = EscapeResultFor(button);

@@ -216,8 +216,9 @@ public static class ThemeColors
             if (Application.Current is not { } app) return;
             // Mode is always light, so dark defaults and dark overrides are never applied from
             // here.
-            ApplyPalette(Mode);   // app colours, applied UNCONDITIONALLY (reverting to a default
-                                  // must repaint too, not only hex overrides)
+            // App colours with their saved overrides, applied UNCONDITIONALLY (reverting to a
+            // default must repaint too, not only hex overrides).
+            ApplyPalette(Mode, AppEntries.ToDictionary(e => e.Key, e => AppHex(Mode, e.Key)));
             app.Resources["RunningBrush"] = Brush("running");
         }
         catch { /* ignore */ }
