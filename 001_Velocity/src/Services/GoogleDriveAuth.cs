@@ -111,15 +111,17 @@ public static class GoogleDriveAuth
         if (!string.IsNullOrWhiteSpace(clientId) && !string.IsNullOrWhiteSpace(clientSecret))
             return new ClientSecrets { ClientId = clientId.Trim(), ClientSecret = clientSecret.Trim() };
 
-        // Workspace OAuth client file.
+        // OAuth client file: the one chosen in System settings, else the workspace one.
         try
         {
             // Errors reading this file, such as a bad JSON or a locked file, are swallowed, and
             // the embedded resource is tried next.
-            var portal = Path.Combine(VelocityPaths.Workspace, "client_secret.json");
-            if (File.Exists(portal))
-                using (var fs = File.OpenRead(portal))
-                    return GoogleClientSecrets.FromStream(fs).Secrets;
+            string? chosen = null;
+            try { chosen = SettingsStore.Get(VelocityPaths.WorkspaceDb, "gdrive.client_secret_path", null); } catch { }
+            foreach (var portal in new[] { chosen, Path.Combine(VelocityPaths.Workspace, "client_secret.json") })
+                if (File.Exists(portal))
+                    using (var fs = File.OpenRead(portal))
+                        return GoogleClientSecrets.FromStream(fs).Secrets;
         }
         catch { }
 

@@ -30,16 +30,10 @@ namespace Velocity.ViewModels
         // Lit cells for a percentage: 50% of 48 gives 24; out-of-range percentages are clamped.
         public static int FilledFor(int pct, int total) => Math.Clamp(pct, 0, 100) * total / 100;
 
-        // Upload and verify take their own colours; every other stage paints as "running".
+        // The closing stages (verify, finalize) paint as "success"; every other stage as "running".
         public static (Brush Accent, Color Glow) Palette(string stage)
         {
-            var hex = stage switch
-            {
-                "upload" => ThemeColors.AppHex(ThemeColors.Mode, "blue"),
-                "verify" => ThemeColors.Hex("success"),
-                _ => ThemeColors.Hex("running"),
-            };
-            var c = ThemeColors.ToColor(hex);
+            var c = ThemeColors.ToColor(ThemeColors.Hex(stage is "verify" or "finalize" ? "success" : "running"));
             var b = new SolidColorBrush(c); b.Freeze();
             return (b, c);
         }
