@@ -290,11 +290,12 @@ namespace Velocity.Dialogs
                     {
                         // A refused trial leaves the key box as the only way forward, so the form
                         // switches to it before the message is written.
-                        if (!_paid) SetMode(paid: true);
+                        var refusedTrial = !_paid;
+                        if (refusedTrial) SetMode(paid: true);
                         // Detail is preferred; the headline is the fallback when the detail is
                         // empty or whitespace.
                         var why = string.IsNullOrWhiteSpace(verdict.Detail) ? verdict.Headline : verdict.Detail;
-                        Warn(_paid
+                        Warn(!refusedTrial
                             ? why + " Enter a different license key, or contact your provider."
                             : why + " A free trial cannot be used on this computer; enter a license key, or contact your provider.");
                         // This early return skips the SetBusy(false) at the end of the method, so
