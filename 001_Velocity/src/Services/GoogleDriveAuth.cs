@@ -30,7 +30,7 @@ public static class GoogleDriveAuth
             {
                 ClientSecrets = secrets,
                 Scopes = Scopes
-            }), new LocalServerCodeReceiver())
+            }), new LoopbackBrowserCodeReceiver())
             .AuthorizeAsync("user", ct).ConfigureAwait(false);
         // BuildService can only reconnect later from a refresh token, so a sign-in without one is
         // refused.
@@ -111,15 +111,17 @@ public static class GoogleDriveAuth
         if (!string.IsNullOrWhiteSpace(clientId) && !string.IsNullOrWhiteSpace(clientSecret))
             return new ClientSecrets { ClientId = clientId.Trim(), ClientSecret = clientSecret.Trim() };
 
-        // Workspace OAuth client file.
+        // OAuth client file: the one chosen in System settings, else the workspace one.
         try
         {
             // Errors reading this file, such as a bad JSON or a locked file, are swallowed, and
             // the embedded resource is tried next.
-            var portal = Path.Combine(VelocityPaths.Workspace, "client_secret.json");
-            if (File.Exists(portal))
-                using (var fs = File.OpenRead(portal))
-                    return GoogleClientSecrets.FromStream(fs).Secrets;
+            string? chosen = null;
+            try { chosen = SettingsStore.Get(VelocityPaths.WorkspaceDb, "gdrive.client_secret_path", null); } catch { }
+            foreach (var portal in new[] { chosen, Path.Combine(VelocityPaths.Workspace, "client_secret.json") })
+                if (File.Exists(portal))
+                    using (var fs = File.OpenRead(portal))
+                        return GoogleClientSecrets.FromStream(fs).Secrets;
         }
         catch { }
 
@@ -168,4 +170,19 @@ public static class GoogleDriveAuth
     /// </summary>
     private static string GetCfg(IReadOnlyDictionary<string, string> c, string key, string fallback)
         => c != null && c.TryGetValue(key, out var v) && v != null ? v : fallback;
+}
+
+/// <summary>Google's loopback sign-in receiver, opening the consent page through BrowserLauncher
+/// so a machine without a browser surfaces as <see cref="BrowserUnavailableException"/> (the base
+/// class wraps whatever OpenBrowser throws in a NotSupportedException).</summary>
+internal sealed class LoopbackBrowserCodeReceiver : LocalServerCodeReceiver, ICodeReceiver
+{
+    protected override bool OpenBrowser(string url) { BrowserLauncher.OpenUrl(url); return true; }
+
+    async Task<AuthorizationCodeResponseUrl> ICodeReceiver.ReceiveCodeAsync(
+        Google.Apis.Auth.OAuth2.Requests.AuthorizationCodeRequestUrl url, CancellationToken ct)
+    {
+        try { return await base.ReceiveCodeAsync(url, ct).ConfigureAwait(false); }
+        catch (NotSupportedException e) when (e.InnerException is BrowserUnavailableException b) { throw b; }
+    }
 }
