@@ -40,7 +40,7 @@ public sealed class SqlServerBackupEngine
         catch (SqlException ex) when (!ct.IsCancellationRequested && ex.Errors.Cast<SqlError>().Any(e => e.Number == CannotOpenDevice))
         {
             // The server cannot write into this machine's staging folder: use its own backup folder.
-            string dir = ServerDefaultBackupDir(connStr)
+            string dir = (SqlServerRestoreEngine.ServerProp(connStr, "InstanceDefaultBackupPath") is { Length: > 0 } d ? d : null)
                 ?? throw new IOException($"SQL Server could not write the backup to {serverPath} ({ex.Message}) and reports no default backup folder.", ex);
             log.Info("db", $"[{database}]: the server cannot reach the staging folder ({ex.Message}); backing up into its own backup folder.", jobId: jobId);
             serverPath = dir.TrimEnd('\\', '/') + "\\" + fileName;
@@ -88,14 +88,6 @@ public sealed class SqlServerBackupEngine
             SqlServerProbe.MarkBackupCompressionUnsupported(connStr);
             Backup(connStr, database, type, false, serverPath, ct);
         }
-    }
-
-    private static string? ServerDefaultBackupDir(string connStr)
-    {
-        using var conn = new SqlConnection(connStr);
-        conn.Open();
-        using var cmd = new SqlCommand("SELECT CAST(SERVERPROPERTY('InstanceDefaultBackupPath') AS nvarchar(4000));", conn);
-        return cmd.ExecuteScalar() as string is { Length: > 0 } dir ? dir : null;
     }
 
     /// <summary>Streams a file the server wrote on its own machine into <paramref name="localPath"/>.</summary>

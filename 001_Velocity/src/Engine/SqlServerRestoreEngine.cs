@@ -587,7 +587,7 @@ public sealed class SqlServerRestoreEngine
     /// Null on any failure or non-string value, so callers can chain ?? fallbacks; each call opens
     /// its own connection.
     /// </summary>
-    private static string? ServerProp(string connStr, string property)
+    internal static string? ServerProp(string connStr, string property)
     {
         try
         {
@@ -645,7 +645,7 @@ public sealed class SqlServerRestoreEngine
         }
         catch (Exception ex)
         {
-            log.Warn("restore", $"Could not remove staged backup file {Path.GetFileName(path)} ({ex.Message}).", jobId: jobId);
+            log.Warn("restore", $"Could not remove staged file {Path.GetFileName(path)} ({ex.Message}).", jobId: jobId);
         }
     }
 

@@ -160,7 +160,7 @@ public static class RemoteTaskRunner
 
     private static bool WaitingDue()
     {
-        var now = DateTime.UtcNow;
+        var now = TrustedClock.UtcNow;
         lock (FileGate) return Load().Waiting.Any(w => w.NotBeforeUtc <= now);
     }
 
