@@ -25,6 +25,8 @@ public static class UpdateState
         public Dictionary<string, string> Notes { get; set; } = new();
         public RollbackNotice? Rollback { get; set; }
         public WhatsNew? News { get; set; }
+        /// <summary>The version a roll-back left: automatic updates pass it over (and anything older).</summary>
+        public string? LeftVersion { get; set; }
     }
 
     private static readonly object Gate = new();
@@ -54,6 +56,9 @@ public static class UpdateState
         return string.Join("\n", lines.Take(maxLines)) + (lines.Count > maxLines ? "\n…" : "");
     }
 
+    /// <summary>The version a roll-back left, which automatic updates do not reinstall.</summary>
+    public static string? LeftVersion() { lock (Gate) return Load().LeftVersion; }
+
     public static RollbackNotice? TakeRollbackNotice() => Take(s => s.Rollback, s => s.Rollback = null);
     public static WhatsNew? TakeWhatsNew() => Take(s => s.News, s => s.News = null);
 
@@ -81,6 +86,7 @@ public static class UpdateState
                     s.Rollback = new RollbackNotice("manual", p.From, p.To, p.Notes);
                 else if (p.Kind == "update" && rolledBack)
                     s.Rollback = new RollbackNotice("auto", p.To, cur, p.Notes);
+                if (s.Rollback is { } r && r.To == cur) s.LeftVersion = r.From;
                 else
                     UpdateService.Log($"v{p.To} was not installed; still on v{cur}");
                 s.Pending = null;
