@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         if (status == LicenseStatus.Blocked)
         {
             _marquee.Publish("license",
-                "LICENSE  ·  blocked — " + LicenseGate.BlockedReason(cached, online: true),
+                "LICENSE  ·  blocked — " + LicenseGate.BlockedReason(cached, longForm: true),
                 MarqueeSeverity.Critical, priority: 100);
             return;
         }

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
             if (!verdict.Allowed)
             {
                 _scheduler.Note("license gate: " + verdict);
-                OpenLicenseActivation(required: true);
+                OpenLicenseActivation(enforce: true);
             }
         }
         catch (Exception ex)
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
 
         // This runs in its own try so that a failed licence ping still lets the update prompt run,
         // and neither failure escapes this async void method into the timer.
-        try { await MaybePromptUpdateAsync(announceCurrent: false); } catch { }
+        try { await MaybePromptUpdateAsync(manual: false); } catch { }
     }
 
     // Live run state from RunSpool/RunStatusStore. "Queued…" before the first
@@ -248,9 +248,9 @@ public partial class MainWindow : Window
         var dlg = new ConfirmDialog(
             "Stop run",
             $"Stop the current run of “{job.Name}”?\n\nThe run will be cancelled and will not be retried.",
-            primaryLabel: "Stop run",
-            secondaryLabel: null,
-            cancelLabel: "Keep running",
+            primaryText: "Stop run",
+            secondaryText: null,
+            cancelText: "Keep running",
             tone: ConfirmTone.Warning);
 
         ShowDialog(dlg, _ =>
@@ -291,9 +291,9 @@ public partial class MainWindow : Window
                 ? "The background service (Velocity Enterprise Backup Suite) isn't installed."
                 : "The background service (Velocity Enterprise Backup Suite) isn't running.")
             + "\n\nWith it off, this run proceeds only while Velocity stays open, and scheduled or unattended backups won't fire.",
-            primaryLabel: notInstalled ? "Install & run" : "Start & run",
-            secondaryLabel: "Run anyway",
-            cancelLabel: "Cancel",
+            primaryText: notInstalled ? "Install & run" : "Start & run",
+            secondaryText: "Run anyway",
+            cancelText: "Cancel",
             tone: ConfirmTone.Warning);
 
         ShowDialog(dlg, _ =>

@@ -17,9 +17,6 @@ namespace Velocity;
 
 public partial class MainWindow : Window
 {
-    private readonly MainViewModel _vm;
-    internal Velocity.Dialogs.DialogHost Dialogs;
-
     /// <summary>
     /// Levels at or below 0 mean no compression, 1–3 map to Fastest, 4–7 to Optimal, and 8 and
     /// above to SmallestSize. For example, 5 gives Optimal and 9 gives SmallestSize.

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         var v = new Velocity.Dialogs.SourcePickerView();
         var sp = v.ViewModel;
         sp.IsDatabaseMode = true;
-        v.LockMode(editing: true);
+        v.LockMode(databaseMode: true);
 
         // Parsing ignores case. An engine or auth value that does not parse leaves the picker's
         // own default selected.
@@ -210,13 +210,6 @@ public partial class MainWindow : Window
             Velocity.Services.SettingsStore.SetBool(Velocity.Services.VelocityPaths.WorkspaceDb, "ui.cargo.collapsed", _cargoCollapsed);
         }
         catch { /* nice-to-have */ }
-    }
-
-    private sealed class CargoRow
-    {
-        public string Name { get; set; } = "";
-        public string Folder { get; set; } = "";
-        public System.Windows.Visibility FolderVisibility { get; set; }
     }
 
     /// <summary>Refresh the cargo board from the selected job's manifest. Rebinds only
@@ -452,7 +445,7 @@ public partial class MainWindow : Window
     };
 
     // ---- chrome taper: flush, square, hairline border when maximized ----
-    private void OnStateChanged(object sender, System.EventArgs e)
+    private void OnWindowStateChanged(object sender, System.EventArgs e)
     {
         var max = WindowState == System.Windows.WindowState.Maximized;
         RootShell.Margin = max ? new System.Windows.Thickness(7) : new System.Windows.Thickness(0);

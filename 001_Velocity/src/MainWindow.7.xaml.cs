@@ -21,10 +21,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using Velocity.Dialogs;
 using Velocity.Licensing;
-using Velocity.Reporting;
-using Velocity.Restore;
 using Velocity.Services;
-using Velocity.Storage;
 using SysServiceController = System.ServiceProcess.ServiceController;
 using SysServiceControllerStatus = System.ServiceProcess.ServiceControllerStatus;
 using DotNetTask = System.Threading.Tasks.Task;
@@ -63,7 +60,7 @@ public partial class MainWindow : Window
     }
 
     // When the window returns to the taskbar, the tray icon is hidden.
-    private void OnWindowShowInTaskbarChanged(object sender, DependencyPropertyChangedEventArgs e)
+    private void OnMainWindowVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
     {
         // Any exception is swallowed so this property-change handler never throws into WPF.
         try
@@ -78,22 +75,6 @@ public partial class MainWindow : Window
                 if (_tray is not null && _tray.Visible)
                     _tray.Visible = false;
             }
-        }
-        catch { }
-    }
-
-    // ---- Announcement card ----
-    // Re-reads the persisted freshest announcement and paints the strip.
-    private void RefreshAnnouncement()
-    {
-        // If the lookup throws, _announcement keeps its previous value and the strip is not
-        // repainted.
-        try
-        {
-            _announcement = AnnouncementStore.SelectActive(
-                VelocityPaths.WorkspaceDb,
-                AppSettings.ClientVersion);
-            RenderAnnouncement();
         }
         catch { }
     }

@@ -297,13 +297,13 @@ public partial class MainWindow
             catch { /* best effort — the run still works in memory */ }
         }
         return new ZipLocalDestination(root, CompressionFrom(compressionLevel));
+    }
 
-        static string? FirstPath(IDictionary<string, string>? cfg)
-        {
-            if (cfg is null) return null;
-            foreach (var k in new[] { "path", "folder", "root", "directory" })
-                if (cfg.TryGetValue(k, out var v) && !string.IsNullOrWhiteSpace(v)) return v;
-            return null;
-        }
+    private static string? FirstPath(IDictionary<string, string>? cfg)
+    {
+        if (cfg is null) return null;
+        foreach (var k in new[] { "path", "folder", "root", "directory" })
+            if (cfg.TryGetValue(k, out var v) && !string.IsNullOrWhiteSpace(v)) return v;
+        return null;
     }
 }

@@ -170,7 +170,7 @@ public partial class MainWindow : Window
         var role = current.Direction == "restore" ? "restore_source" : "destination";
         var initial = ReadDestinationEndpointId(current.Id, role);
 
-        var picker = new StorageLocationsView(pickerMode: true, current: initial);
+        var picker = new StorageLocationsView(pickMode: true, preselectEndpointId: initial);
         ShowDialog(picker, r =>
         {
             // Nothing is saved when the picker is cancelled or no endpoint was picked.

@@ -1,4 +1,6 @@
-using Velocity.Core;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using Velocity.Reports;
 
 namespace Velocity

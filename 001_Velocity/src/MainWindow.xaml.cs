@@ -143,6 +143,18 @@ namespace Velocity
         private static extern bool GetMonitorInfo(IntPtr hMonitor, ref MONITORINFO lpmi);
 
         private const uint MONITOR_DEFAULTTONEAREST = 2;
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct POINT { public int X, Y; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct RECT { public int Left, Top, Right, Bottom; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MONITORINFO { public int cbSize; public RECT rcMonitor; public RECT rcWork; public uint dwFlags; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MINMAXINFO { public POINT ptReserved, ptMaxSize, ptMaxPosition, ptMinTrackSize, ptMaxTrackSize; }
         private bool _minMaxHooked;
 
         private void RestoreNativeMinMaxStyles()
@@ -374,6 +386,28 @@ namespace Velocity
                 BeginAnnouncementImageFetch(next);
             }
             catch (Exception ex) { _scheduler.Note("Announcement refresh failed: " + ex.Message); }
+        }
+
+        // The card shows what the store holds at once; the tick refreshes it every interval after.
+        private void InitAnnouncements() => RefreshAnnouncement(force: true);
+
+        // Downloads the announcement's image off the UI thread (AnnouncementImageFetcher keeps the
+        // attempts and the last failure), then paints it when the card still shows that announcement.
+        private async void BeginAnnouncementImageFetch(AnnouncementRecord? a)
+        {
+            if (a == null || a.HasImage || string.IsNullOrWhiteSpace(a.ImageUrl)) return;
+            try
+            {
+                AnnTrace($"ANN fetch: {a.AnnouncementId} from {a.ImageUrl}");
+                bool ok = await System.Threading.Tasks.Task.Run(() => AnnouncementImageFetcher.FetchAsync(VelocityPaths.WorkspaceDb, a));
+                AnnTrace(ok ? $"ANN fetch: stored {a.LocalPath}" : "ANN fetch: none - " + (AnnouncementImageFetcher.LastFailure ?? "busy or no attempts left"));
+                if (ok && string.Equals(_announcement?.AnnouncementId, a.AnnouncementId, StringComparison.OrdinalIgnoreCase))
+                {
+                    _announcement = a;
+                    RenderAnnouncementImage(a);
+                }
+            }
+            catch (Exception ex) { AnnTrace("ANN fetch failed: " + ex.Message); }
         }
 
         // Two records are the same announcement when the AnnouncementId and the local
