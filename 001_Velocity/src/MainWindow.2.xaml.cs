@@ -594,6 +594,8 @@ public partial class MainWindow : Window
                     Cfg(cfg, "path", Cfg(cfg, "root", "")));
                 return;
             }
+            // Weltalio Drive takes backup runs only (its provider refuses other writes): not a target.
+            if (prov == "datomidrive") { ThemedMessageBox.Show("Weltalio Drive keeps backups only and can't be restored into. Choose a folder, an FTP server or Google Drive.", "Restore", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             // A REMOTE target (FTP / Google Drive): browse the server's folders in the remote-folder
             // dialog.
             BrowseRemoteRestoreTargetFolder(jobId, row);

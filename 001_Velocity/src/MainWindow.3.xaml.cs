@@ -462,7 +462,7 @@ public partial class MainWindow : Window
 
         KpiFailedJobs.Text = k.FailedJobs.ToString("N0");
         KpiFailedJobsSub.Text = DeltaCount(k.FailedJobs, prev.FailedJobs);
-        ColorDelta(KpiFailedJobsSub);
+        ColorDelta(KpiFailedJobsSub, riseIsGood: false);
 
         KpiRestores.Text = k.Restores.ToString("N0");
         KpiRestoresSub.Text = DeltaCount(k.Restores, prev.Restores);
@@ -502,13 +502,13 @@ public partial class MainWindow : Window
         BuildSpark(SparkStorage, sp.Storage, Color.FromRgb(52, 211, 153));
     }
 
-    private static void ColorDelta(TextBlock tb)
+    private static void ColorDelta(TextBlock tb, bool riseIsGood = true)
     {
         var t = tb.Text;
-        // The colour depends on the arrow prefix that DeltaPct and DeltaCount produce. Any other
-        // text gets the dim neutral brush.
-        if (t.StartsWith("▲")) tb.Foreground = new SolidColorBrush(Color.FromRgb(52, 211, 153));
-        else if (t.StartsWith("▼")) tb.Foreground = new SolidColorBrush(Color.FromRgb(248, 113, 113));
+        // The colour depends on the arrow prefix that DeltaPct and DeltaCount produce: green for the
+        // good direction (a rise, or a fall where fewer is better). Any other text gets the dim brush.
+        if (t.StartsWith(riseIsGood ? "▲" : "▼")) tb.Foreground = new SolidColorBrush(Color.FromRgb(52, 211, 153));
+        else if (t.StartsWith(riseIsGood ? "▼" : "▲")) tb.Foreground = new SolidColorBrush(Color.FromRgb(248, 113, 113));
         else tb.Foreground = new SolidColorBrush(Color.FromArgb(0x99, 0xFF, 0xFF, 0xFF));
     }
 

@@ -348,7 +348,7 @@ public partial class MainWindow : Window
         try
         {
             var outcome = await Task.Run(() =>
-                new Velocity.Engine.RestoreEngine().RestoreChain(chain, target, progress, CancellationToken.None));
+                new Velocity.Engine.RestoreEngine().RestoreChain(chain, target, progress, CancellationToken.None, password: ReadJobZipSecret(jobId)));
             // The title is put back before any message box, so the restore counter does not stay
             // on screen behind it.
             Title = originalTitle;
@@ -483,8 +483,11 @@ public partial class MainWindow : Window
                     "Restore", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK) return;
 
             var progress = new Progress<Velocity.Engine.EngineProgress>(pr => Title = $"Velocity — restoring {pr.FilesDone}/{pr.FilesTotal}…");
+            // As in a restore run: the leaf's sidecar names the job that captured it, whose password opens it.
+            var leaf = await Task.Run(() => Velocity.Engine.BackupSidecar.TryRead(p, p.ChangeExtension(chain[^1], ".manifest.json")));
+            var password = leaf is { JobId: > 0 } ? ReadJobZipSecret(leaf.JobId) : null;
             var outcome = await Task.Run(() =>
-                new Velocity.Engine.RestoreEngine().RestoreChain(chain, target, progress, CancellationToken.None, p));
+                new Velocity.Engine.RestoreEngine().RestoreChain(chain, target, progress, CancellationToken.None, p, password: password));
             Title = originalTitle;
             if (outcome.Success)
                 ThemedMessageBox.Show($"Restored {outcome.FilesRestored} file(s) ({Human(outcome.BytesRestored)}) in {outcome.Elapsed.TotalSeconds:0.0}s to:\n{target}",

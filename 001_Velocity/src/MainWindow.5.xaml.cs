@@ -643,7 +643,7 @@ public partial class MainWindow
         {
             // The secondary button opens the vendor site; Close does nothing.
             if (dlg.Choice == Velocity.Dialogs.ConfirmChoice.Secondary)
-                BrowserLauncher.OpenUrl("https://calbetor.com");
+                OpenUrl("https://calbetor.com");
         });
     }
 

@@ -459,7 +459,7 @@ public partial class MainWindow : Window
     // count. Pure status signal — independent of the velocity cap.
 
     /// <summary>How many worker threads are allowed (the threads cap / bolt count = worker.max).</summary>
-    private int ReadWorkerMax(int fallback = 5)
+    private int ReadWorkerMax(int fallback = 3)
     {
         try
         {
@@ -468,9 +468,9 @@ public partial class MainWindow : Window
             using var cmd = cn.CreateCommand();
             cmd.CommandText = "SELECT value FROM settings WHERE key='worker.max';";
             var v = cmd.ExecuteScalar();
-            // A missing, non-numeric or below-1 value uses the fallback.
+            // A missing, non-numeric or below-1 value uses the fallback; as in the agent, at most 5.
             if (v is not null && v is not System.DBNull && int.TryParse(v.ToString(), out var m) && m >= 1)
-                return m;
+                return System.Math.Min(m, 5);
         }
         catch { /* best-effort — fall through */ }
         return fallback;
@@ -483,7 +483,7 @@ public partial class MainWindow : Window
         _boltPaths.Clear();
 
         // The Max keeps at least one bolt even if the fallback is 0 or negative.
-        _boltTotal = System.Math.Max(1, ReadWorkerMax(5));
+        _boltTotal = System.Math.Max(1, ReadWorkerMax());
         // All entries start false, which matches the dim bolts built below. This lets
         // SetActiveWorkers compare against real state from its first call.
         _boltOn = new bool[_boltTotal];

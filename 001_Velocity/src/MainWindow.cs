@@ -36,9 +36,7 @@ public partial class MainWindow : Window
     private void OpenUrl(string url)
     {
         CloseMenus();
-        // UseShellExecute must be true on .NET for a URL to open in the default browser. With the
-        // default of false, Process.Start tries to run the URL as an executable and throws.
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        try { BrowserLauncher.OpenUrl(url); }
         catch (Exception ex) { ShowError("Open link", ex); }
     }
 
@@ -293,7 +291,7 @@ public partial class MainWindow : Window
 
             // A positive _boltTotal wins; otherwise the configured maximum is read with 5 as its
             // fallback. The total is never below 1.
-            var total = Math.Max(1, _boltTotal > 0 ? _boltTotal : ReadWorkerMax(5));
+            var total = Math.Max(1, _boltTotal > 0 ? _boltTotal : ReadWorkerMax());
             var active = RunStatusStore.ReadAllActive()
                                        .Where(s => IsFreshStatus(s.UpdatedUtc)).ToList();
 

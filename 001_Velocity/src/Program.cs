@@ -115,6 +115,7 @@ public static class Program
             // When --usn-test is the last argument, the probe is the empty string. The value Run
             // returns becomes the process exit code unchanged.
             var probe = usnIdx + 1 < args!.Length ? args[usnIdx + 1] : "";
+            AttachToParentConsole();
             Environment.Exit(UsnDiagnostics.Run(probe));
             return;
         }

@@ -12,7 +12,7 @@ namespace Velocity.Services
             int? mx = null, long chunkBytes = 0)
         {
             string p = (providerId ?? "").Trim().ToLowerInvariant();
-            if (p == "ftp" || p == "gdrive" || p == "datomidrive")
+            if (p == "ftp" || p == "gdrive" || p == "googledrive" || p == "datomidrive")
             {
                 StorageLocation loc = BuildLocation(providerId, config);
                 string root = loc.Root;
@@ -55,7 +55,7 @@ namespace Velocity.Services
                     Root = WithRepository("/", config)
                 };
             }
-            if (p == "gdrive")
+            if (p == "gdrive" || p == "googledrive")
             {
                 return new StorageLocation
                 {
