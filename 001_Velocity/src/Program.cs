@@ -562,7 +562,7 @@ public static class Program
         {
             // --service takes precedence over --background; anything else is logged as "ui".
             _procKind = args?.Any(a => string.Equals(a, "--service", StringComparison.OrdinalIgnoreCase)) == true ? "service"
-                      : args?.Any(a => string.Equals(a, "--background", StringComparison.OrdinalIgnoreCase)) == true ? "background"
+                      : args?.Any(a => string.Equals(a, "--background", StringComparison.OrdinalIgnoreCase) || string.Equals(a, "-b", StringComparison.OrdinalIgnoreCase)) == true ? "background"
                       : "ui";
 
             AppDomain.CurrentDomain.UnhandledException += (_, e) =>
