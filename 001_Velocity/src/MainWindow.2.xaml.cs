@@ -139,7 +139,7 @@ public partial class MainWindow : Window
         if (status == LicenseStatus.Blocked)
         {
             _marquee.Publish("license",
-                "LICENSE  ·  blocked — " + LicenseGate.BlockedReason(cached, online: true),
+                "LICENSE  ·  blocked — " + LicenseGate.BlockedReason(cached, longForm: true),
                 MarqueeSeverity.Critical, priority: 100);
             return;
         }
@@ -594,6 +594,8 @@ public partial class MainWindow : Window
                     Cfg(cfg, "path", Cfg(cfg, "root", "")));
                 return;
             }
+            // Weltalio Drive takes backup runs only (its provider refuses other writes): not a target.
+            if (prov == "datomidrive") { ThemedMessageBox.Show("Weltalio Drive keeps backups only and can't be restored into. Choose a folder, an FTP server or Google Drive.", "Restore", MessageBoxButton.OK, MessageBoxImage.Information); return; }
             // A REMOTE target (FTP / Google Drive): browse the server's folders in the remote-folder
             // dialog.
             BrowseRemoteRestoreTargetFolder(jobId, row);

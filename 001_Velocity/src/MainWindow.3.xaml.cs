@@ -34,7 +34,7 @@ public partial class MainWindow : Window
             if (!verdict.Allowed)
             {
                 _scheduler.Note("license gate: " + verdict);
-                OpenLicenseActivation(required: true);
+                OpenLicenseActivation(enforce: true);
             }
         }
         catch (Exception ex)
@@ -76,7 +76,7 @@ public partial class MainWindow : Window
 
         // This runs in its own try so that a failed licence ping still lets the update prompt run,
         // and neither failure escapes this async void method into the timer.
-        try { await MaybePromptUpdateAsync(announceCurrent: false); } catch { }
+        try { await MaybePromptUpdateAsync(manual: false); } catch { }
     }
 
     // Live run state from RunSpool/RunStatusStore. "Queued…" before the first
@@ -248,9 +248,9 @@ public partial class MainWindow : Window
         var dlg = new ConfirmDialog(
             "Stop run",
             $"Stop the current run of “{job.Name}”?\n\nThe run will be cancelled and will not be retried.",
-            primaryLabel: "Stop run",
-            secondaryLabel: null,
-            cancelLabel: "Keep running",
+            primaryText: "Stop run",
+            secondaryText: null,
+            cancelText: "Keep running",
             tone: ConfirmTone.Warning);
 
         ShowDialog(dlg, _ =>
@@ -291,9 +291,9 @@ public partial class MainWindow : Window
                 ? "The background service (Velocity Enterprise Backup Suite) isn't installed."
                 : "The background service (Velocity Enterprise Backup Suite) isn't running.")
             + "\n\nWith it off, this run proceeds only while Velocity stays open, and scheduled or unattended backups won't fire.",
-            primaryLabel: notInstalled ? "Install & run" : "Start & run",
-            secondaryLabel: "Run anyway",
-            cancelLabel: "Cancel",
+            primaryText: notInstalled ? "Install & run" : "Start & run",
+            secondaryText: "Run anyway",
+            cancelText: "Cancel",
             tone: ConfirmTone.Warning);
 
         ShowDialog(dlg, _ =>
@@ -462,7 +462,7 @@ public partial class MainWindow : Window
 
         KpiFailedJobs.Text = k.FailedJobs.ToString("N0");
         KpiFailedJobsSub.Text = DeltaCount(k.FailedJobs, prev.FailedJobs);
-        ColorDelta(KpiFailedJobsSub);
+        ColorDelta(KpiFailedJobsSub, riseIsGood: false);
 
         KpiRestores.Text = k.Restores.ToString("N0");
         KpiRestoresSub.Text = DeltaCount(k.Restores, prev.Restores);
@@ -502,13 +502,13 @@ public partial class MainWindow : Window
         BuildSpark(SparkStorage, sp.Storage, Color.FromRgb(52, 211, 153));
     }
 
-    private static void ColorDelta(TextBlock tb)
+    private static void ColorDelta(TextBlock tb, bool riseIsGood = true)
     {
         var t = tb.Text;
-        // The colour depends on the arrow prefix that DeltaPct and DeltaCount produce. Any other
-        // text gets the dim neutral brush.
-        if (t.StartsWith("▲")) tb.Foreground = new SolidColorBrush(Color.FromRgb(52, 211, 153));
-        else if (t.StartsWith("▼")) tb.Foreground = new SolidColorBrush(Color.FromRgb(248, 113, 113));
+        // The colour depends on the arrow prefix that DeltaPct and DeltaCount produce: green for the
+        // good direction (a rise, or a fall where fewer is better). Any other text gets the dim brush.
+        if (t.StartsWith(riseIsGood ? "▲" : "▼")) tb.Foreground = new SolidColorBrush(Color.FromRgb(52, 211, 153));
+        else if (t.StartsWith(riseIsGood ? "▼" : "▲")) tb.Foreground = new SolidColorBrush(Color.FromRgb(248, 113, 113));
         else tb.Foreground = new SolidColorBrush(Color.FromArgb(0x99, 0xFF, 0xFF, 0xFF));
     }
 

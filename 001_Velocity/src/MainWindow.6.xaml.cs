@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         var v = new Velocity.Dialogs.SourcePickerView();
         var sp = v.ViewModel;
         sp.IsDatabaseMode = true;
-        v.LockMode(editing: true);
+        v.LockMode(databaseMode: true);
 
         // Parsing ignores case. An engine or auth value that does not parse leaves the picker's
         // own default selected.
@@ -210,13 +210,6 @@ public partial class MainWindow : Window
             Velocity.Services.SettingsStore.SetBool(Velocity.Services.VelocityPaths.WorkspaceDb, "ui.cargo.collapsed", _cargoCollapsed);
         }
         catch { /* nice-to-have */ }
-    }
-
-    private sealed class CargoRow
-    {
-        public string Name { get; set; } = "";
-        public string Folder { get; set; } = "";
-        public System.Windows.Visibility FolderVisibility { get; set; }
     }
 
     /// <summary>Refresh the cargo board from the selected job's manifest. Rebinds only
@@ -452,7 +445,7 @@ public partial class MainWindow : Window
     };
 
     // ---- chrome taper: flush, square, hairline border when maximized ----
-    private void OnStateChanged(object sender, System.EventArgs e)
+    private void OnWindowStateChanged(object sender, System.EventArgs e)
     {
         var max = WindowState == System.Windows.WindowState.Maximized;
         RootShell.Margin = max ? new System.Windows.Thickness(7) : new System.Windows.Thickness(0);
@@ -466,7 +459,7 @@ public partial class MainWindow : Window
     // count. Pure status signal — independent of the velocity cap.
 
     /// <summary>How many worker threads are allowed (the threads cap / bolt count = worker.max).</summary>
-    private int ReadWorkerMax(int fallback = 5)
+    private int ReadWorkerMax(int fallback = 3)
     {
         try
         {
@@ -475,9 +468,9 @@ public partial class MainWindow : Window
             using var cmd = cn.CreateCommand();
             cmd.CommandText = "SELECT value FROM settings WHERE key='worker.max';";
             var v = cmd.ExecuteScalar();
-            // A missing, non-numeric or below-1 value uses the fallback.
+            // A missing, non-numeric or below-1 value uses the fallback; as in the agent, at most 5.
             if (v is not null && v is not System.DBNull && int.TryParse(v.ToString(), out var m) && m >= 1)
-                return m;
+                return System.Math.Min(m, 5);
         }
         catch { /* best-effort — fall through */ }
         return fallback;
@@ -490,7 +483,7 @@ public partial class MainWindow : Window
         _boltPaths.Clear();
 
         // The Max keeps at least one bolt even if the fallback is 0 or negative.
-        _boltTotal = System.Math.Max(1, ReadWorkerMax(5));
+        _boltTotal = System.Math.Max(1, ReadWorkerMax());
         // All entries start false, which matches the dim bolts built below. This lets
         // SetActiveWorkers compare against real state from its first call.
         _boltOn = new bool[_boltTotal];

@@ -115,6 +115,7 @@ public static class Program
             // When --usn-test is the last argument, the probe is the empty string. The value Run
             // returns becomes the process exit code unchanged.
             var probe = usnIdx + 1 < args!.Length ? args[usnIdx + 1] : "";
+            AttachToParentConsole();
             Environment.Exit(UsnDiagnostics.Run(probe));
             return;
         }
@@ -561,7 +562,7 @@ public static class Program
         {
             // --service takes precedence over --background; anything else is logged as "ui".
             _procKind = args?.Any(a => string.Equals(a, "--service", StringComparison.OrdinalIgnoreCase)) == true ? "service"
-                      : args?.Any(a => string.Equals(a, "--background", StringComparison.OrdinalIgnoreCase)) == true ? "background"
+                      : args?.Any(a => string.Equals(a, "--background", StringComparison.OrdinalIgnoreCase) || string.Equals(a, "-b", StringComparison.OrdinalIgnoreCase)) == true ? "background"
                       : "ui";
 
             AppDomain.CurrentDomain.UnhandledException += (_, e) =>
