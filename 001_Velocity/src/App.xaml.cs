@@ -257,6 +257,14 @@ public partial class App : Application
     /// Each clean-up step has its own try, so one failure can't skip the next. Disposing the event
     /// makes the listener's wait throw, which ends its loop.
     /// </summary>
+    /// <summary>Starts the agent in this window's process ("Run anyway" with the service off); OnExit stops it.</summary>
+    internal void EnsureAgent()
+    {
+        if (_agent != null) return;
+        _agent = new ScheduleAgent();
+        _agent.Start(5);
+    }
+
     protected override void OnExit(ExitEventArgs e)
     {
         try { _agent?.Stop(); } catch { /* non-fatal */ }

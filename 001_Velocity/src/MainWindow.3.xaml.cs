@@ -313,6 +313,8 @@ public partial class MainWindow : Window
                     else ShowServiceResult(notInstalled ? "Install background service" : "Start service", ok, svcMsg);
                     break;
                 case ConfirmChoice.Secondary:
+                    // Without the service, this process drives the run while Velocity stays open.
+                    (Application.Current as App)?.EnsureAgent();
                     EnqueueNow(jobId);
                     break;
             }

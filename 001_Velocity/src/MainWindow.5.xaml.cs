@@ -908,6 +908,7 @@ public partial class MainWindow
 
         if (result.Outcome != Services.UpdateOutcome.Available)
         {
+            if (result.Outcome == Services.UpdateOutcome.UpToDate) ClearUpdateMarquee();
             // Manual check only: confirm "up to date" and explain non-update outcomes.
             // Silent startup checks stay invisible when there is nothing to say.
             if (manual)
@@ -955,6 +956,7 @@ public partial class MainWindow
             _updatePromptOpen = false;
             if (dlg.Choice == Velocity.Dialogs.ConfirmChoice.Primary)
                 _ = Services.UpdateService.ApplyAsync(info, Services.UpdateRequestMode.Manual);
+            else PublishUpdateMarquee(info.Version.ToString());   // "Later": the strip keeps it in view
         });
     }
 }

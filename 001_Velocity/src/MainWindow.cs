@@ -289,7 +289,7 @@ public partial class MainWindow : Window
             var display = (FontFamily)FindResource("FontDisplay");
             var dim     = (Brush)FindResource("Txt3Brush");
 
-            // A positive _boltTotal wins; otherwise the configured maximum is read with 5 as its
+            // A positive _boltTotal wins; otherwise the configured maximum is read with 3 as its
             // fallback. The total is never below 1.
             var total = Math.Max(1, _boltTotal > 0 ? _boltTotal : ReadWorkerMax());
             var active = RunStatusStore.ReadAllActive()

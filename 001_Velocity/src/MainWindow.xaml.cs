@@ -223,10 +223,11 @@ namespace Velocity
         // ------- System tray (consistent with Desktop) -------
         private Forms.NotifyIcon? _tray;
 
-        // Reads the persisted "Minimize To Tray" preference; false when it can't be read.
+        // Reads the persisted "Minimize To Tray" preference (on until Settings turns it off, as the
+        // Settings box shows it); false when it can't be read.
         private static bool MinimizeToTrayEnabled()
         {
-            try { return SettingsStore.GetBool(VelocityPaths.WorkspaceDb, "ui.minimize_to_tray", false); }
+            try { return SettingsStore.GetBool(VelocityPaths.WorkspaceDb, "ui.minimize_to_tray", true); }
             catch { return false; }
         }
 

@@ -76,6 +76,12 @@ public static class UpdateService
         }
         if (info is null || info.Version <= ParsedCurrent())
             return new UpdateCheckResult(UpdateOutcome.UpToDate, info);
+        // A version left by a roll-back comes back only when the user asks for it.
+        if (!manual && Version.TryParse(UpdateState.LeftVersion(), out var left) && info.Version <= left)
+        {
+            Log($"{who}: v{info.Version} passed over: a roll-back left v{left}");
+            return new UpdateCheckResult(UpdateOutcome.UpToDate, info);
+        }
         if (!Trusted(info, out var why))
         {
             Log($"{who}: v{info.Version} refused: {why}");
@@ -91,12 +97,6 @@ public static class UpdateService
     {
         var result = await CheckAsync(mode == UpdateRequestMode.Manual);
         if (result.Outcome != UpdateOutcome.Available || result.Info is null) return;
-        // A version left by a roll-back comes back only when the user asks for it.
-        if (mode == UpdateRequestMode.Automatic && Version.TryParse(UpdateState.LeftVersion(), out var left) && result.Info.Version <= left)
-        {
-            Log($"v{result.Info.Version} passed over: a roll-back left v{left}");
-            return;
-        }
         if (HasActiveRun())
         {
             Log($"v{result.Info.Version} waits: a backup or restore is running");

@@ -86,9 +86,9 @@ public static class UpdateState
                     s.Rollback = new RollbackNotice("manual", p.From, p.To, p.Notes);
                 else if (p.Kind == "update" && rolledBack)
                     s.Rollback = new RollbackNotice("auto", p.To, cur, p.Notes);
-                if (s.Rollback is { } r && r.To == cur) s.LeftVersion = r.From;
                 else
                     UpdateService.Log($"v{p.To} was not installed; still on v{cur}");
+                if (s.Rollback is { } r && r.To == cur) s.LeftVersion = r.From;
                 s.Pending = null;
                 try { File.Delete(AutoRollbackMarker); } catch { }
             }
