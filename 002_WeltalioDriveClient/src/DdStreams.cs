@@ -130,14 +130,9 @@ public abstract class SegmentStream : Stream
         _len = length;
     }
 
+    // Reads until count bytes or the end of the stream; a short total means the end.
     protected static int Fill(Stream s, byte[] buffer, int offset, int count)
-    {
-        var total = 0;
-        int n;
-        while (total < count && (n = s.Read(buffer, offset + total, count - total)) > 0)
-            total += n;
-        return total;
-    }
+        => s.ReadAtLeast(buffer.AsSpan(offset, count), count, throwOnEndOfStream: false);
 
     public override int Read(byte[] buffer, int offset, int count)
     {
