@@ -174,6 +174,25 @@ public sealed class AgentTests : IDisposable
     }
 
     [Fact]
+    public void A_successful_run_queues_the_jobs_that_run_after_it()
+    {
+        var w = new SqliteJobWriter();
+        var src = Directory.CreateDirectory(Path.Combine(_dir, "chain-src")).FullName;
+        File.WriteAllText(Path.Combine(src, "a.txt"), "a");
+        long first = FileJob(w, "First", Path.Combine(_dir, "chain-out"), src);
+        long after = FileJob(w, "After", Path.Combine(_dir, "chain-out2"), src);
+        JobDependencyStore.SetRunAfter(after, first);
+
+        RunSpool.Enqueue(Ws, first, "high", "manual");
+        var (spool, job, _, attempt) = RunSpool.ClaimNext(Ws)!.Value;
+        typeof(ScheduleAgent).GetMethod("DrainOne", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(new ScheduleAgent(), new object[] { spool, job, attempt });
+
+        Assert.Equal("done", Scalar("SELECT state FROM spool WHERE id=$id;", spool));
+        Assert.Equal("queued|dependency", Scalar("SELECT state || '|' || trigger FROM spool WHERE job_id=$id;", after));
+    }
+
+    [Fact]
     public void System_check_reports_each_item_with_its_status_and_leaves_remote_storage_to_the_full_check()
     {
         var w = new SqliteJobWriter();
