@@ -78,6 +78,9 @@ public sealed class AgentTests : IDisposable
         Assert.Equal(new[] { monFri }, Due("2026-05-15 08:30:00"));
         Assert.Equal(new[] { daily }, Due("2026-05-15 10:00:04"));
         Assert.Empty(Due("2026-05-15 10:00:09"));
+        // The clock goes back (daylight saving's fall-back): the repeated slot does not fire again.
+        Assert.Empty(Due("2026-05-15 09:30:00"));
+        Assert.Empty(Due("2026-05-15 10:00:01"));
         Assert.Equal(new[] { monthly, thirdFri }, Due("2026-05-15 23:59:59"));
         // After a gap (no agent running), each job with a missed slot fires once.
         Assert.Equal(new[] { daily, monFri, lastFri }, Due("2026-05-29 18:00:00"));

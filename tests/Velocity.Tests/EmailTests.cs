@@ -84,13 +84,14 @@ public sealed class EmailTests : IDisposable
         Directory.CreateDirectory(Path.Combine(_dir, "docs"));
         File.WriteAllText(Path.Combine(_dir, "docs", "a.txt"), "alpha");
         var missing = Path.Combine(_dir, "missing");
-        var run = new BackupEngine().Run(new BackupRequest
+        RunOutcome Run(params string[] folders) => new BackupEngine().Run(new BackupRequest
         {
             JobId = job, JobName = "Mail job", ArchiveBaseName = "mail", BackupType = "full",
-            Source = new MultiPathSource(new List<MultiPathSource.Entry> { new() { Path = Path.Combine(_dir, "docs") }, new() { Path = missing } }, "", ""),
+            Source = new MultiPathSource(folders.Select(f => new MultiPathSource.Entry { Path = f }).ToList(), "", ""),
             Destination = new ZipLocalDestination(Path.Combine(_dir, "dest")), Recorder = new SqliteExecutionRecorder(db),
             Log = new SqliteRunLog(db), Snapshot = new NullSnapshotProvider(),
         }, null, CancellationToken.None);
+        var run = Run(Path.Combine(_dir, "docs"), missing);
         Assert.True(run.Success && run.Partial, run.Message);
 
         using var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -112,6 +113,12 @@ public sealed class EmailTests : IDisposable
         Assert.Contains("A source the job names no longer exists", text);
         Assert.Contains("cid:velocity-logo", text);
         Assert.Matches(@"Content-Type: image/png[^\r]*\r\n(?:[\w-]+: [^\r]*\r\n)*Content-ID: <velocity-logo>", mime);
+
+        // A run that backed up nothing says so.
+        Assert.True(Run(missing).Partial);
+        received = ReceiveOneAsync(listener);
+        Assert.Null(new EmailSender(db).SendJobAlert(job, true, ""));
+        Assert.Contains("WHY: Nothing was backed up — no files could be read from the source.", Decode(await received).text);
     }
 
     [Fact]

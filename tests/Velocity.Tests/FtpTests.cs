@@ -36,10 +36,10 @@ public sealed class FtpTests : EngineTestBase
     }
 
     [Fact]
-    public void A_split_full_and_an_incremental_go_up_and_their_chain_restores_from_the_server()
+    public void A_split_full_and_an_incremental_go_up_and_their_chain_restores_from_the_server_with_its_password_only()
     {
         using var ftp = new FtpStorageProvider("127.0.0.1", _port, "velocity", "secret");
-        var dest = new ZipLocalDestination(ftp, "/jobs/files", chunkBytes: 64 * 1024);
+        var dest = new ZipLocalDestination(ftp, "/jobs/files", password: "s3cret", encryptFileNames: true, chunkBytes: 64 * 1024);
 
         var full = Backup(dest);
         Put("docs/a.txt", "alpha, longer now"u8.ToArray());
@@ -54,8 +54,12 @@ public sealed class FtpTests : EngineTestBase
 
         var chain = SidecarChainResolver.Resolve(ftp, inc.ArchivePath);
         Assert.Equal(new[] { full.ArchivePath, inc.ArchivePath }, chain.ArchivePaths);
+        // A wrong password fails for good (no retry) and leaves nothing in the target.
+        var wrong = new RestoreEngine().RestoreChain(chain.ArchivePaths, NewDir("wrong"), null, CancellationToken.None, ftp, password: "wrong");
+        Assert.True(!wrong.Success && wrong.Fatal, wrong.Message);
+        Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(Dir, "wrong")));
         var target = NewDir("restored");
-        var restored = new RestoreEngine().RestoreChain(chain.ArchivePaths, target, null, CancellationToken.None, ftp);
+        var restored = new RestoreEngine().RestoreChain(chain.ArchivePaths, target, null, CancellationToken.None, ftp, password: "s3cret");
         Assert.True(restored.Success, restored.Message);
         AssertTree(target);
     }

@@ -1,3 +1,7 @@
+using System.Collections.ObjectModel;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
 using Velocity.Services;
 using Velocity.ViewModels;
 
@@ -118,8 +122,24 @@ public class SettingsViewModelTests
         Assert.Equal("0", SettingsStore.Get(db, SystemSettingsViewModel.KeyThrottle));
     }
 
+    /// <summary>The store's export behind the view-model; the job rows (WPF brushes) stay empty.</summary>
+    private sealed class ExportOnly(IJobStore store) : IJobStore
+    {
+        public IReadOnlyList<JobInfo> GetJobs() => Array.Empty<JobInfo>();
+        public JobConfig? GetJobConfig(long jobId) => store.GetJobConfig(jobId);
+    }
+
+    /// <summary>The window's MainViewModel on a store and writer, without its constructor, whose worker rows need WPF.</summary>
+    private static MainViewModel ViewModel(IJobStore store, IJobWriter writer)
+    {
+        var vm = (MainViewModel)RuntimeHelpers.GetUninitializedObject(typeof(MainViewModel));
+        foreach (var (f, v) in new (string, object)[] { ("_store", new ExportOnly(store)), ("_writer", writer), ("<Jobs>k__BackingField", new ObservableCollection<JobViewModel>()) })
+            typeof(MainViewModel).GetField(f, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(vm, v);
+        return vm;
+    }
+
     [Fact]
-    public void Job_store_exports_the_saved_configuration()
+    public void A_renamed_job_exports_its_configuration_and_a_backup_or_restore_job_imports_as_it_was()
     {
         var db = _ws.NewDb();
         var w = new SqliteJobWriter(db);
@@ -131,16 +151,33 @@ public class SettingsViewModelTests
         w.AddDestination(id, new EndpointSpec { ProviderId = "ftp", Name = "Box", Config = { ["root"] = "/b" } }, "destination");
         w.SaveSettings(id, new SettingsSpec { CompressionLevel = 9, ChunkSizeMb = 500, RetentionDays = 14, VerifyAfter = true });
         w.SaveSchedule(id, new ScheduleSpec { Frequency = "weekly", WeekdaysMask = 21, Times = { "19:00:00" }, Email = "ops@example.com" });
+        w.RenameJob(id, "Docs nightly");
 
         IJobStore store = new SqliteJobStore(db);
         var cfg = store.GetJobConfig(id)!;
-        Assert.Equal(("Docs", "file", 9, 500, 14), (cfg.name, cfg.data_kind, cfg.settings.compression_level, cfg.settings.chunk_size_mb, cfg.settings.retention_days));
+        Assert.Equal(("Docs nightly", "file", 9, 500, 14), (cfg.name, cfg.data_kind, cfg.settings.compression_level, cfg.settings.chunk_size_mb, cfg.settings.retention_days));
         Assert.Equal("[]", cfg.source!.config["paths"]);
         Assert.Equal("/b", Assert.Single(cfg.destinations).config["root"]);
         Assert.Equal(("weekly", 21, "ops@example.com"), (cfg.schedule!.frequency, cfg.schedule.weekdays_mask, cfg.schedule.email));
         Assert.Equal(new[] { "19:00:00" }, cfg.schedule.times);
-
         // An unknown job exports the empty default configuration.
         Assert.Equal("Imported job", store.GetJobConfig(id + 1000)!.name);
+
+        // A restore job: the archive it restores and its "Restore to" target.
+        long restore = w.CreateJob(new JobDraft
+        {
+            Name = "Docs back", Direction = "restore", DataKind = "file",
+            Source = new EndpointSpec { Kind = "file", ProviderId = "files", Config = { ["archivePath"] = "/b/docs.7z" } },
+        });
+        w.SetDestination(restore, new EndpointSpec { ProviderId = "local", Config = { ["path"] = "/srv/restored" } }, "destination");
+
+        // As the window exports (the store's configuration as JSON) and imports it (a new job through the view-model).
+        var vm = ViewModel(store, w);
+        foreach (var job in new[] { id, restore })
+        {
+            var json = JsonSerializer.Serialize(store.GetJobConfig(job));
+            long imported = vm.ImportConfig(JsonSerializer.Deserialize<JobConfig>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!);
+            Assert.Equal(json, JsonSerializer.Serialize(store.GetJobConfig(imported)));
+        }
     }
 }

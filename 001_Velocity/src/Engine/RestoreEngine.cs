@@ -30,8 +30,10 @@ public sealed class RestoreEngine
             {
                 req.Log.Info("restore", $"Fetching {Path.GetFileName(req.ArchivePath)} from remote storage", req.ExecutionId, req.JobId);
                 // The temp copy keeps the original extension, which the rest of the method still
-                // relies on to pick the container type.
-                tempLocal = Path.Combine(Path.GetTempPath(), "Velocity_restore_" + Guid.NewGuid().ToString("n") + ext);
+                // relies on to pick the container type; a part keeps its whole suffix (".7z.001"),
+                // so the archiver opens it as the archive it is, not as a plain split file.
+                tempLocal = Path.Combine(Path.GetTempPath(), "Velocity_restore_" + Guid.NewGuid().ToString("n")
+                    + (ChunkSplitter.IsPartPath(req.ArchivePath) ? Path.GetExtension(req.ArchivePath[..^4]) : "") + ext);
                 // A split archive (.001) comes down with all its later parts, named alike, so the
                 // archiver finds them beside the first.
                 for (int seq = 0; seq == 0 || ChunkSplitter.IsPartPath(req.ArchivePath); seq++)
@@ -356,7 +358,7 @@ public sealed class RestoreEngine
                 sw.Stop();
                 log.Error("restore", $"Failed on {Path.GetFileName(p)}: {r.Message}", executionId, jobId);
                 // Fatal, always: a part that was present but failed to apply is not a missing part.
-                return new RestoreOutcome { Success = false, Message = $"{r.Message} (while restoring {Path.GetFileName(p)})", FilesRestored = totalFiles, BytesRestored = totalBytes, Elapsed = sw.Elapsed, TargetFolder = targetFolder };
+                return new RestoreOutcome { Success = false, Message = $"{r.Message} (while restoring {Path.GetFileName(p)})", Fatal = true, FilesRestored = totalFiles, BytesRestored = totalBytes, Elapsed = sw.Elapsed, TargetFolder = targetFolder };
             }
             totalFiles += r.FilesRestored; totalBytes += r.BytesRestored;
             log.Info("restore", $"{Path.GetFileName(p)}: {r.FilesRestored} file(s) restored", executionId, jobId);

@@ -97,7 +97,8 @@ public static class RunOutcomeExplainer
         x.Summary = status switch
         {
             "interrupted" => "The run stopped before it finished: the agent or service was stopped, or the machine shut down or restarted. It runs again while attempts remain.",
-            "partial" when x.TotalAffected > 0 => $"{x.TotalAffected} item(s) could not be {noun}; everything else was {noun}.",
+            // The engine's empty finish ("Nothing was backed up…") is told as it is: there is no "everything else".
+            "partial" when x.TotalAffected > 0 && !(message ?? "").StartsWith("Nothing was backed up", StringComparison.Ordinal) => $"{x.TotalAffected} item(s) could not be {noun}; everything else was {noun}.",
             _ => (message ?? "").Trim(),
         };
 

@@ -264,13 +264,10 @@ namespace Velocity.ViewModels
             if (!string.IsNullOrEmpty(cfg.alert_email))
                 _writer.SetAlertEmail(id, cfg.alert_email);
 
-            // Restore configs store their endpoints as restore_source links; every other direction
-            // stores them as destinations.
-            var role = cfg.direction == "restore"
-                ? "restore_source"
-                : "destination";
+            // The export holds the endpoints of role destination (a restore job's "Restore to"
+            // target), so they come back as destinations in every direction.
             foreach (var d in cfg.destinations)
-                _writer.AddDestination(id, ToSpec(d), role);
+                _writer.AddDestination(id, ToSpec(d), "destination");
 
             if (cfg.schedule is { } s)
                 _writer.SaveSchedule(id, new ScheduleSpec
