@@ -253,10 +253,6 @@ public partial class App : Application
             "Velocity", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
-    /// <summary>
-    /// Each clean-up step has its own try, so one failure can't skip the next. Disposing the event
-    /// makes the listener's wait throw, which ends its loop.
-    /// </summary>
     /// <summary>Starts the agent in this window's process ("Run anyway" with the service off); OnExit stops it.</summary>
     internal void EnsureAgent()
     {
@@ -265,6 +261,10 @@ public partial class App : Application
         _agent.Start(5);
     }
 
+    /// <summary>
+    /// Each clean-up step has its own try, so one failure can't skip the next. Disposing the event
+    /// makes the listener's wait throw, which ends its loop.
+    /// </summary>
     protected override void OnExit(ExitEventArgs e)
     {
         try { _agent?.Stop(); } catch { /* non-fatal */ }

@@ -94,6 +94,35 @@ public sealed class UpdatesAndTasksTests : IDisposable
     }
 
     [Fact]
+    public void Window_starts_and_gets_its_notice_when_the_state_file_cannot_be_replaced()
+    {
+        var state = UpdateState.StateFilePath;
+        var before = File.Exists(state) ? File.ReadAllText(state) : null;
+        try
+        {
+            UpdateState.WritePending("update", "0.9", UpdateState.Current(), "Faster restores");
+            UpdateState.WriteStarted("service");
+            Chattr("+i", state);   // immutable: not even root may replace it, as the window may not replace the service's
+            UpdateState.WriteStarted("ui");
+            Assert.Equal("Faster restores", UpdateState.TakeWhatsNew()?.Text);
+        }
+        finally
+        {
+            Chattr("-i", state);
+            File.Delete(state + ".tmp");
+            if (before is null) File.Delete(state);
+            else File.WriteAllText(state, before);
+        }
+    }
+
+    private static void Chattr(string flag, string path)
+    {
+        using var p = System.Diagnostics.Process.Start("chattr", [flag, path]);
+        p.WaitForExit();
+        Assert.Equal(0, p.ExitCode);
+    }
+
+    [Fact]
     public async Task Runner_refuses_tasks_that_fail_its_checks_and_records_each()
     {
         RemoteTaskSettings.Set(allowMaintenance: true, allowScripts: false);

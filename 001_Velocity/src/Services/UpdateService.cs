@@ -270,7 +270,8 @@ public static class UpdateService
     /// <summary>
     /// Starts the hand-over script detached. With an installer it installs and, when the new
     /// version has not started within five minutes, puts the kept version back; without one it
-    /// puts the kept version back (a roll-back).
+    /// puts the kept version back (a roll-back). A window without administrator rights starts it
+    /// elevated (UAC), as WindowsServiceManager does, since it writes the install folder and stops the service.
     /// </summary>
     private static void StartHandover(string installer, string installerArgs, string to)
     {
@@ -297,13 +298,15 @@ public static class UpdateService
         Add("-Exe", exe);
         Add("-Log", LogFile);
         Add("-Marker", UpdateState.AutoRollbackMarker);
+        var elevate = !VelocityPaths.IsElevatedOrSystem();
         var psi = new ProcessStartInfo
         {
             FileName = Path.Combine(Environment.SystemDirectory, @"WindowsPowerShell\v1.0\powershell.exe"),
             Arguments = args.ToString(),
-            UseShellExecute = false,
+            UseShellExecute = elevate,      // the runas verb only takes effect through the shell
             CreateNoWindow = true,
         };
+        if (elevate) { psi.Verb = "runas"; psi.WindowStyle = ProcessWindowStyle.Hidden; }
         Process.Start(psi);
     }
 

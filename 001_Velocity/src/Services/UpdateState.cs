@@ -93,7 +93,8 @@ public static class UpdateState
                 try { File.Delete(AutoRollbackMarker); } catch { }
             }
             s.Started = new StartedAs(cur, processKind, DateTime.UtcNow);
-            Save(s);
+            // A window without administrator rights may not replace the service's file: it starts all the same.
+            try { Save(s); } catch (Exception ex) { UpdateService.Log($"{processKind}: start not recorded: {ex.Message}"); }
         }
     }
 
@@ -127,7 +128,8 @@ public static class UpdateState
         {
             var s = Load();
             var v = get(s);
-            if (v is not null) { clear(s); Save(s); }
+            // Shown even when it can't be cleared (a window without administrator rights): then again at the next start.
+            if (v is not null) { clear(s); try { Save(s); } catch { } }
             return v;
         }
     }
