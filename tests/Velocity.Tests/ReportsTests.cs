@@ -1,10 +1,12 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Reflection;
 using ClosedXML.Excel;
 using Microsoft.Data.Sqlite;
 using Velocity.Engine;
 using Velocity.Reports;
 using Velocity.Services;
+using Velocity.Services.Health;
 
 namespace Velocity.Tests;
 
@@ -129,6 +131,49 @@ public sealed class ReportsTests : IDisposable
         Assert.Single(d.Perf);
         Assert.Equal(("archive", "25.0 MB/s"), (d.Stages.Single().Stage, d.Stages.Single().Throughput));
         Assert.Equal("Connection refused by ftp host", store.GetActivityDetail(_alphaFail).FailureReason);
+    }
+
+    [Fact]
+    public void A_run_the_agent_fails_for_good_shows_in_the_critical_and_recent_alerts()
+    {
+        // A file in the way of the destination folder fails the run; attempt 3 is the last of the default three.
+        var dir = Directory.CreateTempSubdirectory("vt-alert-").FullName;
+        try
+        {
+            var w = new SqliteJobWriter(_db);
+            long job = w.CreateJob(new JobDraft { Name = "Gamma Files", DataKind = "file",
+                Source = new EndpointSpec { Kind = "file", ProviderId = "files", Config = { ["paths"] = "[{\"Path\":\"" + dir + "\"}]" } } });
+            File.WriteAllText(Path.Combine(dir, "blocked"), "");
+            w.SetDestination(job, new EndpointSpec { ProviderId = "local", Config = { ["path"] = Path.Combine(dir, "blocked") } }, "destination");
+            RunSpool.Enqueue(_db, job, "high", "manual");
+            typeof(ScheduleAgent).GetMethod("DrainOne", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(new ScheduleAgent(), new object[] { RunSpool.ClaimNext(_db)!.Value.id, job, 3 });
+
+            var store = new ReportsStore();
+            var k = store.GetDashboard(_from, _to);
+            Assert.Equal((1, 1), (k.CriticalAlerts, k.NewAlerts));
+            var alert = Assert.Single(store.RecentAlerts());
+            Assert.Equal(("failure", "Gamma Files: Run failed"), (alert.Level, alert.Title));
+            Assert.NotEmpty(alert.Message);
+            Assert.Equal(1d, store.GetSparklines(_from, _to).Alerts.Sum());
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void A_location_the_system_check_cannot_reach_counts_as_an_offline_endpoint()
+    {
+        // The seeded jobs' destinations (/backups/...) are not there; this one is.
+        var w = new SqliteJobWriter(_db);
+        long job = w.CreateJob(new JobDraft { Name = "Temp Files", DataKind = "file" });
+        w.SetDestination(job, new EndpointSpec { Kind = "file", ProviderId = "files", Config = { ["path"] = Path.GetTempPath() } }, "destination");
+
+        SystemChecker.Run();
+
+        var store = new ReportsStore();
+        Assert.Equal(2, store.GetDashboard(_from, _to).OfflineEndpoints);
+        var health = store.GetReport("endpoints", _from, _to).Rows.Select(r => (string)r[4]).ToList();
+        Assert.Equal((2, 1), (health.Count(h => h == "Unreachable"), health.Count(h => h == "Reachable")));
     }
 
     [Fact]

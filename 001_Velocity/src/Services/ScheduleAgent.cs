@@ -151,9 +151,11 @@ public sealed class ScheduleAgent
         catch { }
     }
 
-    /// <summary>Dispatch a failure/recovery alert (C2) after the result is classified. Runs off the poll loop.</summary>
+    /// <summary>Dispatch a failure/recovery alert (C2) after the result is classified: the dashboard's alert row here,
+    /// the mail off the poll loop.</summary>
     private void FireAlert(long jobId, bool success, string? message)
     {
+        _runLog.Notify(success ? "success" : "failure", success ? "Run succeeded" : "Run failed", message, jobId);
         _ = Task.Run(() =>
         {
             try
@@ -287,6 +289,7 @@ public sealed class ScheduleAgent
             {
                 _haltRaised = true;
                 _scheduler.Note("licence: no run in flight - halting agent (" + _verdict.Headline + ")");
+                _runLog.Notify("license", "Backups and restores stopped: " + _verdict.Headline, _verdict.Detail);
                 try { LicenseHalted?.Invoke(_verdict); } catch { }
             }
             return false;

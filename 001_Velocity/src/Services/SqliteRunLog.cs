@@ -49,6 +49,27 @@ public sealed class SqliteRunLog : IRunLog
         }
     }
 
+    /// <summary>Adds an unread alert to the notifications the dashboard reads, the job's name (if any) heading the title.
+    /// ts takes its default, UTC "yyyy-MM-dd HH:mm:ss" as the dashboard compares it. Best-effort, like Write.</summary>
+    public void Notify(string level, string title, string? message, long jobId = 0)
+    {
+        try
+        {
+            using SqliteConnection con = Open();
+            using SqliteCommand cmd = con.CreateCommand();
+            cmd.CommandText = "INSERT INTO notifications (level, title, message) VALUES ($l, COALESCE((SELECT name FROM jobs WHERE id=$j) || ': ', '') || $t, $m);";
+            cmd.Parameters.AddWithValue("$l", level);
+            cmd.Parameters.AddWithValue("$t", title);
+            cmd.Parameters.AddWithValue("$m", message is null ? (object)DBNull.Value : message);
+            cmd.Parameters.AddWithValue("$j", jobId);
+            cmd.ExecuteNonQuery();
+        }
+        catch
+        {
+            // never fail a job over an alert write
+        }
+    }
+
     public IReadOnlyList<RunLogEntry> GetForExecution(long executionId)
     {
         var list = new List<RunLogEntry>();

@@ -155,6 +155,23 @@ public sealed class StorageLocationStore
         catch (SqliteException) { return false; }
     }
 
+    /// <summary>Records the outcome of a reachability check of an endpoint ('reachable' / 'unreachable', checked now, UTC
+    /// "yyyy-MM-dd HH:mm:ss") for the dashboard and Endpoint Monitoring. Best-effort; a write failure is ignored.</summary>
+    public void RecordHealth(long endpointId, bool reachable)
+    {
+        try
+        {
+            using SqliteConnection con = OpenWrite();
+            using SqliteCommand cmd = con.CreateCommand();
+            cmd.CommandText = "INSERT INTO endpoint_health (endpoint_id, status, checked_at) VALUES ($id, $st, datetime('now')) " +
+                              "ON CONFLICT(endpoint_id) DO UPDATE SET status=excluded.status, checked_at=excluded.checked_at;";
+            cmd.Parameters.AddWithValue("$id", endpointId);
+            cmd.Parameters.AddWithValue("$st", reachable ? "reachable" : "unreachable");
+            cmd.ExecuteNonQuery();
+        }
+        catch { }
+    }
+
     private static StorageLocationRow Map(SqliteDataReader r) => new StorageLocationRow
     {
         Id = r.GetInt64(0), Name = r.GetString(1), ProviderId = r.GetString(2),

@@ -11,8 +11,8 @@ namespace Velocity.Services.Health
 {
     /// <summary>
     /// Velocity's system check: the service, the licence, the schedules, the workspace database,
-    /// staging space, the jobs' storage and Volume Shadow Copy issues. Read-only. The quick check
-    /// leaves remote storage (network round trips) to the full check.
+    /// staging space, the jobs' storage and Volume Shadow Copy issues. Read-only but for the storage's
+    /// health (endpoint_health). The quick check leaves remote storage (network round trips) to the full check.
     /// </summary>
     public static class SystemChecker
     {
@@ -126,6 +126,7 @@ namespace Velocity.Services.Health
             catch (Exception ex) { Add("Workspace", "Staging space", CheckStatus.Warn, ex.Message, "Check the staging folder in Settings."); }
 
             // Storage reachability.
+            var health = new StorageLocationStore();
             foreach (var (id, name, provider, cfg) in destinations)
             {
                 ct.ThrowIfCancellationRequested();
@@ -137,6 +138,7 @@ namespace Velocity.Services.Health
                     string path = new[] { "path", "folder", "root", "directory" }.Select(k => cfg.TryGetValue(k, out var v) ? v : null)
                         .FirstOrDefault(v => !string.IsNullOrWhiteSpace(v)) ?? "";
                     bool ok = path.Length == 0 || Directory.Exists(path) || Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(path)));
+                    health.RecordHealth(id, ok);
                     Add("Storage", title, ok ? CheckStatus.Ok : CheckStatus.Warn, path.Length == 0 ? "default backup folder" : path,
                         ok ? "" : "The folder (or the drive or share holding it) cannot be reached: reconnect it or choose another destination.");
                     continue;
@@ -148,10 +150,12 @@ namespace Velocity.Services.Health
                     using var sp = DestinationFactory.BuildProvider(provider, cfg);
                     sp.List(loc.Root, false).Take(1).ToList();
                     Add("Storage", title, CheckStatus.Ok, sp.Describe());
+                    health.RecordHealth(id, true);
                 }
                 catch (Exception ex)
                 {
                     Add("Storage", title, CheckStatus.Fail, provider + ": " + ex.Message, "Check the connection settings and sign-in of this storage location.");
+                    health.RecordHealth(id, false);
                 }
             }
 
