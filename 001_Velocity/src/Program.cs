@@ -507,11 +507,11 @@ public static class Program
         try
         {
             VelocityPaths.EnsureWorkspace();
+            DatabaseBootstrap.Ensure();
             using var conn = VelocityDb.Open(VelocityPaths.WorkspaceDb);
             conn.Open();
             using var cmd = conn.CreateCommand();
-            // The WHERE clause makes n count only rows that were dismissed. No schema bootstrap
-            // runs here, so a missing table ends in the catch with exit code 1.
+            // The WHERE clause makes n count only rows that were dismissed.
             cmd.CommandText = "UPDATE announcements SET dismissed_at = NULL WHERE dismissed_at IS NOT NULL;";
             var n = cmd.ExecuteNonQuery();
             // A dismissed notice may have been given up on before it ever had an image,
@@ -532,6 +532,7 @@ public static class Program
         try
         {
             VelocityPaths.EnsureWorkspace();
+            DatabaseBootstrap.Ensure();
             using var conn = VelocityDb.Open(VelocityPaths.WorkspaceDb);
             conn.Open();
             using (var cmd = conn.CreateCommand())

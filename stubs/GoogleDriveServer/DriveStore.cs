@@ -50,14 +50,10 @@ public sealed class DriveStore
     public string BlobPath(string id) => Path.Combine(_dir, "blobs", id);
     private string UploadPath(string sid) => Path.Combine(_dir, "uploads", sid);
 
-    /// <summary>The items matching the query, oldest first (or newest first), stable for equal times.</summary>
-    public List<DriveItem> Query(Func<DriveItem, bool> match, bool newestFirst)
+    /// <summary>The items matching the query, oldest first, stable for equal times.</summary>
+    public List<DriveItem> Query(Func<DriveItem, bool> match)
     {
-        lock (_lock)
-        {
-            var hits = _items.Where(match);
-            return (newestFirst ? hits.OrderByDescending(x => x.CreatedTime) : hits.OrderBy(x => x.CreatedTime)).ToList();
-        }
+        lock (_lock) return _items.Where(match).OrderBy(x => x.CreatedTime).ToList();
     }
 
     public DriveItem Get(string id)

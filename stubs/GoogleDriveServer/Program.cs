@@ -56,11 +56,11 @@ app.MapGet("/drive/v3/files", (HttpRequest req) => Drive(() =>
 {
     var match = DriveQuery.Parse(req.Query["q"]);
     var order = ((string?)req.Query["orderBy"] ?? "createdTime").Trim();
-    if (order is not ("createdTime" or "createdTime desc")) throw new FormatException("Invalid Value: orderBy (" + order + ")");
+    if (order != "createdTime") throw new FormatException("Invalid Value: orderBy (" + order + ")");
     var size = Math.Clamp(int.TryParse(req.Query["pageSize"], out var ps) ? ps : 100, 1, 1000);
     var token = (string?)req.Query["pageToken"];
     var skip = string.IsNullOrEmpty(token) ? 0 : int.TryParse(token, out var t) && t >= 0 ? t : throw new FormatException("Invalid Value: pageToken");
-    var hits = store.Query(match, newestFirst: order.EndsWith("desc"));
+    var hits = store.Query(match);
     var next = skip + size < hits.Count ? (skip + size).ToString() : null;
     return Task.FromResult(Results.Json(new { kind = "drive#fileList", nextPageToken = next, files = hits.Skip(skip).Take(size).Select(Resource) }, json));
 }));

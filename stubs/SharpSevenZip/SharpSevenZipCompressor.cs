@@ -65,7 +65,7 @@ public sealed class SharpSevenZipCompressor : SharpSevenZipBase
                 var m = ProgressLine.Match(line);
                 if (!m.Success) return true;
                 var now = (byte)Math.Min(100, int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture));
-                if (now != percent) Compressing?.Invoke(this, new ProgressEventArgs(now, (byte)Math.Max(0, now - percent)));
+                if (now != percent) Compressing?.Invoke(this, new ProgressEventArgs(now));
                 percent = now;
                 var file = m.Groups[2].Success ? m.Groups[2].Value.TrimEnd() : null;
                 if (file == null || file == current) return true;

@@ -28,8 +28,7 @@ namespace SharpSevenZip.EventArguments
 
     public sealed class ProgressEventArgs : PercentDoneEventArgs
     {
-        public ProgressEventArgs(byte percentDone, byte percentDelta) : base(percentDone) => PercentDelta = percentDelta;
-        public byte PercentDelta { get; }
+        public ProgressEventArgs(byte percentDone) : base(percentDone) { }
     }
 
     public sealed class FileNameEventArgs : PercentDoneEventArgs

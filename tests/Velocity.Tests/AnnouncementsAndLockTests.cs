@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using Velocity.Licensing;
 using Velocity.Services;
@@ -7,7 +8,7 @@ using Velocity.Services;
 namespace Velocity.Tests;
 
 /// <summary>
-/// The announcement switches (through the store calls and SQL that Program.cs's switches run), the
+/// The announcement switches (Program.cs's own methods), the
 /// image fetcher against an HTTP server on 127.0.0.1, and the app lock.
 /// </summary>
 [Collection("workspace")]
@@ -64,40 +65,52 @@ public class AnnouncementsAndLockTests
         return a;
     }
 
-    [Fact]
-    public void Seed_status_dismiss_undismiss_and_clear_act_on_the_workspace()
+    private static bool Switch(string name) => (bool)typeof(Program).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
+
+    private static long FullSchema()
     {
-        using (var c = VelocityDb.Open(Db)) using (var cmd = c.CreateCommand()) { cmd.CommandText = "DELETE FROM announcements;"; cmd.ExecuteNonQuery(); }
+        using var c = VelocityDb.Open(Db);
+        using var cmd = c.CreateCommand();
+        cmd.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE name IN ('settings', 'jobs', 'endpoints');";
+        return (long)cmd.ExecuteScalar()!;
+    }
 
-        // --seed-announcement; --announcement-status labels it ACTIVE (no dismissal, open window) and SELECTED.
-        var id = "ANN-TEST-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss");
-        Stored(id);
-        var row = Assert.Single(AnnouncementStore.LoadAll(Db));
-        Assert.True(row.DismissedAtUtc is null && row.StartsAtUtc is null && row.EndsAtUtc is null);
-        Assert.Equal(id, AnnouncementStore.SelectActive(Db, AppSettings.ClientVersion)?.AnnouncementId);
-
-        // The banner's dismiss, then --undismiss-announcements.
-        AnnouncementStore.Dismiss(Db, id);
-        Assert.Null(AnnouncementStore.SelectActive(Db, AppSettings.ClientVersion));
-        int Run(string sql)
+    [Fact]
+    public void Seed_status_undismiss_and_clear_switches_act_on_the_workspace_and_make_a_missing_one()
+    {
+        var aside = Db + ".testaside";
+        WorkspaceFixture.Move(Db, aside);
+        try
         {
-            using var conn = VelocityDb.Open(Db);
-            conn.Open();
-            using var cmd = conn.CreateCommand();
-            cmd.CommandText = sql;
-            return cmd.ExecuteNonQuery();
-        }
-        Assert.Equal(1, Run("UPDATE announcements SET dismissed_at = NULL WHERE dismissed_at IS NOT NULL;"));
-        AnnouncementImageFetcher.ResetAttempts();
-        Assert.Equal(id, AnnouncementStore.SelectActive(Db, AppSettings.ClientVersion)?.AnnouncementId);
+            // No workspace database: --undismiss-announcements makes it with the full schema.
+            Assert.True(Switch("UndismissAnnouncements"));
+            Assert.Equal(3, FullSchema());
 
-        // --clear-announcements removes the rows and the cached images.
-        Directory.CreateDirectory(AnnouncementStore.ImageDir);
-        File.WriteAllBytes(AnnouncementStore.CachedImagePath(id), Png);
-        Assert.Equal(1, Run("DELETE FROM announcements;"));
-        Assert.True(AnnouncementStore.PurgeImageCache() >= 1);
-        Assert.Empty(AnnouncementStore.LoadAll(Db));
-        Assert.Empty(Directory.GetFiles(AnnouncementStore.ImageDir));
+            // --seed-announcement; --announcement-status labels it ACTIVE and SELECTED.
+            Assert.True(Switch("SeedAnnouncement"));
+            var id = Assert.Single(AnnouncementStore.LoadAll(Db)).AnnouncementId;
+            Assert.True(Switch("AnnouncementStatus"));
+            var log = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Db)!, "announcement-diagnostic.log"));
+            Assert.Contains($"{id}  [ACTIVE]", log);
+            Assert.Contains("SELECTED: " + id, log);
+
+            // The banner's dismiss, then --undismiss-announcements.
+            AnnouncementStore.Dismiss(Db, id);
+            Assert.True(Switch("UndismissAnnouncements"));
+            Assert.Equal(id, AnnouncementStore.SelectActive(Db, AppSettings.ClientVersion)?.AnnouncementId);
+
+            // --clear-announcements removes the rows and the cached images.
+            Directory.CreateDirectory(AnnouncementStore.ImageDir);
+            File.WriteAllBytes(AnnouncementStore.CachedImagePath(id), Png);
+            Assert.True(Switch("ClearAnnouncements"));
+            Assert.Empty(AnnouncementStore.LoadAll(Db));
+            Assert.Empty(Directory.GetFiles(AnnouncementStore.ImageDir));
+
+            WorkspaceFixture.Move(Db + ".none", Db);   // removes the workspace database
+            Assert.True(Switch("ClearAnnouncements"));
+            Assert.Equal(3, FullSchema());
+        }
+        finally { WorkspaceFixture.Move(aside, Db); }
     }
 
     [Fact]

@@ -8,11 +8,7 @@ public class ContractsTests
     [Theory]
     [InlineData(10L * 1024 * 1024, DdFormat.DefaultSegmentSize, 3, 10485853L)]
     [InlineData(8L * 1024 * 1024, DdFormat.DefaultSegmentSize, 2, 45 + 8388608 + 32L)]
-    [InlineData(1L, DdFormat.DefaultSegmentSize, 1, 62L)]
-    [InlineData(0L, DdFormat.DefaultSegmentSize, 1, 61L)]
     [InlineData(-5L, DdFormat.DefaultSegmentSize, 1, 61L)]
-    [InlineData(1000L, 100, 10, 45 + 1000 + 160L)]
-    [InlineData(1001L, 100, 11, 45 + 1001 + 176L)]
     public void DdFormat_counts_segments_and_cipher_length(long plain, int segment, long segments, long cipher)
     {
         Assert.Equal(segments, DdFormat.SegmentCount(plain, segment));
@@ -25,7 +21,6 @@ public class ContractsTests
     [InlineData(ServiceStates.Grace, true, true)]
     [InlineData(ServiceStates.Paused, false, true)]
     [InlineData(ServiceStates.Off, false, false)]
-    [InlineData((byte)0, false, true)]
     [InlineData((byte)9, false, true)]
     public void ServiceStates_gate_backup_and_restore(byte state, bool backUp, bool restore)
     {

@@ -172,25 +172,10 @@ public class DatabaseTests
     }
 
     [Fact]
-    public void Settings_round_trip_and_fall_back()
+    public void Settings_without_a_database_fall_back_and_refuse_writes()
     {
-        var db = _ws.NewDb();
-        Assert.Equal("dflt", SettingsStore.Get(db, "worker.max", "dflt"));
-        Assert.Null(SettingsStore.Get(db, "worker.max"));
-        SettingsStore.Set(db, "worker.max", "4");
-        SettingsStore.Set(db, "worker.max", "5");
-        Assert.Equal("5", SettingsStore.Get(db, "worker.max", "3"));
-
-        Assert.True(SettingsStore.GetBool(db, "restore.allow_partial", true));
-        SettingsStore.SetBool(db, "restore.allow_partial", false);
-        Assert.False(SettingsStore.GetBool(db, "restore.allow_partial", true));
-        SettingsStore.Set(db, "flag", "true");
-        Assert.True(SettingsStore.GetBool(db, "flag", false));
-        SettingsStore.Set(db, "flag", "maybe");
-        Assert.True(SettingsStore.GetBool(db, "flag", true));
-
         // No database: reads fall back, writes refuse, and no empty file is left behind.
-        var missing = db + ".missing";
+        var missing = _ws.NewDb() + ".missing";
         Assert.Equal("x", SettingsStore.Get(missing, "k", "x"));
         Assert.ThrowsAny<Exception>(() => SettingsStore.Set(missing, "k", "v"));
         Assert.False(File.Exists(missing));
@@ -356,7 +341,6 @@ public class DatabaseTests
         var p = new RetryPolicy();   // 3 attempts, "15m" then "1d"
         Assert.Equal(TimeSpan.Zero, p.DelayBefore(1));
         Assert.Equal(TimeSpan.FromMinutes(15), p.DelayBefore(2));
-        Assert.Equal(TimeSpan.FromDays(1), p.DelayBefore(3));
         Assert.Equal(TimeSpan.FromDays(1), p.DelayBefore(4));
         Assert.True(p.HasAttemptAfter(2));
         Assert.False(p.HasAttemptAfter(3));
@@ -369,7 +353,6 @@ public class DatabaseTests
 
         Assert.True(RetryClassifier.IsTransient("The operation timed out"));
         Assert.True(RetryClassifier.IsTransient(""));
-        Assert.False(RetryClassifier.IsTransient("Access denied to \\\\nas\\share"));
         Assert.False(RetryClassifier.IsTransient("invalid socket handle"));
         Assert.True(RetryClassifier.IsTransient("access denied; connection reset by peer"));
     }

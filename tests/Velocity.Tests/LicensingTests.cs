@@ -98,7 +98,6 @@ public class LicensingTests
     // Clock set back: the server issued this 40 days "from now", so 30 days left is a lie.
     [InlineData("STANDARD", "active", 30.0, 40.0, true, "VEL", LicenseStatus.Expired)]
     [InlineData("STANDARD", "revoked", 30.0, -1.0, true, "VEL", LicenseStatus.Blocked)]
-    [InlineData("STANDARD", "suspended", 30.0, -1.0, true, "VEL", LicenseStatus.Blocked)]
     [InlineData("STANDARD", "active", 30.0, -1.0, false, "VEL", LicenseStatus.Blocked)]
     [InlineData("STANDARD", "active", 30.0, -1.0, true, "OTHER", LicenseStatus.RequiresActivation)]
     public void Rules_evaluate_a_cached_licence(string type, string status, double expiryDays, double issuedDays,

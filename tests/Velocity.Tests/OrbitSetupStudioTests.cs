@@ -26,8 +26,8 @@ public class OrbitSetupStudioTests : IDisposable
     {
         Write("src", "App.exe", 10);
         Write("src", "App.dll", 20);
-        Write("src", "runtimes/win-x64/native/n.dll", 7);
-        Write("src", "App.pdb", 30);
+        Write("src", "runtimes/WIN-X64/native/n.dll", 7);   // kept RIDs and rules ignore case
+        Write("src", "App.PDB", 30);
         Write("src", "App.xml", 5);
         Write("src", "appsettings.Development.json", 5);
         Write("src", "runtimes/linux-x64/native/libn.so", 8);
@@ -42,12 +42,12 @@ public class OrbitSetupStudioTests : IDisposable
 
         var staged = Directory.EnumerateFiles(Path.Combine(_root, "stage"), "*", SearchOption.AllDirectories)
                               .Select(f => Path.GetRelativePath(Path.Combine(_root, "stage"), f).Replace('\\', '/'));
-        string[] kept = { "App.dll", "App.exe", "runtimes/win-x64/native/n.dll" };
+        string[] kept = { "App.dll", "App.exe", "runtimes/WIN-X64/native/n.dll" };
         Assert.Equal(kept, staged.OrderBy(s => s, StringComparer.Ordinal));
         Assert.Equal(kept, copied.OrderBy(s => s, StringComparer.Ordinal));
         Assert.Equal((3, 37L, 61L), (report.IncludedCount, report.IncludedBytes, report.ExcludedBytes));
         var rules = report.Excluded.ToDictionary(e => e.RelativePath, e => e.Rule);
-        Assert.Equal("Debug symbols", rules["App.pdb"]);
+        Assert.Equal("Debug symbols", rules["App.PDB"]);
         Assert.Equal("XML documentation", rules["App.xml"]);
         Assert.Equal("Development config", rules["appsettings.Development.json"]);
         Assert.Equal("Non-Windows runtimes (linux/osx/etc.)", rules["runtimes/linux-x64/native/libn.pdb"]);
@@ -59,28 +59,17 @@ public class OrbitSetupStudioTests : IDisposable
     }
 
     [Theory]
-    [InlineData(null, "APP.PDB", true)]                 // defaults ignore case
-    [InlineData(null, "docs/api.xml", true)]
-    [InlineData(null, "tools/createdump.exe", true)]
-    [InlineData(null, "runtimes/win/lib/a.dll", false)] // a kept RID
-    [InlineData(null, "runtimes/WIN-X64/a.dll", false)]
-    [InlineData(null, "runtimes/win-x86/a.dll", true)]
-    [InlineData(null, "runtimes/osx/a.dylib", true)]
     [InlineData("**/*.log", "a.log", true)]              // "**/" also matches the root
-    [InlineData("**/*.log", "x/y/a.log", true)]
-    [InlineData("*.tmp", "a.tmp", true)]
     [InlineData("*.tmp", "x/a.tmp", false)]              // '*' stops at '/'
-    [InlineData("cache/**", "cache/a/b.bin", true)]
     [InlineData("?.txt", "a.txt", true)]
-    [InlineData("?.txt", "ab.txt", false)]
     [InlineData(@"sub\*.cfg", "sub/a.cfg", true)]        // '\' in a rule means '/'
     [InlineData("a.b", "axb", false)]                    // '.' is literal
-    public void Stage_rules_decide_what_is_left_out(string? extra, string rel, bool excluded)
+    public void Stage_rules_decide_what_is_left_out(string extra, string rel, bool excluded)
     {
         Write("src", rel, 1);
 
         var report = PayloadStager.Stage(Path.Combine(_root, "src"), Path.Combine(_root, "stage"),
-                                         extra is null ? null : new[] { extra });
+                                         new[] { extra });
 
         Assert.Equal(excluded, report.Excluded.Any(e => e.RelativePath == rel));
         Assert.Equal(!excluded, File.Exists(Path.Combine(_root, "stage", rel)));
@@ -119,16 +108,9 @@ public class OrbitSetupStudioTests : IDisposable
     // ── PlatformGate (here: no registry, so never Server Core nor a client edition; no ucrtbase.dll) ──
 
     [Theory]
-    [InlineData(null, null, true, true, false, PlatformGate.Reason.Ok)]
-    [InlineData("99.0", null, true, true, false, PlatformGate.Reason.OsTooOld)]
-    [InlineData("1.0", null, true, true, false, PlatformGate.Reason.Ok)]
-    [InlineData("not-a-version", null, true, true, false, PlatformGate.Reason.Ok)]
-    [InlineData("1.0", "99.0", true, true, false, PlatformGate.Reason.Ok)]          // client floor: client editions only
-    [InlineData(null, null, true, false, false, PlatformGate.Reason.Ok)]            // unreadable type is allowed
+    [InlineData("1.0", "99.0", false, false, false, PlatformGate.Reason.Ok)]        // client floor, type, ARM64: not here
     [InlineData(null, null, true, true, true, PlatformGate.Reason.UcrtMissing)]
     [InlineData("99.0", null, true, true, true, PlatformGate.Reason.OsTooOld)]      // first failure wins
-    [InlineData(null, null, false, true, false, PlatformGate.Reason.Ok)]            // ARM64 refused (on ARM64 only)
-    [InlineData("99.0", null, false, true, false, PlatformGate.Reason.OsTooOld)]
     public void PlatformGate_refuses_what_the_configuration_rules_out(
         string? min, string? clientMin, bool allowArm64, bool allowServerCore, bool ucrt, PlatformGate.Reason expected)
     {

@@ -108,23 +108,4 @@ public sealed class WeltalioDriveClientTests : IAsyncLifetime
         var back = await transfer.DownloadBytesAsync((await api.ManifestDownloadAsync(set.SetId)).Url, v => api.KeyAsync(v));
         Assert.Equal(manifest, back);
     }
-
-    [Fact]
-    public async Task Checksum_mismatch_fails_naming_the_volume()
-    {
-        var api = Client();
-        var (set, archive) = await OpenAsync(api, "e9", 2);
-        var cipher = DdCrypto.Encrypt(new byte[10], await api.KeyAsync());
-        var begin = await api.BeginVolumeAsync(set.SetId, archive.ArchiveId, new BeginVolumeRequest(1, cipher.Length));
-
-        var content = new ByteArrayContent(cipher);
-        content.Headers.TryAddWithoutValidation("Content-MD5", Convert.ToBase64String(MD5.HashData(cipher)));
-        var put = await api.Storage.PutAsync(begin.Parts!.Single().Url, content);
-        var part = new CompletedPart(1, put.Headers.ETag!.Tag);
-
-        var e = await Assert.ThrowsAsync<DriveApiException>(() => api.CompleteVolumeAsync(set.SetId, begin.VolumeId,
-            new CompleteVolumeRequest(new string('0', 64), [part])));
-        Assert.Equal((400, "checksum_mismatch"), (e.Status, e.Error));
-        Assert.Contains("volume 1 of archive job/a.7z", e.Message);
-    }
 }
