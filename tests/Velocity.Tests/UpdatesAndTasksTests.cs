@@ -102,24 +102,16 @@ public sealed class UpdatesAndTasksTests : IDisposable
         {
             UpdateState.WritePending("update", "0.9", UpdateState.Current(), "Faster restores");
             UpdateState.WriteStarted("service");
-            Chattr("+i", state);   // immutable: not even root may replace it, as the window may not replace the service's
+            Directory.CreateDirectory(state + ".tmp");   // the file can't be replaced (as the window can't replace the service's), even by root
             UpdateState.WriteStarted("ui");
             Assert.Equal("Faster restores", UpdateState.TakeWhatsNew()?.Text);
         }
         finally
         {
-            Chattr("-i", state);
-            File.Delete(state + ".tmp");
+            Directory.Delete(state + ".tmp");
             if (before is null) File.Delete(state);
             else File.WriteAllText(state, before);
         }
-    }
-
-    private static void Chattr(string flag, string path)
-    {
-        using var p = System.Diagnostics.Process.Start("chattr", [flag, path]);
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
     }
 
     [Fact]
