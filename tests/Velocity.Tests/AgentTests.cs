@@ -84,6 +84,9 @@ public sealed class AgentTests : IDisposable
         Assert.Equal(new[] { monthly, thirdFri }, Due("2026-05-15 23:59:59"));
         // After a gap (no agent running), each job with a missed slot fires once.
         Assert.Equal(new[] { daily, monFri, lastFri }, Due("2026-05-29 18:00:00"));
+        // A clock that was days ahead is put right: the schedules go on from the corrected time.
+        Assert.Empty(Due("2026-05-20 09:00:00"));
+        Assert.Equal(new[] { daily }, Due("2026-05-20 10:00:00"));
     }
 
     [Fact]

@@ -134,7 +134,7 @@ public sealed class ReportsTests : IDisposable
     }
 
     [Fact]
-    public void A_run_the_agent_fails_for_good_shows_in_the_critical_and_recent_alerts()
+    public void A_run_the_agent_fails_for_good_shows_in_the_critical_and_recent_alerts_and_a_success_adds_none()
     {
         // A file in the way of the destination folder fails the run; attempt 3 is the last of the default three.
         var dir = Directory.CreateTempSubdirectory("vt-alert-").FullName;
@@ -145,9 +145,17 @@ public sealed class ReportsTests : IDisposable
                 Source = new EndpointSpec { Kind = "file", ProviderId = "files", Config = { ["paths"] = "[{\"Path\":\"" + dir + "\"}]" } } });
             File.WriteAllText(Path.Combine(dir, "blocked"), "");
             w.SetDestination(job, new EndpointSpec { ProviderId = "local", Config = { ["path"] = Path.Combine(dir, "blocked") } }, "destination");
-            RunSpool.Enqueue(_db, job, "high", "manual");
-            typeof(ScheduleAgent).GetMethod("DrainOne", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(new ScheduleAgent(), new object[] { RunSpool.ClaimNext(_db)!.Value.id, job, 3 });
+            void Drain()
+            {
+                RunSpool.Enqueue(_db, job, "high", "manual");
+                typeof(ScheduleAgent).GetMethod("DrainOne", BindingFlags.NonPublic | BindingFlags.Instance)!
+                    .Invoke(new ScheduleAgent(), new object[] { RunSpool.ClaimNext(_db)!.Value.id, job, 3 });
+            }
+            Drain();
+            File.Delete(Path.Combine(dir, "blocked"));
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "a");
+            Drain();   // this run succeeds and adds no alert
+            Assert.Equal("success", new SqliteExecutionRecorder(_db).GetLatestExecution(job)!.Status);
 
             var store = new ReportsStore();
             var k = store.GetDashboard(_from, _to);

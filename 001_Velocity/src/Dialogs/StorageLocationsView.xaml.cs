@@ -496,8 +496,7 @@ public partial class StorageLocationsView : DialogControl
     /// <summary>
     /// Checks the configured location with a short probe and shows the result on the spot:
     /// account registration and state for Weltalio Drive, folder access for Google Drive,
-    /// host and login for FTP. Local folders are only checked for a path. A saved location's remote check
-    /// is recorded as its health.
+    /// host and login for FTP. Local folders are only checked for a path.
     /// </summary>
     private async void OnTest(object sender, RoutedEventArgs e)
     {
@@ -531,7 +530,6 @@ public partial class StorageLocationsView : DialogControl
             finally { TestButton.IsEnabled = true; }
             // The result is applied after the await, back on the UI thread.
             SetTest(weltalioResult.okS, weltalioResult.msgS);
-            if (_editingId > 0) _store.RecordHealth(_editingId, weltalioResult.okS);
             return;
         }
         if (KindBox.SelectedIndex == 1)
@@ -577,7 +575,6 @@ public partial class StorageLocationsView : DialogControl
             }); }
             finally { TestButton.IsEnabled = true; }
             SetTest(result.okD, result.msgD);
-            if (_editingId > 0) _store.RecordHealth(_editingId, result.okD);
             return;
         }
 
@@ -614,7 +611,6 @@ public partial class StorageLocationsView : DialogControl
         }); }
         finally { TestButton.IsEnabled = true; }
         SetTest(ftpResult.okF, ftpResult.msgF);
-        if (_editingId > 0) _store.RecordHealth(_editingId, ftpResult.okF);
     }
 
     private StorageLocation BuildFtpLocation(out string root)

@@ -89,7 +89,6 @@ public static class LicenseCache
                 File.WriteAllText(tmp, json);
                 File.Move(tmp, FilePath, overwrite: true);
             }
-            WriteRow(cached);
             return true;
         }
         catch
@@ -140,40 +139,6 @@ public static class LicenseCache
             {
                 if (File.Exists(FilePath)) File.Delete(FilePath);
             }
-        }
-        catch
-        {
-        }
-        WriteRow(null);
-    }
-
-    /// <summary>
-    /// Mirrors the stored licence into the workspace's license row (id 1) that the audit report reads;
-    /// null removes it. activated_at (UTC "yyyy-MM-dd HH:mm:ss") is kept while the key stays the same.
-    /// A missing workspace database is not created; errors are ignored.
-    /// </summary>
-    private static void WriteRow(CachedLicense? cached)
-    {
-        try
-        {
-            if (!File.Exists(VelocityPaths.WorkspaceDb)) return;
-            using var conn = VelocityDb.Open(VelocityPaths.WorkspaceDb);
-            using var cmd = conn.CreateCommand();
-            if (cached == null)
-                cmd.CommandText = "DELETE FROM license WHERE id = 1;";
-            else
-            {
-                cmd.CommandText = @"INSERT INTO license (id, license_key, status, activated_at, expires_at)
-VALUES (1, $key, $status, datetime('now'), $expires)
-ON CONFLICT(id) DO UPDATE SET status = $status, expires_at = $expires,
-    activated_at = CASE WHEN license_key IS $key THEN activated_at ELSE datetime('now') END, license_key = $key;";
-                cmd.Parameters.AddWithValue("$key", cached.LicenseKey);
-                cmd.Parameters.AddWithValue("$status", cached.Status);
-                cmd.Parameters.AddWithValue("$expires", cached.LicenseExpiry is { } e
-                    ? LicenseVerifier.AsUtc(e).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)
-                    : DBNull.Value);
-            }
-            cmd.ExecuteNonQuery();
         }
         catch
         {

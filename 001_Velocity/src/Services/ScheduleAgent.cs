@@ -151,11 +151,11 @@ public sealed class ScheduleAgent
         catch { }
     }
 
-    /// <summary>Dispatch a failure/recovery alert (C2) after the result is classified: the dashboard's alert row here,
-    /// the mail off the poll loop.</summary>
+    /// <summary>Dispatch a failure/recovery alert (C2) after the result is classified: the dashboard's alert row here
+    /// (a final failure only), the mail off the poll loop.</summary>
     private void FireAlert(long jobId, bool success, string? message)
     {
-        _runLog.Notify(success ? "success" : "failure", success ? "Run succeeded" : "Run failed", message, jobId);
+        if (!success) _runLog.Notify("failure", "Run failed", message, jobId);
         _ = Task.Run(() =>
         {
             try

@@ -27,8 +27,9 @@ public sealed class ScheduleService
     /// Jobs with a run time that fell due since the previous evaluation, up to and including
     /// <paramref name="localNow"/>. The evaluation point is kept in the settings, so each slot fires
     /// once, a new scheduler owner continues where the last one stopped, and a slot missed while no
-    /// agent ran fires once when one starts. The point never moves back, so a clock set back (daylight
-    /// saving's fall-back) fires no slot twice. The very first evaluation looks back to nothing earlier.
+    /// agent ran fires once when one starts. The point holds across a clock set back by up to an hour
+    /// (daylight saving's fall-back), so no slot fires twice; a larger correction evaluates from the
+    /// corrected time. The very first evaluation looks back to nothing earlier.
     /// </summary>
     public IEnumerable<long> DueJobs(DateTime localNow)
     {
@@ -57,7 +58,7 @@ public sealed class ScheduleService
                 }
             }
         }
-        try { SettingsStore.Set(_dbPath, LastCheckKey, (from > localNow ? from : localNow).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)); }
+        try { SettingsStore.Set(_dbPath, LastCheckKey, (from > localNow && from - localNow <= TimeSpan.FromHours(1) ? from : localNow).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)); }
         catch (Exception ex) { Note("schedule: could not store the evaluation time: " + ex.Message); }
         return due;
     }
