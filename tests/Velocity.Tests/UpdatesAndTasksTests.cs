@@ -94,23 +94,35 @@ public sealed class UpdatesAndTasksTests : IDisposable
     }
 
     [Fact]
-    public void Window_starts_and_gets_its_notice_when_the_state_file_cannot_be_replaced()
+    public void Window_shows_each_notice_once_and_rolls_back_to_the_kept_version()
     {
-        var state = UpdateState.StateFilePath;
-        var before = File.Exists(state) ? File.ReadAllText(state) : null;
+        var files = new[] { UpdateState.StateFilePath, UpdateState.KeptRecord };
+        var before = files.Select(f => File.Exists(f) ? File.ReadAllText(f) : null).ToArray();
         try
         {
+            // The service updated to this version and started, then the window starts.
             UpdateState.WritePending("update", "0.9", UpdateState.Current(), "Faster restores");
             UpdateState.WriteStarted("service");
-            Directory.CreateDirectory(state + ".tmp");   // the file can't be replaced (as the window can't replace the service's), even by root
             UpdateState.WriteStarted("ui");
             Assert.Equal("Faster restores", UpdateState.TakeWhatsNew()?.Text);
+            Assert.Null(UpdateState.TakeWhatsNew());
+
+            UpdateState.KeepCurrent(7);
+            Assert.Equal(new UpdateState.KeptVersion(UpdateState.Current(), 7), UpdateState.Kept());
+            // Roll back gets as far as starting the elevated hand-over: there is no Windows PowerShell here.
+            Assert.False(UpdateService.LaunchRollback(out var why));
+            Assert.StartsWith("Velocity could not start the roll-back:", why);
+            UpdateState.WriteStarted("ui");
+            Assert.Equal(("manual", UpdateState.Current()), (UpdateState.TakeRollbackNotice()?.Kind, UpdateState.LeftVersion()));
+            Assert.Null(UpdateState.TakeRollbackNotice());
         }
         finally
         {
-            Directory.Delete(state + ".tmp");
-            if (before is null) File.Delete(state);
-            else File.WriteAllText(state, before);
+            Directory.Delete(UpdateState.KeptDir, true);
+            File.Delete(Path.Combine(ReleaseTrust.StagingRoot(), "handover.ps1"));
+            for (int i = 0; i < files.Length; i++)
+                if (before[i] is null) File.Delete(files[i]);
+                else File.WriteAllText(files[i], before[i]);
         }
     }
 

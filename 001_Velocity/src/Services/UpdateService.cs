@@ -148,7 +148,7 @@ public static class UpdateService
     public static bool LaunchRollback(out string why)
     {
         var kept = UpdateState.Kept();
-        if (kept is null || !Directory.Exists(UpdateState.KeptDir))
+        if (kept is null)
         {
             why = "There is no earlier version of Velocity kept on this computer.";
             return false;
@@ -332,7 +332,7 @@ public static class UpdateService
           if ($Exe) { Start-Process -FilePath $Exe }
         }
         function Restore {
-          robocopy $KeptDir $InstallDir /MIR /XF kept.json /R:2 /W:2 /NP /NFL /NDL | Out-Null
+          robocopy $KeptDir $InstallDir /MIR /R:2 /W:2 /NP /NFL /NDL | Out-Null
           Note "put back the kept version (robocopy $LASTEXITCODE)"
         }
         function Started { try { (Get-Content -LiteralPath $StateFile -Raw | ConvertFrom-Json).Started.Version -eq $To } catch { $false } }

@@ -4,11 +4,12 @@ using Velocity.Licensing;
 namespace Velocity.Services;
 
 /// <summary>
-/// What the updater remembers between versions, in update-state.json under the data root: the
-/// change handed over to the installer (update or roll-back), the version each process last
-/// started as, the release notes of each installed version, and the one-time notices the window
-/// shows after an update ("what's new") or a roll-back. The copy of the previous version kept
-/// for a roll-back lives in <see cref="KeptDir"/> with a kept.json beside its files.
+/// What the updater remembers between versions, in update-state.json in the workspace (which the
+/// window and the service both write): the change handed over to the installer (update or
+/// roll-back), the version each process last started as, the release notes of each installed
+/// version, and the one-time notices the window shows after an update ("what's new") or a
+/// roll-back. The copy of the previous version kept for a roll-back lives in <see cref="KeptDir"/>;
+/// its record (version and schema) is <see cref="KeptRecord"/>, in the workspace where a window can read it.
 /// </summary>
 public static class UpdateState
 {
@@ -30,10 +31,11 @@ public static class UpdateState
     }
 
     private static readonly object Gate = new();
-    public static string StateFilePath => Path.Combine(VelocityPaths.Root, "update-state.json");
+    public static string StateFilePath => Path.Combine(VelocityPaths.Workspace, "update-state.json");
     public static string KeptDir => Path.Combine(VelocityPaths.Root, "Update", "Kept");
+    public static string KeptRecord => Path.Combine(VelocityPaths.Workspace, "kept.json");
     /// <summary>Written by the installer hand-over when it had to put the kept version back.</summary>
-    public static string AutoRollbackMarker => Path.Combine(VelocityPaths.Root, "update-rolled-back");
+    public static string AutoRollbackMarker => Path.Combine(VelocityPaths.Workspace, "update-rolled-back");
 
     /// <summary>The version of the running build.</summary>
     public static string Current() => AppSettings.ClientVersion;
@@ -45,7 +47,7 @@ public static class UpdateState
 
     public static KeptVersion? Kept()
     {
-        try { return JsonSerializer.Deserialize<KeptVersion>(File.ReadAllText(Path.Combine(KeptDir, "kept.json"))); }
+        try { return JsonSerializer.Deserialize<KeptVersion>(File.ReadAllText(KeptRecord)); }
         catch { return null; }
     }
 
@@ -93,7 +95,7 @@ public static class UpdateState
                 try { File.Delete(AutoRollbackMarker); } catch { }
             }
             s.Started = new StartedAs(cur, processKind, DateTime.UtcNow);
-            // A window without administrator rights may not replace the service's file: it starts all the same.
+            // A start that can't be recorded (logged) goes on all the same.
             try { Save(s); } catch (Exception ex) { UpdateService.Log($"{processKind}: start not recorded: {ex.Message}"); }
         }
     }
@@ -108,18 +110,20 @@ public static class UpdateState
         }
     }
 
-    /// <summary>Copies the running build's folder to <see cref="KeptDir"/>, replacing the copy kept before.</summary>
+    /// <summary>Copies the running build's folder to <see cref="KeptDir"/>, replacing the copy kept before and its record.</summary>
     internal static void KeepCurrent(int schema)
     {
         var src = AppContext.BaseDirectory;
         if (Directory.Exists(KeptDir)) Directory.Delete(KeptDir, recursive: true);
+        Directory.CreateDirectory(KeptDir);   // refused without the rights: the copy kept before stays, with its record
+        File.Delete(KeptRecord);
         foreach (var file in Directory.EnumerateFiles(src, "*", SearchOption.AllDirectories))
         {
             var to = Path.Combine(KeptDir, Path.GetRelativePath(src, file));
             Directory.CreateDirectory(Path.GetDirectoryName(to)!);
             File.Copy(file, to);
         }
-        File.WriteAllText(Path.Combine(KeptDir, "kept.json"), JsonSerializer.Serialize(new KeptVersion(Current(), schema)));
+        File.WriteAllText(KeptRecord, JsonSerializer.Serialize(new KeptVersion(Current(), schema)));
     }
 
     private static T? Take<T>(Func<StateFile, T?> get, Action<StateFile> clear) where T : class
@@ -128,7 +132,6 @@ public static class UpdateState
         {
             var s = Load();
             var v = get(s);
-            // Shown even when it can't be cleared (a window without administrator rights): then again at the next start.
             if (v is not null) { clear(s); try { Save(s); } catch { } }
             return v;
         }
@@ -142,7 +145,7 @@ public static class UpdateState
 
     private static void Save(StateFile s)
     {
-        Directory.CreateDirectory(VelocityPaths.Root);
+        Directory.CreateDirectory(VelocityPaths.Workspace);
         var tmp = StateFilePath + ".tmp";
         File.WriteAllText(tmp, JsonSerializer.Serialize(s, new JsonSerializerOptions { WriteIndented = true }));
         File.Move(tmp, StateFilePath, overwrite: true);
