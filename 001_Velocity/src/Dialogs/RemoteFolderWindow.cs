@@ -14,6 +14,9 @@ namespace Velocity.Dialogs
         private readonly StorageLocation _loc;
         private readonly string _secret;
         private IStorageProvider? _provider;
+        private readonly object _providerLock = new object();
+        private bool _closed;
+        private bool _listing;
         private string _current = "/";
         private bool _homeResolved;
 
@@ -127,7 +130,12 @@ namespace Velocity.Dialogs
             try
             {
                 // The provider is created lazily on the worker thread and reused by every later
-                // navigation. OnClosed disposes it.
+                // navigation. OnClosed disposes it, or this listing does if the dialog closed meanwhile.
+                lock (_providerLock)
+                {
+                    if (_closed) throw new ObjectDisposedException(nameof(RemoteFolderWindow));
+                    _listing = true;
+                }
                 _provider ??= StorageProviderFactory.Create(_loc, _secret);
                 string target = string.IsNullOrWhiteSpace(path) ? "/" : path;
 
@@ -193,6 +201,18 @@ namespace Velocity.Dialogs
                 // Only the first line of the error is shown, cut to fit the status line. Resolved
                 // and Items are not read by Navigate on failure.
                 return new ListResult { Ok = false, Message = "✗ " + First(ex.Message), Items = new System.Collections.Generic.List<RemoteFolderEntry>(), Resolved = path };
+            }
+            finally
+            {
+                lock (_providerLock)
+                {
+                    _listing = false;
+                    if (_closed)
+                    {
+                        try { _provider?.Dispose(); } catch { }
+                        _provider = null;
+                    }
+                }
             }
         }
 
@@ -270,8 +290,15 @@ namespace Velocity.Dialogs
             base.OnClosed(e);
             // Dispose errors are swallowed so closing the dialog never throws. Clearing the field
             // stops any later use of the disposed provider.
-            try { _provider?.Dispose(); } catch { }
-            _provider = null;
+            lock (_providerLock)
+            {
+                _closed = true;
+                if (!_listing)
+                {
+                    try { _provider?.Dispose(); } catch { }
+                    _provider = null;
+                }
+            }
         }
 
         private void SetBusy(bool busy, string? status)
