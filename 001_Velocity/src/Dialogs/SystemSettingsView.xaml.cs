@@ -949,9 +949,9 @@ namespace Velocity.Dialogs
                 return;
 
             AppLock.Clear();
-            _appPasswordChanged = false;   // don't let a later Save() re-set a cleared lock
             PwAppPassword.Clear();
             PwAppPasswordConfirm.Clear();
+            _appPasswordChanged = false;   // don't let a later Save() re-set a cleared lock
             PwAppPassword.ToolTip        = null;
             PwAppPasswordConfirm.ToolTip = null;
 
