@@ -4,6 +4,7 @@ using System.Net;
 using System.Text;
 using Google;
 using Google.Apis.Drive.v3;
+using Google.Apis.Download;
 using Google.Apis.Upload;
 
 namespace Velocity.Engine;
@@ -104,7 +105,10 @@ public sealed class GoogleDriveStorageProvider : IStorageProvider, IDisposable
             // The whole file is downloaded to disk before any stream is returned, so a read never
             // holds a Drive connection open. The using disposes the write handle before the reopen
             // below.
-            _svc.Files.Get(file.Id).Download(fs);
+            var progress = _svc.Files.Get(file.Id).DownloadWithStatus(fs);
+            // DownloadWithStatus reports failure through its result rather than by throwing.
+            if (progress.Status == DownloadStatus.Failed)
+                throw progress.Exception ?? new IOException("Google Drive download failed.");
         }
         catch
         {
