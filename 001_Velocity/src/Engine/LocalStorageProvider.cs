@@ -81,7 +81,13 @@ public sealed class LocalStorageProvider : IStorageProvider
     public IEnumerable<StorageEntry> List(string path, bool recursive)
     {
         if (!Directory.Exists(path)) yield break;
-        var opt = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+        var opt = new EnumerationOptions
+        {
+            RecurseSubdirectories = recursive,
+            IgnoreInaccessible = true,
+            AttributesToSkip = 0,
+            MatchType = MatchType.Win32
+        };
         IEnumerable<string> entries;
         try
         {
