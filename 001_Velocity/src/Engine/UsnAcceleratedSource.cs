@@ -193,7 +193,7 @@ namespace Velocity.Engine
                     len = fi.Length;
                     ticks = fi.LastWriteTimeUtc.Ticks;
                 }
-                catch { continue; }                             // locked / gone — let the next run deal with it
+                catch { return SeedFullWalk("a changed file could not be read", sig); }   // locked / gone — the full walk reports it
 
                 // This is an upsert: it counts as applied even when length and mtime are
                 // unchanged.
