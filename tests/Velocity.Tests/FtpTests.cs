@@ -49,8 +49,8 @@ public sealed class FtpTests : EngineTestBase
         Assert.True(full.Success && inc.Success, full.Message + inc.Message);
         var day = "/jobs/files/" + DateTime.Now.ToString("yyyy-MM-dd");
         Assert.Equal(day + "/files.7z.001", full.ArchivePath);
-        Assert.Equal(day + "/files.7z", inc.ArchivePath);
-        Assert.True(ftp.Exists(day + "/files.7z.003") && ftp.Exists(day + "/files.manifest.json"));
+        Assert.Equal(day + "/files (1).7z", inc.ArchivePath);
+        Assert.True(ftp.Exists(day + "/files.7z.003") && ftp.Exists(day + "/files (1).manifest.json"));
 
         var chain = SidecarChainResolver.Resolve(ftp, inc.ArchivePath);
         Assert.Equal(new[] { full.ArchivePath, inc.ArchivePath }, chain.ArchivePaths);

@@ -65,7 +65,8 @@ namespace Velocity.Engine
             int suffix = 1;
             // Existing archives are never overwritten. If "Nightly.7z" exists, the name tries
             // "Nightly (1).7z", then "Nightly (2).7z", and so on.
-            while (_provider.Exists(fullPath))
+            while (_provider.Exists(fullPath)
+                   || _provider.Exists(_provider.Combine(dateFolder, fileName + ChunkSplitter.SuffixFor(0))))
             {
                 fileName = $"{archiveBaseName} ({suffix++}).7z";
                 fullPath = _provider.Combine(dateFolder, fileName);
