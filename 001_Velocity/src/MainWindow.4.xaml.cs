@@ -374,7 +374,7 @@ public partial class MainWindow : Window
             Title = originalTitle;
             ShowError("Restore", ex);
         }
-        finally { SetRunEnabled(true); }
+        finally { _vm.SetRunning(jobId, false); SetRunEnabled(true); }
     }
 
     // ---------- Menu ----------
