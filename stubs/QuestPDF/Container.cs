@@ -54,8 +54,9 @@ public static class ContainerExtensions
     public static IContainer Width(this IContainer c, float value) => Of(c).Set(new WidthElement(value)).Inner;
     public static IContainer Height(this IContainer c, float value) => Of(c).Set(new HeightElement(value)).Inner;
 
-    /// <summary>Keeps the content on one page.</summary>
-    public static IContainer ShowEntire(this IContainer c) => Of(c).Set(new ShowEntireElement()).Inner;
+    /// <summary>Moves the content to the next page when it would split with less than minHeight left.</summary>
+    public static IContainer EnsureSpace(this IContainer c, float minHeight = 150)
+        => Of(c).Set(new EnsureSpaceElement(minHeight)).Inner;
 
     public static void PageBreak(this IContainer c) => Of(c).Set(new PageBreakElement());
 

@@ -1,5 +1,5 @@
 // Stands in for QuestPDF's layout elements that AuditPdfRenderer uses: padding, border, background,
-// alignment, fixed width and height, keep-together (ShowEntire), page break, image, column, row and table.
+// alignment, fixed width and height, room for a split (EnsureSpace), page break, image, column, row and table.
 using PdfSharpCore.Drawing;
 
 namespace QuestPDF.Drawing;
@@ -98,15 +98,14 @@ internal sealed class HeightElement(double value) : Wrapper
     }
 }
 
-/// <summary>Keeps its content on one page: it moves whole to the next page unless the page is empty.</summary>
-internal sealed class ShowEntireElement : Wrapper
+/// <summary>Lets its content split across pages, but moves it to the next page when less than minHeight is left
+/// for the part that would stand on this one.</summary>
+internal sealed class EnsureSpaceElement(double minHeight) : Wrapper
 {
     public override Fragment? Layout(LayoutContext ctx, double width, double height, object? state, bool force)
     {
-        var f = Inner.Layout(ctx, width, height, state, force: false);
-        if (f is not null && f.Next is null) return f;
-        // Taller than a page: an empty page takes as much as fits and the rest follows.
-        return force ? Inner.Layout(ctx, width, height, state, force: true) : null;
+        var f = Inner.Layout(ctx, width, height, state, force);
+        return f is not null && f.Next is not null && height < minHeight && !force ? null : f;
     }
 }
 

@@ -734,8 +734,8 @@ public static class AuditPdfRenderer
             // Copies the counter so each entry's lambda keeps its own number, whenever the lambda
             // runs.
             int index = n;
-            // ShowEntire moves an entry to the next page rather than splitting it across two.
-            col.Item().PaddingBottom(9).ShowEntire().Column(x =>
+            // EnsureSpace moves an entry to the next page when little room is left, and lets a tall entry split across pages.
+            col.Item().PaddingBottom(9).EnsureSpace().Column(x =>
             {
                 x.Item().Background(HeadFill).Border(1).BorderColor(Line).Padding(6).Row(row =>
                 {
