@@ -219,6 +219,10 @@ public sealed class ReportsTests : IDisposable
     {
         var ist = DateTime.UtcNow + AuditReport.IstOffset;
         AuditReportFilter Filter(AuditReportType type) => new() { ReportType = type, FromLocal = ist.Date.AddDays(-1), ToLocal = ist.Date };
+        // The public-IP lookup is turned off, so building a report asks no address service.
+        var ipService = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        ipService.Start();
+        SettingsStore.Set(_db, RunContextProbe.KeyIpEndpoint, "http://127.0.0.1:" + ((System.Net.IPEndPoint)ipService.LocalEndpoint).Port + "/");
 
         foreach (var type in new[] { AuditReportType.Summary, AuditReportType.Detailed })
         {
@@ -229,6 +233,8 @@ public sealed class ReportsTests : IDisposable
             Assert.Contains("BetaFiles", text);
             Assert.Contains(AuditPdfRenderer.ComputeContentDigest(report), text);
         }
+        Assert.False(ipService.Pending());
+        ipService.Stop();
 
         var only = Filter(AuditReportType.Detailed);
         only.JobKeys.Add(AuditReportFilter.JobKey(_alpha, "Alpha Files"));

@@ -331,6 +331,7 @@ public partial class AuditReportWindow : Window
     /// location, shown as a hint in the dialog.</summary>
     private async Task DetectAsync()
     {
+        if (!SettingsStore.GetBool(_dbPath, RunContextProbe.KeyGeoLookup, true)) return;
         try
         {
             CoordHint.Text = "detecting network address and location…";

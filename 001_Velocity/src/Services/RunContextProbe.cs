@@ -116,7 +116,7 @@ public static class RunContextProbe
             // A snapshot taken under the lock; a background refresh can change the values right
             // after.
             lock (_gate) { needIp = string.IsNullOrWhiteSpace(_publicIp); needCoord = _siteLat == null || _siteLon == null; }
-            if (needIp || needCoord)
+            if ((needIp || needCoord) && SettingsStore.GetBool(db, KeyGeoLookup, true))
             {
                 var detect = DetectLocationAsync(db);
                 // Wait returns false on timeout without cancelling. The task keeps running and can
