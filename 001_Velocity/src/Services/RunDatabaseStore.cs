@@ -157,7 +157,7 @@ ON CONFLICT(spool_id, db_name) DO NOTHING;";
         cmd.CommandText = @"UPDATE run_databases SET status='success', execution_id=$e, archive_name=$an, size_bytes=$sz,
             message=NULL, finished_at=datetime('now') WHERE spool_id=$s AND db_name=$d;";
         cmd.Parameters.AddWithValue("$e", executionId);
-        cmd.Parameters.AddWithValue("$an", archiveName);
+        cmd.Parameters.AddWithValue("$an", (object?)archiveName ?? DBNull.Value);
         cmd.Parameters.AddWithValue("$sz", sizeBytes);
         cmd.Parameters.AddWithValue("$s", spoolId);
         cmd.Parameters.AddWithValue("$d", db);
