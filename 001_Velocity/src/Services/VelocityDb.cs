@@ -150,6 +150,7 @@ public static class VelocityDb
         }
         catch
         {
+            try { if (!File.Exists(db) && File.Exists(bak)) File.Move(bak, db); } catch { }
             try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
             try { if (File.Exists(tmp + "-wal")) File.Delete(tmp + "-wal"); } catch { }
             try { if (File.Exists(tmp + "-shm")) File.Delete(tmp + "-shm"); } catch { }
