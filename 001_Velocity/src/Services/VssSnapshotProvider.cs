@@ -59,6 +59,9 @@ public sealed class VssSnapshotProvider : ISnapshotProvider
 
         IVssBackupComponents? vss = null;
         var setId = Guid.Empty;
+        var gate = new object();
+        var running = false;
+        var abandoned = false;
         var snapByVolume = new Dictionary<string, Guid>(StringComparer.OrdinalIgnoreCase);
 
         try
@@ -71,18 +74,39 @@ public sealed class VssSnapshotProvider : ISnapshotProvider
             // a timeout so a wedged provider can't block a job forever.
             RunWithTimeout(() =>
             {
-                vss.InitializeForBackup(null);
+                lock (gate)
+                {
+                    if (abandoned) return;
+                    running = true;
+                }
+                try
+                {
+                    vss.InitializeForBackup(null);
 
-                vss.GatherWriterMetadata();
-                vss.SetContext(VssSnapshotContext.Backup);
-                vss.SetBackupState(false, false, VssBackupType.Full, false);
+                    vss.GatherWriterMetadata();
+                    vss.SetContext(VssSnapshotContext.Backup);
+                    vss.SetBackupState(false, false, VssBackupType.Full, false);
 
-                setId = vss.StartSnapshotSet();
-                foreach (var v in volumes)
-                    snapByVolume[v] = vss.AddToSnapshotSet(v, Guid.Empty);
+                    setId = vss.StartSnapshotSet();
+                    foreach (var v in volumes)
+                        snapByVolume[v] = vss.AddToSnapshotSet(v, Guid.Empty);
 
-                vss.PrepareForBackup();
-                vss.DoSnapshotSet();
+                    vss.PrepareForBackup();
+                    vss.DoSnapshotSet();
+                }
+                finally
+                {
+                    lock (gate)
+                    {
+                        running = false;
+                        // The caller gave up waiting; release what this transaction created.
+                        if (abandoned)
+                        {
+                            try { if (setId != Guid.Empty) vss.DeleteSnapshotSet(setId, true); } catch { }
+                            try { vss.Dispose(); } catch { }
+                        }
+                    }
+                }
             }, _createTimeoutSeconds, ct);
 
             // Resolve each volume root to its shadow device path,
@@ -112,7 +136,15 @@ public sealed class VssSnapshotProvider : ISnapshotProvider
                       0, _jobId);
             Degraded = true;
             Problem = ex.Message;
-            try { vss?.Dispose(); } catch { }
+            bool stillRunning;
+            lock (gate)
+            {
+                abandoned = true;
+                stillRunning = running;
+            }
+            // A transaction still running off-thread releases the components itself when it ends.
+            if (!stillRunning)
+                try { vss?.Dispose(); } catch { }
             return new PassThroughSession();
         }
     }
