@@ -117,7 +117,7 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
                         // noted even for sets whose detail is already cached, but only for sets on
                         // the pages read.
                         if (set.ExpireRequested) Released.Add(set.SetId);
-                        if (SetCache.ContainsKey(set.SetId))
+                        if (SetCache.TryGetValue(set.SetId, out var known) && known.State != 1)
                         {
                             reachedKnown = true;
                             continue;
@@ -163,9 +163,9 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
                 if (set.HasManifest)
                 {
                     var sidecar = ChangeExt(key, ".manifest.json");
-                    // A sidecar entry never replaces an entry already present. A data file of a
-                    // later set with the same name does replace it.
-                    if (!files.ContainsKey(sidecar))
+                    // A sidecar entry replaces only an older sidecar entry, never a data file. A
+                    // data file of a later set with the same name does replace it.
+                    if (!files.TryGetValue(sidecar, out var existing) || existing.Sidecar)
                         files[sidecar] = new FileRef { Key = sidecar, SetId = set.SetId, Sidecar = true, Modified = when };
                 }
             }
