@@ -263,7 +263,8 @@ public static class WindowsServiceManager
             UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
         };
         using var p = Process.Start(psi)!;
-        string output = (p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd()).Trim();
+        var errTask = p.StandardError.ReadToEndAsync();
+        string output = (p.StandardOutput.ReadToEnd() + errTask.Result).Trim();
         p.WaitForExit();
         return p.ExitCode == 0 ? (true, okMessage) : (false, output.Length > 0 ? output : "The script reported an error.");
     }
