@@ -30,6 +30,7 @@ public class SourceEntry : ObservableObject
             OnPropertyChanged(nameof(Excludes));
             OnPropertyChanged(nameof(ExcludeSummary));
             OnPropertyChanged(nameof(HasExcludes));
+            OnPropertyChanged(nameof(ExcludeTooltip));
         }
     }
 
