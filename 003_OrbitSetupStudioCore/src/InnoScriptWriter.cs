@@ -428,6 +428,7 @@ public static class InnoScriptWriter
     {
         // A bad value falls back to 8.0 rather than failing the build.
         var candidate = (required ?? "8.0").TrimEnd('.');
+        if (int.TryParse(candidate, out var major) && major >= 0) return new Version(major, 0);
         return Version.TryParse(candidate, out var v) ? v : new Version(8, 0);
     }
 

@@ -267,5 +267,6 @@ public class OrbitSetupStudioTests : IDisposable
         Assert.Contains("ExtractTemporaryFile('dotnet-runtime.exe');", iss);
         Assert.DoesNotContain("DownloadPage.Add(", iss);
         Assert.Contains("if MajorFound = 9 then", iss);
+        Assert.Contains("if MajorFound = 10 then", InnoScriptWriter.Build(new SetupConfiguration { RequiredNetVersion = "10" }, "a", "b", "c", "d"));
     }
 }
