@@ -104,7 +104,7 @@ public static class RunContextProbe
         catch { }
     }
 
-    /// <summary>síncron amb timeout curt. estampa lat/lon M1 si calen.</summary>
+    /// <summary>síncron amb timeout curt. estampa lat/lon si calen.</summary>
     public static RunContext EnsureNetworkNow(string? dbPath = null, TimeSpan? timeout = null)
     {
         var db = dbPath ?? VelocityPaths.WorkspaceDb;
@@ -138,7 +138,7 @@ public static class RunContextProbe
         return Current(db);
     }
 
-    /// <summary>estampa lat/lon M1 si apareixen després del primer snapshot. skip si usuari va fer manual.
+    /// <summary>estampa lat/lon si apareixen després del primer snapshot. skip si usuari va fer manual.
     /// invalida caché perquè Current i SiteInfo vegin els valors sense esperar el TTL.</summary>
     public static void PersistDetectedCoordinates(string dbPath, double lat, double lon)
     {

@@ -79,7 +79,7 @@ public sealed class ScheduleAgent
         try { _timer?.Stop(); _timer?.Dispose(); } catch { }
     }
 
-    // One-time backfill of historical runs/restores into the Compliance Index (C12).
+    // One-time backfill of historical runs/restores into the Compliance Index.
     // Gated by a setting so it does not re-scan the run history on every tick.
     private void MaybeBackfillComplianceLog()
     {
@@ -90,7 +90,7 @@ public sealed class ScheduleAgent
         SettingsStore.SetBool(_dbPath, "compliance.backfilled", true);
     }
 
-    // Retention for audit evidence (C11) is a setting ("compliance.retention_days", default 365);
+    // Retention for audit evidence is a setting ("compliance.retention_days", default 365);
     // the prune is throttled to run at most once per 6 hours.
     private void MaybePruneComplianceLog()
     {
@@ -151,7 +151,7 @@ public sealed class ScheduleAgent
         catch { }
     }
 
-    /// <summary>Dispatch a failure/recovery alert (C2) after the result is classified: the dashboard's alert row here
+    /// <summary>Dispatch a failure/recovery alert after the result is classified: the dashboard's alert row here
     /// (a final failure only), the mail off the poll loop.</summary>
     private void FireAlert(long jobId, bool success, string? message)
     {
@@ -224,7 +224,7 @@ public sealed class ScheduleAgent
 
             MaybeBackfillComplianceLog();
             MaybePruneComplianceLog();
-            // Prime the run-context probe so the Dashboard overview opens quickly (C1).
+            // Prime the run-context probe so the Dashboard overview opens quickly.
             try { Velocity.Services.RunContextProbe.Prime(_dbPath); } catch { }
             MaybeRevalidateLicense();
         }
@@ -431,7 +431,7 @@ public sealed class ScheduleAgent
             finally { KeepAwake.End(); try { poll.Stop(); } catch { } }
         }
 
-        // Retry classification (C1): disabled jobs and non-transient failures stop immediately; transient
+        // Retry classification: disabled jobs and non-transient failures stop immediately; transient
         // ones back off exponentially. DelayBefore(attempt +1) is the wait before attempt number attempt + 1.
         var policy = RetryPolicyStore.Resolve(_dbPath, jobId);
         // MaxAttempts of 0 or less still allows one attempt. With a cap of 1, attempt 1 is final.
