@@ -363,9 +363,9 @@ public sealed class ScheduleAgent
         {
             // includeMissing=true only on the ownership handoff; same-owner ticks pass false so they do not reclaim another worker's live run.
             var reclaimed = RunSpool.ReclaimOrphansDetailed(_dbPath, staleSeconds: 20, includeMissing: includeMissing);
-            foreach (var (jid, acted) in reclaimed)
+            foreach (var (jid, retried) in reclaimed)
                 _runLog.Warn("reclaim",
-                    acted ? "Recovered a run stranded by a stopped agent/service; marked interrupted and queued to run again in 3 minutes."
+                    retried ? "Recovered a run stranded by a stopped agent/service; marked interrupted and queued to run again in 3 minutes."
                           : "Recovered a run stranded by a stopped agent/service; marked interrupted (not re-run: stop was requested or no attempts left).",
                     jobId: jid);
             // Job 4 requeued and job 7 not requeued read "[4+requeued,7]".

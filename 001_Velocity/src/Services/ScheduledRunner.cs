@@ -227,7 +227,7 @@ public sealed class ScheduledRunner
         Health.VssIssueStore.Clear(jobId);
       }
       // A successful run whose partial state only comes from the VSS issue is reported as partial.
-      bool toastPartial = vssIssue && outcome.Success && outcome.Partial && !wasCancelled;
+      bool retryVss = vssIssue && outcome.Success && outcome.Partial && !wasCancelled;
 
       // Weltalio Drive only: log this run (size + duration) for admin reporting. No-op for
       // other destinations.
@@ -238,7 +238,7 @@ public sealed class ScheduledRunner
 
       // RunResult arguments: success, execution id, message, cancelled, fatal, and RetryVss: a
       // success left partial by the VSS issue (locked files skipped), which the agent retries once.
-      return new RunResult(outcome.Success, executionId, wasCancelled ? "Cancelled by user" : outcome.Message ?? "", wasCancelled, false, RetryVss: toastPartial);
+      return new RunResult(outcome.Success, executionId, wasCancelled ? "Cancelled by user" : outcome.Message ?? "", wasCancelled, false, RetryVss: retryVss);
     }
     catch (OperationCanceledException)
     {
@@ -499,14 +499,14 @@ public sealed class ScheduledRunner
       // Lineage: every bundle carries the id of the full backup it was taken against
       // (parent) and the id of the backup set it belongs to (chain). Without a base full a
       // new chain id is minted for this backup set.
-      long? parentSetId; string? latestChainOuter;
+      long? parentSetId; string? latestChainId;
       // This is evaluated after promotion, so a promoted run has no parent and mints a new chain
       // id. Only delta types inherit the latest full set's chain.
       if (dbBackupType == "differential" || dbBackupType == "log" || dbBackupType == "incremental")
-      { (parentSetId, latestChainOuter) = recorder.GetLatestFullSet(jobId); }
-      else { parentSetId = null; latestChainOuter = null; }
+      { (parentSetId, latestChainId) = recorder.GetLatestFullSet(jobId); }
+      else { parentSetId = null; latestChainId = null; }
       // The "n" format gives 32 hex digits with no dashes. A full run always starts a fresh chain.
-      string chainId = latestChainOuter ?? Guid.NewGuid().ToString("n");
+      string chainId = latestChainId ?? Guid.NewGuid().ToString("n");
 
       // Run-scoped providers are told about the run once, before the first upload.
       if (provider is IRunScopedProvider runScoped)
@@ -540,15 +540,15 @@ public sealed class ScheduledRunner
       // Disk-space preflight: the .bak is staged locally before packing, so a thin staging
       // volume must fail the run cleanly rather than truncate a dump mid-write. A hard floor
       // of 100 MB, and a warning when less than about three times this job's last archive is free.
-      string disk = SqlStagingRoot();
+      string stagingRoot = SqlStagingRoot();
       // 100 MB = 104,857,600 bytes.
       const long minFreeBytes = 100L * 1024 * 1024;
-      long free = FreeBytes(disk);
+      long free = FreeBytes(stagingRoot);
       // A free value of -1 (UNC or unknown volume) skips both space checks.
       if (free >= 0 && free < minFreeBytes)
       {
-        string space = $"Not enough disk space to stage the backup: {free / 1048576.0:0} MB free on {Path.GetPathRoot(disk)} " +
-          $"({disk}). Free up space or choose a staging folder on a larger drive in Settings.";
+        string space = $"Not enough disk space to stage the backup: {free / 1048576.0:0} MB free on {Path.GetPathRoot(stagingRoot)} " +
+          $"({stagingRoot}). Free up space or choose a staging folder on a larger drive in Settings.";
         runLog.Error("db", space, executionId, jobId);
         // BeginExecution has already run, so the row must be closed as failed here.
         recorder.FailExecution(executionId, "failed", space);
@@ -558,7 +558,7 @@ public sealed class ScheduledRunner
       // Example: a last archive of 2 GB warns below 6 GB free. This is only a warning; the run
       // continues.
       if (free >= 0 && lastArchive > 0 && free < lastArchive * 3)
-        runLog.Warn("db", $"Low disk space for staging: {free / 1.073741824e9:0.0} GB free on {Path.GetPathRoot(disk)}; " +
+        runLog.Warn("db", $"Low disk space for staging: {free / 1.073741824e9:0.0} GB free on {Path.GetPathRoot(stagingRoot)}; " +
           $"this job's last archive was {lastArchive / 1.073741824e9:0.0} GB and staging needs about three times that.", executionId, jobId);
 
       var manifestBundles = new List<object>();
@@ -578,7 +578,7 @@ public sealed class ScheduledRunner
         try
         {
           // 1) BACKUP DATABASE -> this database's .bak in its own local staging dir.
-          liveStaging = Path.Combine(disk, $"db_{jobId}_{SafeName(db)}_{ts}");
+          liveStaging = Path.Combine(stagingRoot, $"db_{jobId}_{SafeName(db)}_{ts}");
           Directory.CreateDirectory(liveStaging);
           // The folder is registered before anything is written, so the run-level finally can
           // delete it even if the per-database cleanup fails.
@@ -620,7 +620,7 @@ public sealed class ScheduledRunner
           var memberNames = new List<string> { Path.GetFileName(produced.LocalPath), "manifest.json" };
 
           // The bundle is created in the staging root, outside the folder being packed.
-          liveArchive = Path.Combine(disk, archiveName);
+          liveArchive = Path.Combine(stagingRoot, archiveName);
           createdBundles.Add(liveArchive);
           long dbBytes = produced.Size;
 
@@ -654,7 +654,7 @@ public sealed class ScheduledRunner
 
           if (verifyAfter)
           {
-            using var ls = new LocalStorageProvider(Path.GetDirectoryName(liveArchive!) ?? disk);
+            using var ls = new LocalStorageProvider(Path.GetDirectoryName(liveArchive!) ?? stagingRoot);
             var vr = BackupVerifier.Verify(ls, liveArchive!, checksum, prog, ct, zipPwd);
             runLog.Info("verify", vr.Message, executionId, jobId);
             // A failed verification throws into the per-database catch, so that bundle is never
@@ -762,7 +762,7 @@ public sealed class ScheduledRunner
       // Example without a spool: 4 selected, 3 archived and 1 failed gives "3 of 4".
       var (dbDone, dbTotal) = spoolId > 0
         ? RunDatabaseStore.Tally(spoolId) : (archives.Count, databases.Count);
-      string dbFailMsg = allDone
+      string resultMessage = allDone
         ? $"{archives.Count} database(s) archived"
         : $"{dbDone} of {dbTotal} database(s) archived; failed: {string.Join("; ", failures)}";
       // CompleteRun runs before the execution is completed. Clearing activeRun stops the finally
@@ -780,7 +780,7 @@ public sealed class ScheduledRunner
         Archive = archives[0],
         Archives = archives,
         Partial = !allDone,
-        Message = dbFailMsg,
+        Message = resultMessage,
         BackupType = dbBackupType,
         ManifestJson = manifest,
         ParentSetId = parentSetId,
@@ -1147,13 +1147,13 @@ public sealed class ScheduledRunner
     {
       // Target: the restore endpoint MUST be a SQL Server; this path never falls through
       // to the file restore.
-      var (_, destCfg0) = ReadDestinationEndpoint(jobId);
+      var (_, destCfg) = ReadDestinationEndpoint(jobId);
       // No destination config means the run is skipped.
-      if (destCfg0 == null) { Note($"   restore job={jobId} SKIPPED (no target SQL Server set)"); return new RunResult(false, 0, "no target SQL Server set"); }
+      if (destCfg == null) { Note($"   restore job={jobId} SKIPPED (no target SQL Server set)"); return new RunResult(false, 0, "no target SQL Server set"); }
       // && binds tighter than ||. A targetKind, when present, must be "database". Only when
       // targetKind is absent does a non-blank "engine" key mark the target as a SQL Server.
-      bool targetIsSql = destCfg0.TryGetValue("targetKind", out var tk0) && string.Equals(tk0, "database", StringComparison.OrdinalIgnoreCase) ||
-                         (!destCfg0.ContainsKey("targetKind") && destCfg0.TryGetValue("engine", out var te0) && !string.IsNullOrWhiteSpace(te0));
+      bool targetIsSql = destCfg.TryGetValue("targetKind", out var targetKind) && string.Equals(targetKind, "database", StringComparison.OrdinalIgnoreCase) ||
+                         (!destCfg.ContainsKey("targetKind") && destCfg.TryGetValue("engine", out var engineName) && !string.IsNullOrWhiteSpace(engineName));
       if (!targetIsSql) { Note($"   restore job={jobId} SKIPPED (restore target is not a SQL Server)"); return new RunResult(false, 0, "This database restore job's target is not a SQL Server. Click “Restore to” on the job and choose a SQL Server target."); }
 
       // Source: a remote storage kind on the source endpoint names where the archives live.
@@ -1176,24 +1176,24 @@ public sealed class ScheduledRunner
       List<(string archivePath, string archiveName, List<string> databases)> archiveList;
       if (restoreFolder != null)
       {
-        var walkP = BundleInspector.ResolveSelection(restoreFolder, src, zipPwd, want, out var scan);
+        var matches = BundleInspector.ResolveSelection(restoreFolder, src, zipPwd, want, out var scan);
         // These failures return before any execution row exists.
         if (!scan.Ok) { var no = scan.Problem ?? "no backups were found in the restore folder"; Note($"   restore job={jobId} FAILED ({no})"); return new RunResult(false, 0, no); }
-        if (walkP.Count == 0) { var names = string.Join(", ", scan.Databases.ConvertAll(d => d.Database)); var sel = want != null ? string.Join(", ", want) : "(all)"; var no = $"None of the selected databases ({sel}) are in the restore folder (it holds: {names}). Re-pick the backup folder to choose from what is actually there."; Note($"   restore job={jobId} FAILED (selection matches nothing in the folder)"); return new RunResult(false, 0, no); }
+        if (matches.Count == 0) { var names = string.Join(", ", scan.Databases.ConvertAll(d => d.Database)); var sel = want != null ? string.Join(", ", want) : "(all)"; var no = $"None of the selected databases ({sel}) are in the restore folder (it holds: {names}). Re-pick the backup folder to choose from what is actually there."; Note($"   restore job={jobId} FAILED (selection matches nothing in the folder)"); return new RunResult(false, 0, no); }
 
         // Candidates are grouped by archive key, case-insensitively, so an archive holding several
         // selected databases is fetched once.
         var arc = new Dictionary<string, (string name, List<string> dbs)>(StringComparer.OrdinalIgnoreCase);
-        foreach (var c in walkP) { if (!arc.TryGetValue(c.ArchiveKey, out var e)) arc[c.ArchiveKey] = e = (c.ArchiveName, new List<string>()); e.dbs.Add(c.Database); }
+        foreach (var c in matches) { if (!arc.TryGetValue(c.ArchiveKey, out var e)) arc[c.ArchiveKey] = e = (c.ArchiveName, new List<string>()); e.dbs.Add(c.Database); }
         archiveList = new List<(string, string, List<string>)>();
         foreach (var kv in arc) archiveList.Add((kv.Key, kv.Value.name, kv.Value.dbs));
         if (want != null)
         {
           // A selected name missing from the folder is only noted. It is not counted as a failure.
-          foreach (var want2 in want)
+          foreach (var selectedName in want)
           {
-            if (!walkP.Exists(c => string.Equals(c.Database, want2, StringComparison.OrdinalIgnoreCase)))
-              Note($"   restore job={jobId} selected database '{want2}' is not in the folder; skipping");
+            if (!matches.Exists(c => string.Equals(c.Database, selectedName, StringComparison.OrdinalIgnoreCase)))
+              Note($"   restore job={jobId} selected database '{selectedName}' is not in the folder; skipping");
           }
         }
       }
@@ -1212,12 +1212,11 @@ public sealed class ScheduledRunner
       // Earlier returns leave no execution row.
       executionId = recorder.BeginRestore(jobId);
 
-      void DbMs(string stage, string title, int? pct) =>
+      void Milestone(string stage, string title, int? pct) =>
         recorder!.WriteMilestone(executionId, stage, title, pct, null);
 
-      // The port "1433" is a display default only. whereStr is the target label recorded with the
-      // run.
-      string whereStr = "SQL Server · " + (destCfg0.TryGetValue("host", out var dh0) ? dh0 : "") + ":" + (destCfg0.TryGetValue("port", out var dp0) ? dp0 : "1433");
+      // The port "1433" is a display default only. targetLabel is recorded with the run.
+      string targetLabel = "SQL Server · " + (destCfg.TryGetValue("host", out var host) ? host : "") + ":" + (destCfg.TryGetValue("port", out var port) ? port : "1433");
       // One timestamp per run: staging folder name and the rename suffix for taken names.
       var ts = DateTime.Now.ToString("yyyyMMdd_HHmmss");
       stageRoot = Path.Combine(SqlStagingRoot(), $"restore_{jobId}_{ts}");
@@ -1225,12 +1224,12 @@ public sealed class ScheduledRunner
 
       int restoreDbCount = 0;
       foreach (var e in archiveList) restoreDbCount += e.databases.Count;
-      Note($"   restore job={jobId} DB STARTED · {archiveList.Count} archive(s), {(restoreDbCount > 0 ? restoreDbCount + " database(s)" : "all databases")} -> {whereStr}");
+      Note($"   restore job={jobId} DB STARTED · {archiveList.Count} archive(s), {(restoreDbCount > 0 ? restoreDbCount + " database(s)" : "all databases")} -> {targetLabel}");
 
       // ---- milestone timeline: connect → resolve → fetch → extract → restore → done.
-      string matDetail = DescribeRestoreSource(srcCfg, restoreFolder);
-      DbMs("connect", "Connected to " + matDetail, 0);
-      DbMs("resolve", $"Found {archiveList.Count} archive(s), {(restoreDbCount > 0 ? restoreDbCount + " database(s)" : "all databases")} to restore", 5);
+      string sourceDetail = DescribeRestoreSource(srcCfg, restoreFolder);
+      Milestone("connect", "Connected to " + sourceDetail, 0);
+      Milestone("resolve", $"Found {archiveList.Count} archive(s), {(restoreDbCount > 0 ? restoreDbCount + " database(s)" : "all databases")} to restore", 5);
 
       var cargoItems = new System.Collections.Generic.List<string>();
       // Items is copied, so the store gets a snapshot, not the live list.
@@ -1246,7 +1245,7 @@ public sealed class ScheduledRunner
       int ai = 0;
       foreach (var a in archiveList)
       {
-        string backupApp = a.archivePath, archiveName = a.archiveName;
+        string archivePath = a.archivePath, archiveName = a.archiveName;
         var archiveDbs = a.databases;
         ct.ThrowIfCancellationRequested();
         ai++;
@@ -1263,8 +1262,8 @@ public sealed class ScheduledRunner
         // extension.
         var bundle = Path.Combine(stageDir, "bundle" + Path.GetExtension(archiveName));
         if (string.IsNullOrEmpty(Path.GetExtension(bundle))) bundle = Path.Combine(stageDir, "bundle" + archiver.Extension);
-        if (src != null) { using var bs = src.OpenRead(backupApp); using var bo = File.Create(bundle); bs.CopyTo(bo, 1048576); }
-        else File.Copy(backupApp, bundle, true);
+        if (src != null) { using var bs = src.OpenRead(archivePath); using var bo = File.Create(bundle); bs.CopyTo(bo, 1048576); }
+        else File.Copy(archivePath, bundle, true);
         long bundleBytes = 0; try { bundleBytes = new FileInfo(bundle).Length; } catch { }
         totalBytes += bundleBytes;
         runLog.Info("restore", $"Fetched {archiveName} ({bundleBytes:n0} bytes)", executionId, jobId);
@@ -1296,18 +1295,18 @@ public sealed class ScheduledRunner
         var resolved = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         try
         {
-          using var targetConn = new Microsoft.Data.SqlClient.SqlConnection(SqlServerProbe.Build(destCfg0!, null, "master"));
+          using var targetConn = new Microsoft.Data.SqlClient.SqlConnection(SqlServerProbe.Build(destCfg!, null, "master"));
           targetConn.Open();
           foreach (var m in members)
           {
-            string want2 = m.dbName;
+            string sourceName = m.dbName;
             using var ec = new Microsoft.Data.SqlClient.SqlCommand("SELECT DB_ID(@n);", targetConn);
-            ec.Parameters.AddWithValue("@n", want2);
+            ec.Parameters.AddWithValue("@n", sourceName);
             object? existing = ec.ExecuteScalar();
-            bool engaged = existing != null && existing != DBNull.Value;
+            bool nameTaken = existing != null && existing != DBNull.Value;
             // DB_ID returns NULL for a free name. A taken name gets the run's suffix, e.g. "Sales"
             // becomes "Sales_" plus ts, so a restore never writes over an existing database.
-            resolved[want2] = engaged ? want2 + "_" + ts : want2;
+            resolved[sourceName] = nameTaken ? sourceName + "_" + ts : sourceName;
           }
         }
         catch
@@ -1322,7 +1321,7 @@ public sealed class ScheduledRunner
           string member = m.nameInBundle, dbName = m.dbName;
           ct.ThrowIfCancellationRequested();
           string targetDb, titleName;
-          targetDb = resolved.TryGetValue(dbName, out var rn3) ? rn3 : dbName + "_" + ts;
+          targetDb = resolved.TryGetValue(dbName, out var resolvedName) ? resolvedName : dbName + "_" + ts;
           if (string.Equals(targetDb, dbName, StringComparison.OrdinalIgnoreCase)) titleName = "Restoring " + dbName;
           else titleName = "Restoring " + dbName + " as " + targetDb;
           int pctDb = (int)(100L * (ai - 1) / archiveList.Count);
@@ -1339,7 +1338,7 @@ public sealed class ScheduledRunner
             // Chains are resolved only in folder mode. Single-archive mode restores each member
             // directly.
             if (restoreFolder != null)
-              chain = BundleInspector.ResolveChain(restoreFolder, src, backupApp, archiveName, out chainProblem);
+              chain = BundleInspector.ResolveChain(restoreFolder, src, archivePath, archiveName, out chainProblem);
             if (restoreFolder != null && chain == null)
             {
               failures.Add(dbName + ": " + chainProblem);
@@ -1352,7 +1351,7 @@ public sealed class ScheduledRunner
             if (chain == null || chain.Count <= 1)
             {
               string memberPath = Path.Combine(extractDir, member);
-              engine.RestoreDatabase(destCfg0, targetDb, memberPath, false, runLog, jobId, ct);
+              engine.RestoreDatabase(destCfg, targetDb, memberPath, false, runLog, jobId, ct);
             }
             else
             {
@@ -1364,7 +1363,7 @@ public sealed class ScheduledRunner
                 string stageDir2;
                 // The part that is the current archive reuses its extracted folder. Every other
                 // part is fetched into its own unique folder.
-                if (string.Equals(cp.ArchiveKey, backupApp, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(cp.ArchiveKey, archivePath, StringComparison.OrdinalIgnoreCase))
                 { stageDir2 = extractDir; }
                 else
                 {
@@ -1388,7 +1387,7 @@ public sealed class ScheduledRunner
                 // Steps keep chain order, each paired with its part type.
                 steps.Add((partMember, cp.Type));
               }
-              engine.RestoreChain(destCfg0, targetDb, steps, runLog, jobId, ct);
+              engine.RestoreChain(destCfg, targetDb, steps, runLog, jobId, ct);
             }
             // restored holds target names; the cargo list holds source names.
             restored.Add(targetDb);
@@ -1433,9 +1432,9 @@ public sealed class ScheduledRunner
         FilesRestored = restored.Count,
         BytesRestored = (long)totalBytes,
         Elapsed = sw.Elapsed,
-        TargetFolder = whereStr
+        TargetFolder = targetLabel
       };
-      recorder.CompleteRestore(executionId, jobId, null, "", whereStr, outcome);
+      recorder.CompleteRestore(executionId, jobId, null, "", targetLabel, outcome);
       recorder.WriteMilestone(executionId, "done", allOk ? "Done" : $"Done · {restored.Count} restored, {failures.Count} failed", 100, null);
       FlushCargo(active: false);
 
@@ -1446,7 +1445,7 @@ public sealed class ScheduledRunner
         Note($"   restore job={jobId} DB PARTIAL ({restored.Count} restored, {failures.Count} failed)");
         return new RunResult(false, executionId, partialMsg, false, false, false);
       }
-      Note($"   restore job={jobId} OK ({restored.Count} database(s) -> {whereStr})");
+      Note($"   restore job={jobId} OK ({restored.Count} database(s) -> {targetLabel})");
       return new RunResult(true, executionId, "", false, false, false);
     }
     catch (OperationCanceledException)
@@ -1870,12 +1869,12 @@ public sealed class ScheduledRunner
         // On a transition, close out the stage that just ended with one durable milestone row.
         if (transitioned && lastStage.Length > 0)
         {
-          long bak = executionId();
+          long execId = executionId();
           // With no execution id yet, no durable rows are written, but stage timing still resets.
-          if (bak > 0)
+          if (execId > 0)
           {
-            recorder.WriteMilestone(bak, lastStage, lastStageTitle, lastStagePct, lastStageMsg);
-            PerfStore.StageDone(bak, jobId, lastStage, lastStageTitle,
+            recorder.WriteMilestone(execId, lastStage, lastStageTitle, lastStagePct, lastStageMsg);
+            PerfStore.StageDone(execId, jobId, lastStage, lastStageTitle,
               stageStartUtc, stageStartTick > 0 ? now - stageStartTick : 0, stageBytes);
           }
           stageStartTick = now;
@@ -1892,10 +1891,10 @@ public sealed class ScheduledRunner
         lastStageTitle = title; lastStagePct = pct; lastStageMsg = p.Message;
 
         // Performance feed: one sample per progress report.
-        long pbak = executionId();
-        if (pbak > 0)
+        long sampleExecId = executionId();
+        if (sampleExecId > 0)
         {
-          PerfStore.Sample(pbak, jobId, stage, title, transitioned || terminal);
+          PerfStore.Sample(sampleExecId, jobId, stage, title, transitioned || terminal);
         }
 
         // Writes are throttled to one every 400 ms. Transitions and terminal reports are always
@@ -1935,19 +1934,19 @@ public sealed class ScheduledRunner
         // Terminal stage: write its durable milestone (last values of this visit).
         if (terminal)
         {
-          long bak = executionId();
-          if (bak > 0)
+          long execId = executionId();
+          if (execId > 0)
           {
-            recorder.WriteMilestone(bak, stage, title, pct, p.Message);
+            recorder.WriteMilestone(execId, stage, title, pct, p.Message);
             // A terminal report that is also a transition already closed the previous stage above.
             // In that case the terminal stage gets only its milestone.
             if (!transitioned)
             {
-              PerfStore.StageDone(bak, jobId, stage, title,
+              PerfStore.StageDone(execId, jobId, stage, title,
                 stageStartUtc, stageStartTick > 0 ? now - stageStartTick : 0, stageBytes);
             }
             // Run complete: drop the performance mirror's run context.
-            PerfStore.Forget(bak);
+            PerfStore.Forget(execId);
           }
         }
 
