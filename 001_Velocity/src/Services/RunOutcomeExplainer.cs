@@ -59,7 +59,7 @@ public static class RunOutcomeExplainer
         status = (status ?? "").Trim().ToLowerInvariant();
         if (status is not ("partial" or "failed" or "interrupted")) return null;
         bool restore = string.Equals(kind, "restore", StringComparison.OrdinalIgnoreCase);
-        var x = new OutcomeExplanation();
+        var explanation = new OutcomeExplanation();
         int counted = 0;
         long jobId = 0;
         if (executionId > 0)
@@ -79,7 +79,7 @@ public static class RunOutcomeExplainer
                         var m = rx.Match(line);
                         if (!m.Success) continue;
                         string reason = m.Groups["r"].Success ? m.Groups["r"].Value.Trim() : "";
-                        x.Items.Add(new OutcomeExplanation.Item { Subject = m.Groups["s"].Value.Trim(), Cause = Classify(reason, fallback), Reason = reason });
+                        explanation.Items.Add(new OutcomeExplanation.Item { Subject = m.Groups["s"].Value.Trim(), Cause = Classify(reason, fallback), Reason = reason });
                         break;
                     }
                 }
@@ -91,22 +91,22 @@ public static class RunOutcomeExplainer
                 jobId = Convert.ToInt64(cmd.ExecuteScalar() ?? 0L);
             }
         }
-        x.TotalAffected = x.Items.Count + counted;
+        explanation.TotalAffected = explanation.Items.Count + counted;
 
         string noun = restore ? "restored" : "backed up";
-        x.Summary = status switch
+        explanation.Summary = status switch
         {
             "interrupted" => "The run stopped before it finished: the agent or service was stopped, or the machine shut down or restarted. It runs again while attempts remain.",
             // The engine's empty finish ("Nothing was backed up…") is told as it is: there is no "everything else".
-            "partial" when x.TotalAffected > 0 && !(message ?? "").StartsWith("Nothing was backed up", StringComparison.Ordinal) => $"{x.TotalAffected} item(s) could not be {noun}; everything else was {noun}.",
+            "partial" when explanation.TotalAffected > 0 && !(message ?? "").StartsWith("Nothing was backed up", StringComparison.Ordinal) => $"{explanation.TotalAffected} item(s) could not be {noun}; everything else was {noun}.",
             _ => (message ?? "").Trim(),
         };
 
-        foreach (var cause in x.Items.Select(i => i.Cause).Distinct())
-            if (Advise(cause) is { } a) x.Advice.Add(a);
+        foreach (var cause in explanation.Items.Select(i => i.Cause).Distinct())
+            if (Advise(cause) is { } a) explanation.Advice.Add(a);
         if (jobId > 0 && !restore && Health.VssIssueStore.List(conn.DataSource).Any(i => i.JobId == jobId))
-            x.Advice.Add("Volume Shadow Copy could not be used, so files open in other programs were skipped: see Help > System check and the Windows 'Volume Shadow Copy' service.");
-        return x;
+            explanation.Advice.Add("Volume Shadow Copy could not be used, so files open in other programs were skipped: see Help > System check and the Windows 'Volume Shadow Copy' service.");
+        return explanation;
     }
 
     public static string CauseLabel(OutcomeCause cause) => cause switch

@@ -753,8 +753,8 @@ VALUES ($job,$set,$pit,$status,datetime('now'),$msg);";
                             deletedNames.Add(provider.GetFileName(p));
                         }
                         // Drop the manifest stored beside the part.
-                        var logPath = provider.ChangeExtension(p, ".manifest.json");
-                        if (provider.Exists(logPath)) provider.Delete(logPath);
+                        var manifestPath = provider.ChangeExtension(p, ".manifest.json");
+                        if (provider.Exists(manifestPath)) provider.Delete(manifestPath);
                     }
                     else
                     {
@@ -1073,9 +1073,9 @@ VALUES ($job,$set,$pit,$status,datetime('now'),$msg);";
                 var connFolder = ReadString("archivePath", r) ?? ReadString("root", r) ?? ReadString("folder", r) ?? "";
                 var endpointFull = ((string.IsNullOrWhiteSpace(label) ? "" : label + " ") + dest +
                                     (string.IsNullOrWhiteSpace(connFolder) ? "" : " " + connFolder)).Trim();
-                var server = ReadString("user", r);
-                if (!string.IsNullOrWhiteSpace(server))
-                    endpointFull += " (account: " + server + ")";
+                var user = ReadString("user", r);
+                if (!string.IsNullOrWhiteSpace(user))
+                    endpointFull += " (account: " + user + ")";
                 parts.Add(endpointFull);
             }
             else                                                     // bucket / container / local folder
@@ -1151,11 +1151,11 @@ VALUES ($job,$set,$pit,$status,datetime('now'),$msg);";
     {
         try
         {
-            var (jobName, sourceName, sourceDetail, destName, dbDest, declaredType, dataKind) =
+            var (jobName, sourceName, sourceDetail, destName, destPrefix, declaredType, dataKind) =
                 GatherComplianceContext(conn, tx, jobId);
 
             // Keep the destination endpoint prefix so rows are self-describing in the log.
-            var dest = Combine(dbDest, destDetail);
+            var dest = Combine(destPrefix, destDetail);
             var resolvedType = ResolveComplianceBackupType(direction, backupType, declaredType);
 
             var ctx = SafeRunContext();   // host / ip / site / geo

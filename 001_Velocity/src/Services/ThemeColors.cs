@@ -186,12 +186,12 @@ public static class ThemeColors
         try { reduced = GraphicsCapability.ReducedEffects; } catch { reduced = false; }
         // The app-level entry is removed only in dark mode with full effects; light mode or
         // reduced effects make the glows Transparent.
-        bool suppress = dark && !reduced;
+        bool showDefaultGlows = dark && !reduced;
         foreach (var k in new[] { "GlowPurple", "GlowTeal", "GlowIndigo" })
         {
             try
             {
-                if (suppress) res.Remove(k);
+                if (showDefaultGlows) res.Remove(k);
                 else res[k] = Brushes.Transparent;
             }
             catch { /* missing entry: nothing to remove / safe to overwrite */ }

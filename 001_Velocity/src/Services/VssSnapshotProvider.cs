@@ -238,10 +238,10 @@ public sealed class VssSnapshotProvider : ISnapshotProvider
             // when a shadow device is no longer reachable.
             try
             {
-                foreach (var root in _deviceByVolume.Values)
-                    if (!System.IO.Directory.Exists(root + @"\"))
+                foreach (var device in _deviceByVolume.Values)
+                    if (!System.IO.Directory.Exists(device + @"\"))
                     {
-                        _log.Warn("vss", $"Shadow copy {root} was no longer available at the end of the backup.", 0, _jobId);
+                        _log.Warn("vss", $"Shadow copy {device} was no longer available at the end of the backup.", 0, _jobId);
                         _onLost?.Invoke();
                         break;
                     }
