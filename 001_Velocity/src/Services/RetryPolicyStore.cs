@@ -87,7 +87,7 @@ namespace Velocity.Services
             using (var con = VelocityDb.Open(dbPath)) { con.Open();
                 using (var cmd = con.CreateCommand())
                 { cmd.CommandText = "UPDATE retry_policy_global SET policy_json=$j WHERE id=1;";
-                  cmd.Parameters.AddWithValue("$j", (object)json);
+                  cmd.Parameters.AddWithValue("$j", json);
                   cmd.ExecuteNonQuery(); } }
         }
     }

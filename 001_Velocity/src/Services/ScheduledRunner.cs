@@ -1430,7 +1430,7 @@ public sealed class ScheduledRunner
         Partial = !allOk,
         Message = allOk ? "" : $"restored {restored.Count}; failed: {string.Join("; ", failures)}",
         FilesRestored = restored.Count,
-        BytesRestored = (long)totalBytes,
+        BytesRestored = totalBytes,
         Elapsed = sw.Elapsed,
         TargetFolder = targetLabel
       };
@@ -1981,7 +1981,7 @@ public sealed class ScheduledRunner
     if (done <= 0 && p.BytesTotal > 0)
       done = (long)Math.Round(p.FilesTotal * (double)p.BytesDone / p.BytesTotal);
     if (p.BytesTotal > 0 && p.BytesDone >= p.BytesTotal) done = p.FilesTotal;
-    return Math.Clamp(done, 0L, (long)p.FilesTotal);
+    return Math.Clamp(done, 0L, p.FilesTotal);
   }
 
   /// <summary>Compact per-step progress line: "Compressing… 1,240/12,380".</summary>

@@ -1190,17 +1190,17 @@ VALUES ($job,$set,$pit,$status,datetime('now'),$msg);";
             cmd.Parameters.AddWithValue("$lip", (object?)ctx.LocalIp ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$pip", (object?)ctx.PublicIp ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$slabel", (object?)ctx.SiteLabel ?? DBNull.Value);
-            cmd.Parameters.AddWithValue("$slat", ctx.SiteLat.HasValue ? (object)ctx.SiteLat.Value : DBNull.Value);
-            cmd.Parameters.AddWithValue("$slon", ctx.SiteLon.HasValue ? (object)ctx.SiteLon.Value : DBNull.Value);
+            cmd.Parameters.AddWithValue("$slat", ctx.SiteLat.HasValue ? ctx.SiteLat.Value : DBNull.Value);
+            cmd.Parameters.AddWithValue("$slon", ctx.SiteLon.HasValue ? ctx.SiteLon.Value : DBNull.Value);
             cmd.Parameters.AddWithValue("$gcity", (object?)ctx.GeoCity ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$gsrc", ctx.GeoSource);
             cmd.Parameters.AddWithValue("$sat", (object?)startedAt ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$fat", (object?)finishedAt ?? DBNull.Value);
-            cmd.Parameters.AddWithValue("$dur", durationMs.HasValue ? (object)durationMs.Value : DBNull.Value);
+            cmd.Parameters.AddWithValue("$dur", durationMs.HasValue ? durationMs.Value : DBNull.Value);
             // When run_databases holds no rows for the run, item_count falls back to fileCount.
             cmd.Parameters.AddWithValue("$items", (object?)(itemCount ?? fileCount) ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$trig", (object?)trigger ?? DBNull.Value);
-            cmd.Parameters.AddWithValue("$att", attempt.HasValue ? (object)attempt.Value : DBNull.Value);
+            cmd.Parameters.AddWithValue("$att", attempt.HasValue ? attempt.Value : DBNull.Value);
             cmd.Parameters.AddWithValue("$dk", (object?)dataKind ?? DBNull.Value);
             cmd.ExecuteNonQuery();
         }
@@ -1241,8 +1241,8 @@ VALUES ($job,$set,$pit,$status,datetime('now'),$msg);";
                 {
                     started    = r.IsDBNull(0) ? null : r.GetString(0);
                     finished   = r.IsDBNull(1) ? null : r.GetString(1);
-                    durationMs = r.IsDBNull(2) ? (long?)null : r.GetInt64(2);
-                    attempt    = r.IsDBNull(3) ? (int?)null : r.GetInt32(3);
+                    durationMs = r.IsDBNull(2) ? null : r.GetInt64(2);
+                    attempt    = r.IsDBNull(3) ? null : r.GetInt32(3);
                     trigger    = r.IsDBNull(4) ? null : r.GetString(4);
                 }
             }

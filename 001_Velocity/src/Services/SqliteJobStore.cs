@@ -57,7 +57,7 @@ public class SqliteJobStore : IJobStore
                     ChunkSizeMb = (int)r.GetInt64(8),
                     CpuThrottle = r.GetString(9),
                     UploadBwMb = (int)r.GetInt64(10),
-                    RetentionDays = r.IsDBNull(11) ? (int?)null : (int)r.GetInt64(11),
+                    RetentionDays = r.IsDBNull(11) ? null : (int)r.GetInt64(11),
                     EncryptNames = r.GetInt64(12) != 0,
                     VerifyAfter = r.GetInt64(13) != 0
                 });
@@ -105,10 +105,10 @@ public class SqliteJobStore : IJobStore
             cfg.settings.chunk_size_mb = (int)r.GetInt64(5);
             cfg.settings.cpu_throttle = r.GetString(6);
             cfg.settings.upload_bw_mb = (int)r.GetInt64(7);
-            cfg.settings.retention_days = r.IsDBNull(8) ? (int?)null : (int)r.GetInt64(8);
+            cfg.settings.retention_days = r.IsDBNull(8) ? null : (int)r.GetInt64(8);
             cfg.settings.encrypt_names = r.GetInt64(9) != 0;
             cfg.settings.verify_after = r.GetInt64(10) != 0;
-            sourceEpId = r.IsDBNull(11) ? (long?)null : r.GetInt64(11);
+            sourceEpId = r.IsDBNull(11) ? null : r.GetInt64(11);
         }
 
         cfg.alert_email = LoadAlertEmail(conn, jobId);
@@ -356,7 +356,7 @@ public class SqliteJobStore : IJobStore
                 WeekdaysMask = r.IsDBNull(1) ? 0 : (int)r.GetInt64(1),
                 MonthDaysCsv = r.IsDBNull(2) ? "" : r.GetString(2),
                 Ordinal = r.IsDBNull(3) ? null : r.GetString(3),
-                NthWeekday = r.IsDBNull(4) ? (int?)null : (int)r.GetInt64(4),
+                NthWeekday = r.IsDBNull(4) ? null : (int)r.GetInt64(4),
                 Email = r.IsDBNull(5) ? null : r.GetString(5),
                 Enabled = r.IsDBNull(6) || r.GetInt64(6) != 0,
             };
@@ -501,7 +501,7 @@ public class SqliteJobStore : IJobStore
             {
                 Stage = r.IsDBNull(0) ? "" : r.GetString(0),
                 Title = r.IsDBNull(1) ? "" : r.GetString(1),
-                ProgressPct = r.IsDBNull(2) ? (int?)null : (int)r.GetInt64(2)
+                ProgressPct = r.IsDBNull(2) ? null : (int)r.GetInt64(2)
             });
         return list;
     }

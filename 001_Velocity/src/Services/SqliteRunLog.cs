@@ -36,10 +36,10 @@ public sealed class SqliteRunLog : IRunLog
             using SqliteConnection con = Open();
             using SqliteCommand cmd = con.CreateCommand();
             cmd.CommandText = "INSERT INTO run_log (execution_id, job_id, level, category, message) VALUES ($e,$j,$l,$c,$m);";
-            cmd.Parameters.AddWithValue("$e", executionId > 0 ? executionId : (object)DBNull.Value);
-            cmd.Parameters.AddWithValue("$j", jobId > 0 ? jobId : (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("$e", executionId > 0 ? executionId : DBNull.Value);
+            cmd.Parameters.AddWithValue("$j", jobId > 0 ? jobId : DBNull.Value);
             cmd.Parameters.AddWithValue("$l", string.IsNullOrEmpty(level) ? "info" : level);
-            cmd.Parameters.AddWithValue("$c", category is null ? (object)DBNull.Value : category);
+            cmd.Parameters.AddWithValue("$c", category is null ? DBNull.Value : category);
             cmd.Parameters.AddWithValue("$m", message ?? "");
             cmd.ExecuteNonQuery();
         }
@@ -60,7 +60,7 @@ public sealed class SqliteRunLog : IRunLog
             cmd.CommandText = "INSERT INTO notifications (level, title, message) VALUES ($l, COALESCE((SELECT name FROM jobs WHERE id=$j) || ': ', '') || $t, $m);";
             cmd.Parameters.AddWithValue("$l", level);
             cmd.Parameters.AddWithValue("$t", title);
-            cmd.Parameters.AddWithValue("$m", message is null ? (object)DBNull.Value : message);
+            cmd.Parameters.AddWithValue("$m", message is null ? DBNull.Value : message);
             cmd.Parameters.AddWithValue("$j", jobId);
             cmd.ExecuteNonQuery();
         }

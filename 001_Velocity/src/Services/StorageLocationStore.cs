@@ -104,7 +104,7 @@ public sealed class StorageLocationStore
         }
         cmd.Parameters.AddWithValue("$name", row.Name ?? "");
         cmd.Parameters.AddWithValue("$pid", row.ProviderId ?? "");
-        cmd.Parameters.AddWithValue("$grp", string.IsNullOrEmpty(row.Group) ? (object)DBNull.Value : row.Group);
+        cmd.Parameters.AddWithValue("$grp", string.IsNullOrEmpty(row.Group) ? DBNull.Value : row.Group);
         cmd.Parameters.AddWithValue("$cfg", string.IsNullOrEmpty(row.ConfigJson) ? "{}" : row.ConfigJson);
         cmd.Parameters.AddWithValue("$en", row.Enabled ? 1 : 0);
         cmd.ExecuteNonQuery();

@@ -84,8 +84,7 @@ public sealed class WorkerPool
             bool success = false;
             try
             {
-                var result = _runner.RunJob(jobId);   // no token/offset: background runs are uncancellable + fresh
-                success = result.Success;
+                success = _runner.RunJob(jobId).Success;   // no token/offset: background runs are uncancellable + fresh
             }
             catch (Exception ex)
             {

@@ -323,8 +323,7 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
 
             // The writer is closed before this point. FileShare.Delete lets DeleteOnClose remove
             // the file while other handles are open.
-            var stream = new FileStream(temp, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 1 << 20, FileOptions.DeleteOnClose);
-            return stream;
+            return new FileStream(temp, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 1 << 20, FileOptions.DeleteOnClose);
         }
         catch
         {
