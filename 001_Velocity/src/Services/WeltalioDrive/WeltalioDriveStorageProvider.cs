@@ -117,7 +117,7 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
                         // noted even for sets whose detail is already cached, but only for sets on
                         // the pages read.
                         if (set.ExpireRequested) Released.Add(set.SetId);
-                        if (SetCache.TryGetValue(set.SetId, out var known) && known.State != 1)
+                        if (SetCache.TryGetValue(set.SetId, out var known) && known.State != SetStates.Open)
                         {
                             reachedKnown = true;
                             continue;
@@ -144,7 +144,7 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
         var dirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         // Oldest first, so a file present in several sets resolves to the newest committed set.
-        foreach (var set in SetCache.Values.Where(x => x.State == 2 && !Released.Contains(x.SetId)).OrderBy(x => x.SetId))
+        foreach (var set in SetCache.Values.Where(x => x.State == SetStates.Committed && !Released.Contains(x.SetId)).OrderBy(x => x.SetId))
         {
             // A set with no commit time takes its start time.
             var when = set.CommittedAt ?? set.StartedAt;
@@ -205,7 +205,7 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
         // Each volume carries 45 header bytes plus 16 bytes per chunk, and k is the chunk count,
         // ceil(p / 4194320). For a 16 MiB plain volume, Bytes = 45 + 16777216 + 64 = 16777325, p =
         // 16777280, k = 4, and the result is 16777216. A 45 byte volume gives k = 1 and adds 0.
-        foreach (var v in volumes) { var p = v.Bytes - 45; var k = Math.Max(1, (p + 4194304L + 16 - 1) / 4194320L); total += Math.Max(0, p - k * 16L); }
+        foreach (var v in volumes) { var p = v.Bytes - DdFormat.HeaderSize; var k = Math.Max(1, (p + DdFormat.DefaultSegmentSize + DdFormat.TagSize - 1) / (DdFormat.DefaultSegmentSize + DdFormat.TagSize)); total += Math.Max(0, p - k * DdFormat.TagSize); }
         return total;
     }
 
@@ -383,14 +383,14 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
             // Read under IndexGate: another thread may rebuild the cache meanwhile.
             lock (IndexGate)
             {
-                if (SetCache.Values.Any(s => s.State == 2 && !Released.Contains(s.SetId) && s.RunKey == runKey))
+                if (SetCache.Values.Any(s => s.State == SetStates.Committed && !Released.Contains(s.SetId) && s.RunKey == runKey))
                     return true;
             }
 
             // The cached index can be up to 30 seconds old; check once more, forced.
             EnsureIndex(true);
             lock (IndexGate)
-                return SetCache.Values.Any(s => s.State == 2 && !Released.Contains(s.SetId) && s.RunKey == runKey);
+                return SetCache.Values.Any(s => s.State == SetStates.Committed && !Released.Contains(s.SetId) && s.RunKey == runKey);
         }
         catch (IOException)
         {
@@ -439,7 +439,7 @@ public sealed class WeltalioDriveStorageProvider : IStorageProvider, IRunScopedP
             Math.Max(0L, scope.SourceBytes), Math.Max(0, scope.FileCount), null, null), ct));
 
         // A set of this run that is still open is resumed; a closed one cannot be written again.
-        if (set.State != 1)
+        if (set.State != SetStates.Open)
             throw new IOException($"Weltalio Drive already holds run {scope.ExecutionId} as a closed set ({set.State}); start the backup again.");
 
         _run = new Session { SetId = set.SetId, Machine = machine, Key = key };
