@@ -163,9 +163,9 @@ public static class InnoScriptWriter
         sb.AppendLine();
 
         // Per-edition floors, compared as whole major.minor.build numbers.
-        var clientBuild = ParseOs(cfg.ClientMinOsVersion);
-        var armBuild = cfg.AllowArm64 ? ParseOs(cfg.Arm64MinOsVersion) : null;
-        if (clientBuild is not null || armBuild is not null)
+        var clientFloor = ParseOs(cfg.ClientMinOsVersion);
+        var arm64Floor = cfg.AllowArm64 ? ParseOs(cfg.Arm64MinOsVersion) : null;
+        if (clientFloor is not null || arm64Floor is not null)
         {
             sb.AppendLine("function OsBuildBelow(const Major, Minor, Build: Cardinal): Boolean;");
             sb.AppendLine("var");
@@ -178,7 +178,7 @@ public static class InnoScriptWriter
             sb.AppendLine();
         }
 
-        if (clientBuild is not null)
+        if (clientFloor is not null)
         {
             // ProductType 1 = workstation, 2 = domain controller, 3 = server.
             sb.AppendLine("function IsClientEdition(): Boolean;");
@@ -247,9 +247,9 @@ public static class InnoScriptWriter
         }
 
         // ARM64 floor comes before the client floor, with its own explanation.
-        if (armBuild is not null)
+        if (arm64Floor is not null)
         {
-            sb.AppendLine($"  if (ProcessorArchitecture = paArm64) and OsBuildBelow({armBuild.Major}, {armBuild.Minor}, {System.Math.Max(armBuild.Build, 0)}) then begin");
+            sb.AppendLine($"  if (ProcessorArchitecture = paArm64) and OsBuildBelow({arm64Floor.Major}, {arm64Floor.Minor}, {System.Math.Max(arm64Floor.Build, 0)}) then begin");
             sb.AppendLine($"    MsgBox('{EscPascal(cfg.AppName)} requires Windows 11 on ARM64 devices.' + #13#10#13#10 +");
             sb.AppendLine("           'It is built for 64-bit Intel/AMD processors, and Windows 10 on ARM cannot run ' +");
             sb.AppendLine("           'such applications. Windows 11 on ARM runs them under emulation.',");
@@ -259,10 +259,10 @@ public static class InnoScriptWriter
             sb.AppendLine();
         }
 
-        if (clientBuild is not null)
+        if (clientFloor is not null)
         {
             // Client editions below the client floor are a hard stop; servers are gated by MinVersion.
-            sb.AppendLine($"  if IsClientEdition() and OsBuildBelow({clientBuild.Major}, {clientBuild.Minor}, {System.Math.Max(clientBuild.Build, 0)}) then begin");
+            sb.AppendLine($"  if IsClientEdition() and OsBuildBelow({clientFloor.Major}, {clientFloor.Minor}, {System.Math.Max(clientFloor.Build, 0)}) then begin");
             sb.AppendLine($"    MsgBox('{EscPascal(cfg.AppName)} cannot be installed on this version of Windows.' + #13#10#13#10 +");
             sb.AppendLine($"           'Required: {EscPascal(cfg.DescribeOsRequirement())} (64-bit).' + #13#10#13#10 +");
             sb.AppendLine("           'Windows 8 and 8.1 are not supported. On that generation only the SERVER editions ' +");

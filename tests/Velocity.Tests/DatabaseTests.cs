@@ -84,8 +84,8 @@ public class DatabaseTests
         using var cmd = c.CreateCommand();
         cmd.CommandText = sql;
         foreach (var (n, v) in args) cmd.Parameters.AddWithValue(n, v);
-        var v2 = cmd.ExecuteScalar();
-        return v2 is DBNull ? null : v2;
+        var value = cmd.ExecuteScalar();
+        return value is DBNull ? null : value;
     }
 
     private static long Count(string db, string sql, params (string, object)[] args) => Convert.ToInt64(Scalar(db, sql, args));

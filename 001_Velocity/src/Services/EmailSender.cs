@@ -500,7 +500,7 @@ namespace Velocity.Services
         private static string BuildHtml(RunReport rep, Outcome outcome, string velLogoSrc, string dlLogoSrc)
         {
             string noun = rep.IsRestore ? "Restore" : "Backup";
-            string sentence = noun.ToLowerInvariant();
+            string nounLower = noun.ToLowerInvariant();
             var (strong, bgCard, border, label) = Palette(outcome, noun);
 
             string srcTitle = rep.IsRestore ? "Restored from (backup location)" : "Backed up from (source)";
@@ -520,15 +520,15 @@ namespace Velocity.Services
                         : $"The backup job <b>{Enc(rep.JobName)}</b> finished, but <b>some items could not be backed up</b>. Everything else was archived and is restorable. The reason and the affected items are listed below.";
                     break;
                 case Outcome.Cancelled:
-                    headline = $"The {sentence} job <b>{Enc(rep.JobName)}</b> was stopped by a user before it finished.";
+                    headline = $"The {nounLower} job <b>{Enc(rep.JobName)}</b> was stopped by a user before it finished.";
                     break;
                 case Outcome.Interrupted:
-                    headline = $"The {sentence} job <b>{Enc(rep.JobName)}</b> was interrupted before it finished.";
+                    headline = $"The {nounLower} job <b>{Enc(rep.JobName)}</b> was interrupted before it finished.";
                     break;
                 default:
                     // The attempt count is shown only when retries are configured, that is
                     // MaxAttempts > 1.
-                    headline = $"The {sentence} job <b>{Enc(rep.JobName)}</b> <b>did not complete</b>"
+                    headline = $"The {nounLower} job <b>{Enc(rep.JobName)}</b> <b>did not complete</b>"
                              + (rep.MaxAttempts > 1 ? $" after {rep.Attempt} of {rep.MaxAttempts} attempt(s)" : "")
                              + ". The reason and what to do are listed below.";
                     break;

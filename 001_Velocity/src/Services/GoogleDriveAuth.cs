@@ -98,8 +98,8 @@ public static class GoogleDriveAuth
         // refresh-token path and throws when the secret is empty.
         var cfg = ParseConfig(loc.ConfigJson);
         var service = BuildService(cfg, secret);
-        var scope = GetCfg(cfg, "folder", "");
-        return new GoogleDriveStorageProvider(service, scope, "Google Drive · " + scope);
+        var folder = GetCfg(cfg, "folder", "");
+        return new GoogleDriveStorageProvider(service, folder, "Google Drive · " + folder);
     }
 
     // Resolve OAuth client secrets: explicit Client ID + Secret (from a
@@ -118,9 +118,9 @@ public static class GoogleDriveAuth
             // the embedded resource is tried next.
             string? chosen = null;
             try { chosen = SettingsStore.Get(VelocityPaths.WorkspaceDb, "gdrive.client_secret_path", null); } catch { }
-            foreach (var portal in new[] { chosen, Path.Combine(VelocityPaths.Workspace, "client_secret.json") })
-                if (File.Exists(portal))
-                    using (var fs = File.OpenRead(portal))
+            foreach (var path in new[] { chosen, Path.Combine(VelocityPaths.Workspace, "client_secret.json") })
+                if (File.Exists(path))
+                    using (var fs = File.OpenRead(path))
                         return GoogleClientSecrets.FromStream(fs).Secrets;
         }
         catch { }

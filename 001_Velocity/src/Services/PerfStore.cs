@@ -70,8 +70,8 @@ namespace Velocity.Services
                     con.Open();
                     // Waits up to 4 s for a lock held by another writer instead of failing at
                     // once.
-                    using (var bw = con.CreateCommand())
-                    { bw.CommandText = "PRAGMA busy_timeout=4000;"; bw.ExecuteNonQuery(); }
+                    using (var busyTimeout = con.CreateCommand())
+                    { busyTimeout.CommandText = "PRAGMA busy_timeout=4000;"; busyTimeout.ExecuteNonQuery(); }
                     using (var cmd = con.CreateCommand())
                     {
                         cmd.CommandText = "INSERT INTO run_stage (execution_id, job_id, stage, title," +
@@ -121,8 +121,8 @@ namespace Velocity.Services
                 using (var con = VelocityDb.Open(VelocityPaths.WorkspaceDb))
                 {
                     con.Open();
-                    using (var bw = con.CreateCommand())
-                    { bw.CommandText = "PRAGMA busy_timeout=4000;"; bw.ExecuteNonQuery(); }
+                    using (var busyTimeout = con.CreateCommand())
+                    { busyTimeout.CommandText = "PRAGMA busy_timeout=4000;"; busyTimeout.ExecuteNonQuery(); }
                     using (var cmd = con.CreateCommand())
                     {
                         cmd.CommandText = "INSERT INTO run_perf (execution_id, job_id, stage, title," +
