@@ -18,7 +18,7 @@ public sealed record DriveKey(int Version, byte[] Key);
 /// </summary>
 public static class DdCrypto
 {
-    public sealed record Header(byte Version, byte[] Salt, int KeyId, int SegmentSize);
+    public sealed record Header(byte Version, byte[] Salt, int KeyVersion, int SegmentSize);
 
     private static readonly byte[] Info = Encoding.UTF8.GetBytes(DdFormat.HkdfInfo);
 
@@ -54,13 +54,13 @@ public static class DdCrypto
             BinaryPrimitives.ReadInt32LittleEndian(header[37..]), segment);
     }
 
-    internal static byte[] WriteHeader(int keyId, int segmentSize)
+    internal static byte[] WriteHeader(int keyVersion, int segmentSize)
     {
         var h = new byte[DdFormat.HeaderSize];
         DdFormat.Magic.CopyTo(h);
         h[4] = DdFormat.Version;
         RandomNumberGenerator.Fill(h.AsSpan(5, DdFormat.SaltSize));
-        BinaryPrimitives.WriteInt32LittleEndian(h.AsSpan(37), keyId);
+        BinaryPrimitives.WriteInt32LittleEndian(h.AsSpan(37), keyVersion);
         BinaryPrimitives.WriteInt32LittleEndian(h.AsSpan(41), segmentSize);
         return h;
     }

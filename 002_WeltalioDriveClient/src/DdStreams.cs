@@ -100,8 +100,8 @@ public sealed class DecryptingStream : SegmentStream
         if (Fill(_cipher, _header, 0, _header.Length) < _header.Length)
             throw new InvalidDataException("The object is shorter than a DDE1 header.");
         var h = DdCrypto.ReadHeader(_header);
-        if (h.KeyId != _key.Version)
-            throw new CryptographicException($"The object is sealed with tenant key v{h.KeyId}, not v{_key.Version}.");
+        if (h.KeyVersion != _key.Version)
+            throw new CryptographicException($"The object is sealed with tenant key v{h.KeyVersion}, not v{_key.Version}.");
         _aes = DdCrypto.ObjectCipher(_key, h.Salt);
         _in = new byte[h.SegmentSize + DdFormat.TagSize];
         _out = new byte[h.SegmentSize];

@@ -114,9 +114,9 @@ public sealed class DriveTransfer
         if (ReadFull(hashing, header) != header.Length)
             throw new InvalidDataException("The object is shorter than a DDE1 header.");
 
-        // The key id comes from the header, so the caller is asked for a key before any ciphertext
+        // The key version comes from the header, so the caller is asked for a key before any ciphertext
         // is decrypted.
-        var keyId = DdCrypto.ReadHeader(header).KeyId;
+        var keyId = DdCrypto.ReadHeader(header).KeyVersion;
         var key = await keyFor(keyId);
 
         // Stitch the bytes already read back in front of the rest of the stream.
