@@ -24,7 +24,7 @@ internal sealed class DriveStore
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
 
     private readonly object _gate = new();
-    private readonly DriveData _d;
+    private readonly DriveData _data;
     private readonly string _statePath;
 
     public DriveStore(DriveOptions options)
@@ -33,13 +33,13 @@ internal sealed class DriveStore
         Directory.CreateDirectory(Path.Combine(options.DataDir, "objects"));
         Directory.CreateDirectory(Path.Combine(options.DataDir, "parts"));
         _statePath = Path.Combine(options.DataDir, "state.json");
-        _d = File.Exists(_statePath)
+        _data = File.Exists(_statePath)
             ? JsonSerializer.Deserialize<DriveData>(File.ReadAllText(_statePath), Json) ?? new DriveData()
             : new DriveData();
     }
 
     public DriveOptions Options { get; }
-    public byte[] UrlSecret => Convert.FromBase64String(_d.UrlSecret);
+    public byte[] UrlSecret => Convert.FromBase64String(_data.UrlSecret);
 
     public string ObjectPath(string name) => Path.Combine(Options.DataDir, "objects", name);
     public string PartDir(StoredVolume v) => Path.Combine(Options.DataDir, "parts", v.Id + "-" + v.UploadId);
@@ -52,9 +52,9 @@ internal sealed class DriveStore
         var hash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(bearer)));
         lock (_gate)
         {
-            var tenant = _d.Tenants.FirstOrDefault(t => t.TokenHash == hash);
+            var tenant = _data.Tenants.FirstOrDefault(t => t.TokenHash == hash);
             if (tenant is null)
-                _d.Tenants.Add(tenant = new Tenant { Id = (int)NextId(), TokenHash = hash });
+                _data.Tenants.Add(tenant = new Tenant { Id = (int)NextId(), TokenHash = hash });
             var result = call(tenant);
             Save();
             return result;
@@ -72,25 +72,25 @@ internal sealed class DriveStore
         }
     }
 
-    private long NextId() => _d.NextId++;
+    private long NextId() => _data.NextId++;
 
     private void Save()
     {
         var tmp = _statePath + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(_d, Json));
+        File.WriteAllText(tmp, JsonSerializer.Serialize(_data, Json));
         File.Move(tmp, _statePath, true);
     }
 
     // ---- machine and keys ----
 
     public Machine MachineOf(Tenant t) =>
-        _d.Machines.FirstOrDefault(m => m.TenantId == t.Id)
+        _data.Machines.FirstOrDefault(m => m.TenantId == t.Id)
         ?? throw new DriveFault(404, "not_registered", "This device is not registered with Weltalio Drive.");
 
     public MachineInfo Register(Tenant t, RegisterMachineRequest r)
     {
-        var m = _d.Machines.FirstOrDefault(x => x.TenantId == t.Id);
-        if (m is null) _d.Machines.Add(m = new Machine { Id = NextId(), TenantId = t.Id });
+        var m = _data.Machines.FirstOrDefault(x => x.TenantId == t.Id);
+        if (m is null) _data.Machines.Add(m = new Machine { Id = NextId(), TenantId = t.Id });
         m.Hash = r.MachineHash;
         m.HostName = r.HostName;
         m.OsName = r.OsName;
@@ -128,16 +128,16 @@ internal sealed class DriveStore
 
     private IEnumerable<StoredSet> SetsOf(Tenant t)
     {
-        var jobs = _d.Jobs.Where(j => _d.Machines.Any(m => m.Id == j.MachineId && m.TenantId == t.Id))
+        var jobs = _data.Jobs.Where(j => _data.Machines.Any(m => m.Id == j.MachineId && m.TenantId == t.Id))
             .Select(j => j.Id).ToHashSet();
-        return _d.Sets.Where(s => jobs.Contains(s.JobId));
+        return _data.Sets.Where(s => jobs.Contains(s.JobId));
     }
 
     private Job UpsertJob(Tenant t, JobRef r)
     {
         var m = MachineOf(t);
-        var job = _d.Jobs.FirstOrDefault(j => j.MachineId == m.Id && j.Key == r.Key);
-        if (job is null) _d.Jobs.Add(job = new Job { Id = NextId(), MachineId = m.Id, Key = r.Key });
+        var job = _data.Jobs.FirstOrDefault(j => j.MachineId == m.Id && j.Key == r.Key);
+        if (job is null) _data.Jobs.Add(job = new Job { Id = NextId(), MachineId = m.Id, Key = r.Key });
         job.Name = r.Name;
         job.Kind = r.Kind;
         job.DbName = r.DbName;
@@ -149,9 +149,9 @@ internal sealed class DriveStore
     {
         Sweep(t);
         var m = MachineOf(t);
-        var jobs = _d.Jobs.Where(j => j.MachineId == m.Id).Select(j =>
+        var jobs = _data.Jobs.Where(j => j.MachineId == m.Id).Select(j =>
         {
-            var sets = _d.Sets.Where(s => s.JobId == j.Id).ToList();
+            var sets = _data.Sets.Where(s => s.JobId == j.Id).ToList();
             return new JobSummary(j.Id, j.Key, j.Name, j.Kind, j.DbName ?? "", sets.Sum(StoredBytes),
                 j.LastRunAt, j.LastStatus, j.LastGoodAt, sets.Count);
         }).ToList();
@@ -162,9 +162,9 @@ internal sealed class DriveStore
     public SetPage JobSets(Tenant t, string jobKey, byte? state, long? cursor, int limit)
     {
         var m = MachineOf(t);
-        var job = _d.Jobs.FirstOrDefault(j => j.MachineId == m.Id && j.Key == jobKey)
+        var job = _data.Jobs.FirstOrDefault(j => j.MachineId == m.Id && j.Key == jobKey)
                   ?? throw new DriveFault(404, "job_not_found", $"No job {jobKey} on this machine.");
-        var page = _d.Sets.Where(s => s.JobId == job.Id && (state is null || s.State == state)
+        var page = _data.Sets.Where(s => s.JobId == job.Id && (state is null || s.State == state)
                                       && (cursor is null || s.Id < cursor))
             .OrderByDescending(s => s.Id).Take(limit + 1).ToList();
         var more = page.Count > limit;
@@ -183,11 +183,11 @@ internal sealed class DriveStore
     public SetInfo BeginSet(Tenant t, BeginSetRequest r)
     {
         var job = UpsertJob(t, r.Job);
-        var set = _d.Sets.FirstOrDefault(s => s.JobId == job.Id && s.RunKey == r.RunKey);
+        var set = _data.Sets.FirstOrDefault(s => s.JobId == job.Id && s.RunKey == r.RunKey);
         if (set is not null) return Info(set);
 
         var baseSet = r.BaseRunKey is null ? null
-            : _d.Sets.FirstOrDefault(s => s.JobId == job.Id && s.RunKey == r.BaseRunKey && s.State == SetStates.Committed);
+            : _data.Sets.FirstOrDefault(s => s.JobId == job.Id && s.RunKey == r.BaseRunKey && s.State == SetStates.Committed);
         set = new StoredSet
         {
             Id = NextId(), JobId = job.Id, RunKey = r.RunKey, BaseRunKey = baseSet?.RunKey,
@@ -198,7 +198,7 @@ internal sealed class DriveStore
         };
         set.ChainRootSetId = baseSet is null ? set.Id : baseSet.ChainRootSetId ?? baseSet.Id;
         set.ChainId = r.ChainId ?? baseSet?.ChainId ?? Guid.NewGuid().ToString("n");
-        _d.Sets.Add(set);
+        _data.Sets.Add(set);
         return Info(set);
     }
 
@@ -276,7 +276,7 @@ internal sealed class DriveStore
                 throw new DriveFault(409, "archive_incomplete", $"Archive {a.Name} has {stored} of {a.VolumeCount} volumes.");
         }
 
-        var job = _d.Jobs.First(j => j.Id == set.JobId);
+        var job = _data.Jobs.First(j => j.Id == set.JobId);
         var now = DateTime.UtcNow;
         set.State = SetStates.Committed;
         set.CommittedAt = now;
@@ -369,11 +369,11 @@ internal sealed class DriveStore
         return Info(v);
     }
 
-    public StoredSet SetById(long setId) => _d.Sets.FirstOrDefault(s => s.Id == setId)
+    public StoredSet SetById(long setId) => _data.Sets.FirstOrDefault(s => s.Id == setId)
         ?? throw new DriveFault(404, "NoSuchKey", $"Set {setId} does not exist.");
 
     public StoredVolume PendingUpload(long volumeId, string uploadId) =>
-        _d.Sets.SelectMany(s => s.Archives).SelectMany(a => a.Volumes)
+        _data.Sets.SelectMany(s => s.Archives).SelectMany(a => a.Volumes)
             .FirstOrDefault(v => v.Id == volumeId && v.UploadId == uploadId && v.State == VolumeStates.Pending)
         ?? throw new DriveFault(404, "NoSuchUpload", $"Upload {uploadId} of volume {volumeId} is not open.");
 
@@ -385,13 +385,13 @@ internal sealed class DriveStore
     {
         foreach (var id in r.ChainSetIds.Append(r.SetId)) Set(t, id);
         var restore = new Restore { Id = NextId(), TenantId = t.Id, Request = r, State = RestoreStates.Running };
-        _d.Restores.Add(restore);
+        _data.Restores.Add(restore);
         return new RestoreReport(restore.Id, restore.State);
     }
 
     public RestoreReport FinishRestore(Tenant t, long restoreId, FinishRestoreRequest r)
     {
-        var restore = _d.Restores.FirstOrDefault(x => x.Id == restoreId && x.TenantId == t.Id)
+        var restore = _data.Restores.FirstOrDefault(x => x.Id == restoreId && x.TenantId == t.Id)
                       ?? throw new DriveFault(404, "restore_not_found", $"Restore {restoreId} does not exist.");
         restore.Result = r;
         restore.State = r.Ok ? RestoreStates.Finished : RestoreStates.Failed;
@@ -402,7 +402,7 @@ internal sealed class DriveStore
     {
         var job = UpsertJob(t, r.Job);
         var run = new RunRecord { Id = NextId(), JobId = job.Id, Request = r, At = DateTime.UtcNow };
-        _d.Runs.Add(run);
+        _data.Runs.Add(run);
         job.LastRunAt = r.StartedAt ?? run.At;
         job.LastStatus = r.Outcome;
         return new RunReportResult(run.Id);
