@@ -215,7 +215,7 @@ namespace Velocity.Services
             EnableSsl      = cfg.UseTls,
             DeliveryMethod = SmtpDeliveryMethod.Network,
             Credentials = string.IsNullOrEmpty(cfg.User)
-                ? (ICredentialsByHost)CredentialCache.DefaultNetworkCredentials
+                ? CredentialCache.DefaultNetworkCredentials
                 : new NetworkCredential(cfg.User, cfg.Password),
             Timeout = 20000,
         };

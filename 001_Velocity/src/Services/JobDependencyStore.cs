@@ -36,7 +36,7 @@ public static class JobDependencyStore
         var v = cmd.ExecuteScalar();
         // ExecuteScalar gives null when the job doesn't exist and DBNull when it has no link. Both
         // become null.
-        return v == null || v is DBNull ? (long?)null : Convert.ToInt64(v);
+        return v == null || v is DBNull ? null : Convert.ToInt64(v);
     }
 
     // jobId -> predecessorJobId for every linked job (one query, for bulk reads).
