@@ -40,8 +40,7 @@ namespace Velocity.Services
 
         public static void RunEnded(long jobId)
         {
-            string ignored;
-            _active.TryRemove(jobId, out ignored);
+            _active.TryRemove(jobId, out _);
         }
 
         /// <summary>
@@ -50,8 +49,7 @@ namespace Velocity.Services
         /// </summary>
         public static void Forget(long executionId)
         {
-            System.ValueTuple<long, string> ignored;
-            _last.TryRemove(executionId, out ignored);
+            _last.TryRemove(executionId, out _);
         }
 
         public static void StageDone(long executionId, long jobId, string stage,
