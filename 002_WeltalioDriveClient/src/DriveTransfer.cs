@@ -116,8 +116,7 @@ public sealed class DriveTransfer
 
         // The key version comes from the header, so the caller is asked for a key before any ciphertext
         // is decrypted.
-        var keyId = DdCrypto.ReadHeader(header).KeyVersion;
-        var key = await keyFor(keyId);
+        var key = await keyFor(DdCrypto.ReadHeader(header).KeyVersion);
 
         // Stitch the bytes already read back in front of the rest of the stream.
         using var dec = new DecryptingStream(new PrefixStream(header, hashing), key);

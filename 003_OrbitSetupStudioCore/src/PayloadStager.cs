@@ -47,11 +47,9 @@ public static class PayloadStager
         // Defaults come before the author's rules and only the first match is recorded, so a file
         // hit by both shows the default reason.
         var rules = DefaultRules.Select(r => (Regex: GlobToRegex(r.Pattern), Reason: r.Reason)).ToList();
-        var extras = (extraExcludes ?? Enumerable.Empty<string>())
-                     .Where(p => !string.IsNullOrWhiteSpace(p))
-                     .Select(p => (Regex: GlobToRegex(p), Reason: "Custom rule"))
-                     .ToList();
-        rules.AddRange(extras);
+        rules.AddRange((extraExcludes ?? Enumerable.Empty<string>())
+                       .Where(p => !string.IsNullOrWhiteSpace(p))
+                       .Select(p => (Regex: GlobToRegex(p), Reason: "Custom rule")));
 
         string root = Path.GetFullPath(sourceDir);
 

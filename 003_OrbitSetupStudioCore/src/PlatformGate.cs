@@ -141,10 +141,9 @@ public static class PlatformGate
             // The 64-bit view avoids registry redirection when setup runs as a 32-bit process.
             using var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
             using var k = hive.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\ProductOptions");
-            string? t = k?.GetValue("ProductType") as string;
             // "WinNT" marks a workstation. Server product types and any read failure give false,
             // so servers and unknown systems fall back to MinOsVersion.
-            return (t ?? "").Equals("WinNT", StringComparison.OrdinalIgnoreCase);
+            return (k?.GetValue("ProductType") as string ?? "").Equals("WinNT", StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }

@@ -15,8 +15,7 @@ public static class Batteries_V2
         lock (Gate)
         {
             if (_done) return;
-            var lib = LoadCipherLibrary();
-            SQLite3Provider_dynamic_cdecl.Setup("sqlcipher", new Exports(lib));
+            SQLite3Provider_dynamic_cdecl.Setup("sqlcipher", new Exports(LoadCipherLibrary()));
             raw.SetProvider(new SQLite3Provider_dynamic_cdecl());
             _done = true;
         }

@@ -82,8 +82,7 @@ public static class GoogleDriveAuth
             ClientSecrets = secrets,
             Scopes = Scopes
         });
-        var token = new TokenResponse { RefreshToken = refresh };
-        var cred = new UserCredential(flow, "user", token);   // access token is minted on demand
+        var cred = new UserCredential(flow, "user", new TokenResponse { RefreshToken = refresh });   // access token is minted on demand
         return new DriveService(new BaseClientService.Initializer
         {
             HttpClientInitializer = cred,

@@ -278,8 +278,7 @@ namespace Velocity.Services.Health
                 {
                     try
                     {
-                        SystemCheckReport report = SystemChecker.Run(false, CancellationToken.None);
-                        SystemCheckStore.SaveAndLog(report, dbPath);
+                        SystemCheckStore.SaveAndLog(SystemChecker.Run(false, CancellationToken.None), dbPath);
                     }
                     catch { /* a check must never crash the app */ }
                     finally { Interlocked.Exchange(ref _running, 0); }
