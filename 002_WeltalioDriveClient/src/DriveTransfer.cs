@@ -43,7 +43,7 @@ public sealed class DriveTransfer
             // A skipped volume still reports its full length, so progress totals add up the same
             // whether or not bytes were sent.
             progress?.Report(cipherLength);
-            return new VolumeInfo(begin.VolumeId, seq, cipherLength, 2, null);
+            return new VolumeInfo(begin.VolumeId, seq, cipherLength, VolumeStates.Uploaded, null);
         }
 
         // This map is changed in place when a 403 brings fresh URLs, so later retries of a part
@@ -110,7 +110,7 @@ public sealed class DriveTransfer
         await using var raw = await res.Content.ReadAsStreamAsync(ct);
         using var hashing = new HashingStream(raw);
         // The header is read through the hashing stream, so it counts toward the returned digest.
-        var header = new byte[45];
+        var header = new byte[DdFormat.HeaderSize];
         if (ReadFull(hashing, header) != header.Length)
             throw new InvalidDataException("The object is shorter than a DDE1 header.");
 

@@ -1142,11 +1142,11 @@ namespace Velocity.Services
             /// Matches DefaultPort, so a config built directly behaves like one loaded with no port
             /// setting.
             /// </summary>
-            public int    Port     = 587;
+            public int    Port     = DefaultPort;
             public string Sender   = "";
             public string User     = "";
             public string Password = "";
-            public bool   UseTls   = true;
+            public bool   UseTls   = DefaultTls;
 
             /// <summary>
             /// Only host, a positive port and a sender address are required. User and password are
