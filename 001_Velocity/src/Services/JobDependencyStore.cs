@@ -88,7 +88,7 @@ public static class JobDependencyStore
     }
 
     // Would linking <candidate -> <jobId> close a cycle? True when <jobId> is
-    // reachable from <candidate> by walking run_after links (or when a == b).
+    // reachable from <candidate> by walking run_after links (or when jobId == candidateId).
     public static bool WouldCycle(long jobId, long candidateId)
     {
         // Linking a job to itself is treated as a cycle.
