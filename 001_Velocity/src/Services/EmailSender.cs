@@ -215,7 +215,7 @@ namespace Velocity.Services
             EnableSsl      = cfg.UseTls,
             DeliveryMethod = SmtpDeliveryMethod.Network,
             Credentials = string.IsNullOrEmpty(cfg.User)
-                ? (ICredentialsByHost)CredentialCache.DefaultNetworkCredentials
+                ? CredentialCache.DefaultNetworkCredentials
                 : new NetworkCredential(cfg.User, cfg.Password),
             Timeout = 20000,
         };
@@ -500,7 +500,7 @@ namespace Velocity.Services
         private static string BuildHtml(RunReport rep, Outcome outcome, string velLogoSrc, string dlLogoSrc)
         {
             string noun = rep.IsRestore ? "Restore" : "Backup";
-            string sentence = noun.ToLowerInvariant();
+            string nounLower = noun.ToLowerInvariant();
             var (strong, bgCard, border, label) = Palette(outcome, noun);
 
             string srcTitle = rep.IsRestore ? "Restored from (backup location)" : "Backed up from (source)";
@@ -520,15 +520,15 @@ namespace Velocity.Services
                         : $"The backup job <b>{Enc(rep.JobName)}</b> finished, but <b>some items could not be backed up</b>. Everything else was archived and is restorable. The reason and the affected items are listed below.";
                     break;
                 case Outcome.Cancelled:
-                    headline = $"The {sentence} job <b>{Enc(rep.JobName)}</b> was stopped by a user before it finished.";
+                    headline = $"The {nounLower} job <b>{Enc(rep.JobName)}</b> was stopped by a user before it finished.";
                     break;
                 case Outcome.Interrupted:
-                    headline = $"The {sentence} job <b>{Enc(rep.JobName)}</b> was interrupted before it finished.";
+                    headline = $"The {nounLower} job <b>{Enc(rep.JobName)}</b> was interrupted before it finished.";
                     break;
                 default:
                     // The attempt count is shown only when retries are configured, that is
                     // MaxAttempts > 1.
-                    headline = $"The {sentence} job <b>{Enc(rep.JobName)}</b> <b>did not complete</b>"
+                    headline = $"The {nounLower} job <b>{Enc(rep.JobName)}</b> <b>did not complete</b>"
                              + (rep.MaxAttempts > 1 ? $" after {rep.Attempt} of {rep.MaxAttempts} attempt(s)" : "")
                              + ". The reason and what to do are listed below.";
                     break;
@@ -1142,11 +1142,11 @@ namespace Velocity.Services
             /// Matches DefaultPort, so a config built directly behaves like one loaded with no port
             /// setting.
             /// </summary>
-            public int    Port     = 587;
+            public int    Port     = DefaultPort;
             public string Sender   = "";
             public string User     = "";
             public string Password = "";
-            public bool   UseTls   = true;
+            public bool   UseTls   = DefaultTls;
 
             /// <summary>
             /// Only host, a positive port and a sender address are required. User and password are

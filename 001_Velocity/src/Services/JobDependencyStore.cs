@@ -36,7 +36,7 @@ public static class JobDependencyStore
         var v = cmd.ExecuteScalar();
         // ExecuteScalar gives null when the job doesn't exist and DBNull when it has no link. Both
         // become null.
-        return v == null || v is DBNull ? (long?)null : Convert.ToInt64(v);
+        return v == null || v is DBNull ? null : Convert.ToInt64(v);
     }
 
     // jobId -> predecessorJobId for every linked job (one query, for bulk reads).
@@ -88,7 +88,7 @@ public static class JobDependencyStore
     }
 
     // Would linking <candidate -> <jobId> close a cycle? True when <jobId> is
-    // reachable from <candidate> by walking run_after links (or when a == b).
+    // reachable from <candidate> by walking run_after links (or when jobId == candidateId).
     public static bool WouldCycle(long jobId, long candidateId)
     {
         // Linking a job to itself is treated as a cycle.

@@ -40,8 +40,7 @@ namespace Velocity.Services
 
         public static void RunEnded(long jobId)
         {
-            string ignored;
-            _active.TryRemove(jobId, out ignored);
+            _active.TryRemove(jobId, out _);
         }
 
         /// <summary>
@@ -50,8 +49,7 @@ namespace Velocity.Services
         /// </summary>
         public static void Forget(long executionId)
         {
-            System.ValueTuple<long, string> ignored;
-            _last.TryRemove(executionId, out ignored);
+            _last.TryRemove(executionId, out _);
         }
 
         public static void StageDone(long executionId, long jobId, string stage,
@@ -70,8 +68,8 @@ namespace Velocity.Services
                     con.Open();
                     // Waits up to 4 s for a lock held by another writer instead of failing at
                     // once.
-                    using (var bw = con.CreateCommand())
-                    { bw.CommandText = "PRAGMA busy_timeout=4000;"; bw.ExecuteNonQuery(); }
+                    using (var busyTimeout = con.CreateCommand())
+                    { busyTimeout.CommandText = "PRAGMA busy_timeout=4000;"; busyTimeout.ExecuteNonQuery(); }
                     using (var cmd = con.CreateCommand())
                     {
                         cmd.CommandText = "INSERT INTO run_stage (execution_id, job_id, stage, title," +
@@ -121,8 +119,8 @@ namespace Velocity.Services
                 using (var con = VelocityDb.Open(VelocityPaths.WorkspaceDb))
                 {
                     con.Open();
-                    using (var bw = con.CreateCommand())
-                    { bw.CommandText = "PRAGMA busy_timeout=4000;"; bw.ExecuteNonQuery(); }
+                    using (var busyTimeout = con.CreateCommand())
+                    { busyTimeout.CommandText = "PRAGMA busy_timeout=4000;"; busyTimeout.ExecuteNonQuery(); }
                     using (var cmd = con.CreateCommand())
                     {
                         cmd.CommandText = "INSERT INTO run_perf (execution_id, job_id, stage, title," +
