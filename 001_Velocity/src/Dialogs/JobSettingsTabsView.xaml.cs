@@ -14,7 +14,7 @@ using Velocity.ViewModels;
 namespace Velocity.Dialogs;
 
 /// <summary>
-/// I.11 — the per-job settings surface as ONE task window with three themed
+/// The per-job settings surface as ONE task window with three themed
 /// tabs: Archive (password), Retry (full per-job override), and
 /// Run after (predecessor for the wait-then-run dependency). Tabs swap the
 /// inner panel in place — we never push modal frames from inside the dialog.

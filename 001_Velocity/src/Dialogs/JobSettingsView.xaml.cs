@@ -4,7 +4,7 @@ using Velocity.ViewModels;
 namespace Velocity.Dialogs;
 
 /// <summary>
-/// I.11: the basic per-job settings surface — the archive password.
+/// The basic per-job settings surface — the archive password.
 /// </summary>
 public partial class JobSettingsView : DialogControl
 {
