@@ -21,9 +21,9 @@ namespace Velocity.Dialogs;
 
 public partial class AuditReportWindow : Window
 {
-    private const string KeyPrefType = "audit.report_type";
+    private const string KeyPrefReportType = "audit.report_type";
     private const string KeyPrefDirection = "audit.direction";
-    private const string KeyPrefTypes = "audit.job_types";
+    private const string KeyPrefJobTypes = "audit.job_types";
     private const string KeyPrefStatuses = "audit.statuses";
     private const string KeyPrefCategories = "audit.categories";
     private const string KeyPrefDetail = "audit.include_detail";
@@ -156,7 +156,7 @@ public partial class AuditReportWindow : Window
         ToDate.SelectedDate = DateTime.Today;
         FromDate.SelectedDate = DateTime.Today.AddDays(-(Math.Max(days, 1) - 1));
 
-        string type = SettingsStore.Get(_dbPath, KeyPrefType, "summary") ?? "summary";
+        string type = SettingsStore.Get(_dbPath, KeyPrefReportType, "summary") ?? "summary";
         // "comprehensive" is also accepted here, though SavePreferences only ever writes
         // "detailed" or "summary".
         bool comprehensive = type.Equals("detailed", StringComparison.OrdinalIgnoreCase)
@@ -177,7 +177,7 @@ public partial class AuditReportWindow : Window
         // A null set means the key was never saved, so the XAML defaults (all ticked) stay. An
         // empty stored value gives an empty set and unticks every box. BuildFilter reads that as
         // no restriction.
-        var types = ReadSet(KeyPrefTypes);
+        var types = ReadSet(KeyPrefJobTypes);
         if (types != null)
         {
             TypeFull.IsChecked = types.Contains("full");
@@ -230,7 +230,7 @@ public partial class AuditReportWindow : Window
     {
         try
         {
-            SettingsStore.Set(_dbPath, KeyPrefType, TypeDetailed.IsChecked == true ? "detailed" : "summary");
+            SettingsStore.Set(_dbPath, KeyPrefReportType, TypeDetailed.IsChecked == true ? "detailed" : "summary");
             SettingsStore.Set(_dbPath, KeyPrefDirection, DirectionBox.SelectedIndex switch
             {
                 1 => "backup",
@@ -239,7 +239,7 @@ public partial class AuditReportWindow : Window
             });
             // An empty string is written when nothing is ticked. That keeps "saved as none"
             // distinct from "never saved" (null) in ReadSet.
-            SettingsStore.Set(_dbPath, KeyPrefTypes, string.Join(",", CheckedTypes()));
+            SettingsStore.Set(_dbPath, KeyPrefJobTypes, string.Join(",", CheckedTypes()));
             SettingsStore.Set(_dbPath, KeyPrefStatuses, string.Join(",", CheckedStatuses()));
             SettingsStore.Set(_dbPath, KeyPrefCategories,
                 string.Join(",", CategoryList.SelectedItems.Cast<object>()

@@ -33,7 +33,7 @@ public partial class JobSettingsTabsView : DialogControl
     /// One entry per row in RunAfterList, including the "None" row with a null Id, in display
     /// order.
     /// </summary>
-    private readonly List<(long? Id, Border Row)> _raRows = new();
+    private readonly List<(long? Id, Border Row)> _runAfterRows = new();
     /// <summary>
     /// Null selects the "None" row. Clicking a row changes only this field; SelectedJobId takes it
     /// on Save.
@@ -241,7 +241,7 @@ public partial class JobSettingsTabsView : DialogControl
             }
         };
         row.MouseLeftButtonUp += (_, _) => { _runAfterSel = id; RestyleRunAfter(); };
-        _raRows.Add((id, row));
+        _runAfterRows.Add((id, row));
         return row;
     }
 
@@ -250,7 +250,7 @@ public partial class JobSettingsTabsView : DialogControl
         // Only rows whose id equals _runAfterSel are highlighted. A null selection matches the
         // "None" row. If the incoming id is not listed, no row lights up and Save returns it
         // unchanged.
-        foreach (var (id, row) in _raRows)
+        foreach (var (id, row) in _runAfterRows)
         {
             if (id == _runAfterSel)
             {

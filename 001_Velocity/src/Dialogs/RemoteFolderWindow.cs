@@ -105,10 +105,10 @@ namespace Velocity.Dialogs
                 if (PickMode)
                 {
                     // Items holds folders followed by matching files, and FolderCount counts
-                    // folders only. For 3 folders and 2 backups, Items.Count is 5 and filesN is 2.
-                    int filesN = result.Items.Count - result.FolderCount;
-                    StatusText.Text = filesN > 0
-                        ? $"{result.FolderCount} folder(s), {filesN} backup file(s) — pick one to restore."
+                    // folders only. For 3 folders and 2 backups, Items.Count is 5 and fileCount is 2.
+                    int fileCount = result.Items.Count - result.FolderCount;
+                    StatusText.Text = fileCount > 0
+                        ? $"{result.FolderCount} folder(s), {fileCount} backup file(s) — pick one to restore."
                         : $"{result.FolderCount} folder(s), no {ExtLabel} here — open a folder to find your backup.";
                 }
                 else if (result.FolderCount > 0)
@@ -159,7 +159,7 @@ namespace Velocity.Dialogs
                 // here" message in folder mode.
                 var raw = _provider.List(target, recursive: false).ToList();
                 // Folders first (the pickable container), sorted by name.
-                var folders = raw
+                var entries = raw
                     .Where(e => e.IsDirectory && e.Name != "." && e.Name != "..")
                     .OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase)
                     .Select(e => new RemoteFolderEntry
@@ -170,13 +170,13 @@ namespace Velocity.Dialogs
                     })
                     .ToList();
                 // This is counted before any files are appended, so it stays a folder-only count.
-                int folderCount = folders.Count;
+                int folderCount = entries.Count;
 
                 // Then — in pick mode only — the backup files the caller
                 // accepts, so the restore picker can show them.
                 if (PickMode)
                 {
-                    folders.AddRange(raw
+                    entries.AddRange(raw
                         .Where(e => !e.IsDirectory && MatchesPick(e.Name))
                         .OrderBy(e => e.Name, StringComparer.OrdinalIgnoreCase)
                         .Select(e => new RemoteFolderEntry
@@ -190,7 +190,7 @@ namespace Velocity.Dialogs
                 return new ListResult
                 {
                     Ok = true,
-                    Items = folders,
+                    Items = entries,
                     Total = raw.Count,
                     FolderCount = folderCount,
                     Resolved = target
@@ -200,7 +200,7 @@ namespace Velocity.Dialogs
             {
                 // Only the first line of the error is shown, cut to fit the status line. Resolved
                 // and Items are not read by Navigate on failure.
-                return new ListResult { Ok = false, Message = "✗ " + First(ex.Message), Items = new System.Collections.Generic.List<RemoteFolderEntry>(), Resolved = path };
+                return new ListResult { Ok = false, Message = "✗ " + FirstLine(ex.Message), Items = new System.Collections.Generic.List<RemoteFolderEntry>(), Resolved = path };
             }
             finally
             {
@@ -308,7 +308,7 @@ namespace Velocity.Dialogs
             if (status != null) StatusText.Text = status;
         }
 
-        private static string First(string? s)
+        private static string FirstLine(string? s)
         {
             if (string.IsNullOrEmpty(s)) return "Failed";
             int nl = s.IndexOf('\n');

@@ -504,7 +504,7 @@ public partial class StorageLocationsView : DialogControl
         {
             TestButton.IsEnabled = false;
             TestStatus.Text = "Testing…"; TestStatus.Foreground = (System.Windows.Media.Brush)FindResource("Txt2Brush");
-            (bool okS, string msgS) weltalioResult;
+            (bool ok, string message) weltalioResult;
             try { weltalioResult = await Task.Run(async () =>
             {
                 try
@@ -529,7 +529,7 @@ public partial class StorageLocationsView : DialogControl
             }); }
             finally { TestButton.IsEnabled = true; }
             // The result is applied after the await, back on the UI thread.
-            SetTest(weltalioResult.okS, weltalioResult.msgS);
+            SetTest(weltalioResult.ok, weltalioResult.message);
             return;
         }
         if (KindBox.SelectedIndex == 1)
@@ -551,7 +551,7 @@ public partial class StorageLocationsView : DialogControl
             var driveFolder = (DriveFolderBox.Text ?? "").Trim();
             // The secret is read on the UI thread and captured, so the worker below touches no
             // controls.
-            string refTok = CredentialStore.Get(_editingCredentialRef);
+            string refreshToken = CredentialStore.Get(_editingCredentialRef);
             // The root is "/" and the folder travels in ConfigJson. The result message treats
             // Exists("/") as the backup folder.
             var driveLoc = new StorageLocation
@@ -562,19 +562,19 @@ public partial class StorageLocationsView : DialogControl
             };
             TestButton.IsEnabled = false;
             TestStatus.Text = "Testing…"; TestStatus.Foreground = (System.Windows.Media.Brush)FindResource("Txt2Brush");
-            (bool okD, string msgD) result;
-            try { result = await Task.Run(() =>
+            (bool ok, string message) driveResult;
+            try { driveResult = await Task.Run(() =>
             {
                 try
                 {
-                    using var provider = StorageProviderFactory.Create(driveLoc, refTok);
+                    using var provider = StorageProviderFactory.Create(driveLoc, refreshToken);
                     bool exists = provider.Exists("/");
                     return (true, exists ? "✓ Connected · backup folder found" : "✓ Connected · backup folder will be created");
                 }
                 catch (Exception ex) { return (false, "✗ " + FirstLine(ex.Message)); }
             }); }
             finally { TestButton.IsEnabled = true; }
-            SetTest(result.okD, result.msgD);
+            SetTest(driveResult.ok, driveResult.message);
             return;
         }
 
@@ -598,7 +598,7 @@ public partial class StorageLocationsView : DialogControl
 
         TestButton.IsEnabled = false;
         TestStatus.Text = "Testing…"; TestStatus.Foreground = (System.Windows.Media.Brush)FindResource("Txt2Brush");
-        (bool okF, string msgF) ftpResult;
+        (bool ok, string message) ftpResult;
         try { ftpResult = await Task.Run(() =>
         {
             try
@@ -610,7 +610,7 @@ public partial class StorageLocationsView : DialogControl
             catch (Exception ex) { return (false, "✗ " + FirstLine(ex.Message)); }
         }); }
         finally { TestButton.IsEnabled = true; }
-        SetTest(ftpResult.okF, ftpResult.msgF);
+        SetTest(ftpResult.ok, ftpResult.message);
     }
 
     private StorageLocation BuildFtpLocation(out string root)

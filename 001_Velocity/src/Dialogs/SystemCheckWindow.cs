@@ -118,7 +118,7 @@ public sealed class SystemCheckWindow : Window
     /// </summary>
     private readonly List<CheckResult> _all = new List<CheckResult>();
     private readonly TextBlock _summary = new TextBlock();
-    private readonly TextBlock _background = new TextBlock();
+    private readonly TextBlock _backgroundNote = new TextBlock();
     private readonly Button _runBtn;
     private readonly Button _copyBtn;
     private CancellationTokenSource _cts;
@@ -156,11 +156,11 @@ public sealed class SystemCheckWindow : Window
         _summary.Foreground = Br(CText2);
         _summary.Text = "Checking…";
         heading.Children.Add(_summary);
-        _background.FontSize = 12d;
-        _background.Foreground = Br(CText3);
-        _background.Margin = new Thickness(0d, 3d, 0d, 0d);
-        _background.TextWrapping = TextWrapping.Wrap;
-        heading.Children.Add(_background);
+        _backgroundNote.FontSize = 12d;
+        _backgroundNote.Foreground = Br(CText3);
+        _backgroundNote.Margin = new Thickness(0d, 3d, 0d, 0d);
+        _backgroundNote.TextWrapping = TextWrapping.Wrap;
+        heading.Children.Add(_backgroundNote);
         Grid.SetRow(heading, 0); root.Children.Add(heading);
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0d, 0d, 0d, 12d) };
@@ -210,9 +210,9 @@ public sealed class SystemCheckWindow : Window
         SystemCheckReport last = SystemCheckStore.LoadLast();
         // Only reports written by the service host get a note; anything else leaves the line
         // blank.
-        if (last == null || last.Host != "service") { _background.Text = ""; return; }
+        if (last == null || last.Host != "service") { _backgroundNote.Text = ""; return; }
         int fails = last.Count(CheckStatus.Fail), warns = last.Count(CheckStatus.Warn);
-        _background.Text = "Last background check by the service: " + last.RunUtc.ToLocalTime().ToString("d MMM yyyy HH:mm") + " - " + (fails + warns == 0 ? "no problems." : fails + " problem(s), " + warns + " warning(s).");
+        _backgroundNote.Text = "Last background check by the service: " + last.RunUtc.ToLocalTime().ToString("d MMM yyyy HH:mm") + " - " + (fails + warns == 0 ? "no problems." : fails + " problem(s), " + warns + " warning(s).");
     }
 
     private void Start()

@@ -478,15 +478,15 @@ namespace Velocity.Dialogs
         /// </summary>
         private void PreviewApply()
         {
-            var branch = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var overrides = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var (key, row) in _appColorRows)
             {
                 var text = (row.Box.Text ?? "").Trim();
-                if (IsValidHex(text)) branch[key] = text;
+                if (IsValidHex(text)) overrides[key] = text;
             }
             // This writes to the process-wide resources on every keystroke. OnCancel undoes it by
             // reloading the persisted palette, and Save makes it permanent.
-            try { ThemeColors.ApplyPalette(_previewMode, branch); } catch { }
+            try { ThemeColors.ApplyPalette(_previewMode, overrides); } catch { }
         }
 
         /// <summary>
