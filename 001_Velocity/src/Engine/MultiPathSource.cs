@@ -167,10 +167,10 @@ public sealed class MultiPathSource : IBackupSource
     private static bool IsUnder(string folder, string path)
     {
         // A separator must follow the folder, so the folder itself does not count as under itself.
-        var flt = Path.GetFullPath(folder).TrimEnd('\\', '/');
-        var fp = Path.GetFullPath(path);
-        return fp.StartsWith(flt + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
-               || fp.StartsWith(flt + Path.AltDirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        var folderFull = Path.GetFullPath(folder).TrimEnd('\\', '/');
+        var pathFull = Path.GetFullPath(path);
+        return pathFull.StartsWith(folderFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+               || pathFull.StartsWith(folderFull + Path.AltDirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
     private bool Excluded(string rel)

@@ -61,9 +61,9 @@ public sealed class RestoreEngine
             // Everything that isn't a .zip goes through whichever archiver is active.
             if (!ext.Equals(".zip", StringComparison.OrdinalIgnoreCase))
             {
-                var (n, b0) = ExtractWithArchiver(localArchive, req.TargetFolder, targetRoot, req.Overwrite, progress, ct, req);
+                var (filesRestored, bytesRestored) = ExtractWithArchiver(localArchive, req.TargetFolder, targetRoot, req.Overwrite, progress, ct, req);
                 sw.Stop();
-                return new RestoreOutcome { Success = true, FilesRestored = n, BytesRestored = b0, Elapsed = sw.Elapsed, TargetFolder = req.TargetFolder };
+                return new RestoreOutcome { Success = true, FilesRestored = filesRestored, BytesRestored = bytesRestored, Elapsed = sw.Elapsed, TargetFolder = req.TargetFolder };
             }
 
             using var zip = ZipFile.OpenRead(localArchive);
@@ -149,12 +149,12 @@ public sealed class RestoreEngine
     /// </remarks>
     private static void VerifyArchiveIntegrity(RestoreRequest req, string localArchive)
     {
-        BackupSidecar? manifest = null;
+        BackupSidecar? sidecar = null;
         try
         {
             // Any failure while locating or reading the sidecar skips the check instead of
             // blocking the restore.
-            manifest = req.ArchiveProvider is not null && req.ArchiveProvider.Kind != StorageKind.Local
+            sidecar = req.ArchiveProvider is not null && req.ArchiveProvider.Kind != StorageKind.Local
                 ? BackupSidecar.TryRead(req.ArchiveProvider, req.ArchiveProvider.ChangeExtension(req.ArchivePath, ".manifest.json"))
                 : BackupSidecar.TryRead(BackupSidecar.PathFor(req.ArchivePath));
         }
@@ -162,17 +162,15 @@ public sealed class RestoreEngine
 
         // A missing sidecar or a blank hash both become an empty string, which means there is
         // nothing to compare against.
-        var recorded = (manifest?.ArchiveSha256 ?? "").Trim();
+        var recorded = (sidecar?.ArchiveSha256 ?? "").Trim();
         if (recorded.Length == 0) return;
 
-        long recordedSize;
-        // Despite its name, this holds the size of the local file, which is compared below with
-        // the size in the manifest.
-        try { recordedSize = new FileInfo(localArchive).Length; } catch { return; }
+        long localSize;
+        try { localSize = new FileInfo(localArchive).Length; } catch { return; }
 
         // A sidecar can record only one part of a multi-part set. Hashing that lone part would
         // compare the whole unit's hash against a slice and refuse every restore.
-        if (manifest!.ArchiveSize > 0 && recordedSize != manifest.ArchiveSize)
+        if (sidecar!.ArchiveSize > 0 && localSize != sidecar.ArchiveSize)
         {
             // An ArchiveSize of 0 or less counts as not recorded, and the hash check still runs.
             req.Log.Info("verify", $"{Path.GetFileName(req.ArchivePath)}: skipping the integrity check (size differs from the recorded archive; multi-part set).", req.ExecutionId, req.JobId);
@@ -338,10 +336,10 @@ public sealed class RestoreEngine
                      executionId, jobId);
 
         int totalFiles = 0; long totalBytes = 0;
-        int i2 = 1;
+        int partNumber = 1;
         foreach (var p in toApply)
         {
-            log.Info("restore", $"Applying {Path.GetFileName(p)} ({i2}/{toApply.Count})", executionId, jobId);
+            log.Info("restore", $"Applying {Path.GetFileName(p)} ({partNumber}/{toApply.Count})", executionId, jobId);
             // Overwrite is always true because later parts must replace earlier copies of the same
             // file.
             var r = Restore(new RestoreRequest
@@ -362,7 +360,7 @@ public sealed class RestoreEngine
             }
             totalFiles += r.FilesRestored; totalBytes += r.BytesRestored;
             log.Info("restore", $"{Path.GetFileName(p)}: {r.FilesRestored} file(s) restored", executionId, jobId);
-            i2++;
+            partNumber++;
         }
 
         // Applying each part only adds and overwrites. A plain file deleted since the full backup
@@ -469,11 +467,11 @@ public sealed class RestoreEngine
     /// Returns null when there is no sidecar or no file table, as distinct from an empty list,
     /// which ends the newest-first search.
     /// </summary>
-    private static List<string>? ReadManifestKeys(string zip, IStorageProvider? provider)
+    private static List<string>? ReadManifestKeys(string archivePath, IStorageProvider? provider)
     {
         var sidecar = provider is null
-            ? BackupSidecar.TryRead(BackupSidecar.PathFor(zip))
-            : BackupSidecar.TryRead(provider, provider.ChangeExtension(zip, ".manifest.json"));
+            ? BackupSidecar.TryRead(BackupSidecar.PathFor(archivePath))
+            : BackupSidecar.TryRead(provider, provider.ChangeExtension(archivePath, ".manifest.json"));
         var files = sidecar?.Manifest?.Files;
         return files is null ? null : new List<string>(files.Keys);
     }
@@ -494,9 +492,9 @@ public sealed class RestoreEngine
     {
         // The same sidecar lookup as in ReadManifestKeys: through the provider when one is given,
         // otherwise beside the local archive.
-        static BackupSidecar? Sidecar(string zip, IStorageProvider? p)
-            => p is null ? BackupSidecar.TryRead(BackupSidecar.PathFor(zip))
-                         : BackupSidecar.TryRead(p, p.ChangeExtension(zip, ".manifest.json"));
+        static BackupSidecar? Sidecar(string archivePath, IStorageProvider? p)
+            => p is null ? BackupSidecar.TryRead(BackupSidecar.PathFor(archivePath))
+                         : BackupSidecar.TryRead(p, p.ChangeExtension(archivePath, ".manifest.json"));
 
         var current = Sidecar(archivePaths[^1], provider);
         // An empty newest manifest would mark every file as deleted, so it prunes nothing.

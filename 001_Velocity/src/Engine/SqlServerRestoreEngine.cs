@@ -547,10 +547,10 @@ public sealed class SqlServerRestoreEngine
         {
             // A plain case-insensitive name comparison; no address or domain is checked.
             string me = Environment.MachineName;
-            string? mn = ServerProp(connStr, "MachineName");
+            string? machineName = ServerProp(connStr, "MachineName");
             // On a failover cluster MachineName is the virtual server name, so the physical
             // NetBIOS name is tried next.
-            if (!string.IsNullOrWhiteSpace(mn) && string.Equals(mn.Trim(), me, StringComparison.OrdinalIgnoreCase)) return true;
+            if (!string.IsNullOrWhiteSpace(machineName) && string.Equals(machineName.Trim(), me, StringComparison.OrdinalIgnoreCase)) return true;
             string? physical = ServerProp(connStr, "ComputerNamePhysicalNetBIOS");
             return !string.IsNullOrWhiteSpace(physical) && string.Equals(physical.Trim(), me, StringComparison.OrdinalIgnoreCase);
         }

@@ -77,10 +77,10 @@ namespace Velocity.Engine
             foreach (var it in items) totalBytes += it.Length;
 
             // Pack into a temp file on the staging volume first.
-            var temp = VelocityPaths.EffectiveStaging();
-            Directory.CreateDirectory(temp);
+            var stagingDir = VelocityPaths.EffectiveStaging();
+            Directory.CreateDirectory(stagingDir);
             // A GUID name keeps concurrent runs that share the staging folder from colliding.
-            var tempArchive = Path.Combine(temp, "pack_" + Guid.NewGuid().ToString("n") + ".7z");
+            var tempArchive = Path.Combine(stagingDir, "pack_" + Guid.NewGuid().ToString("n") + ".7z");
 
             // Relay packer progress as compression progress.
             var relay = new SyncProgress<SevenZipPacker.Progress>(p =>
@@ -103,7 +103,7 @@ namespace Velocity.Engine
                     Password = _password,                      // null → no encryption
                     EncryptFileNames = _encryptNames,
                     VolumeSizeBytes = 0,                       // split DECISION happens HERE, not in the packer
-                    TempFolder = temp,
+                    TempFolder = stagingDir,
                     SkipSink = skipSink,                       // unreadable source files come back here, not as a whole-run failure
                 };
                 // Unreadable sources land in skipSink instead of aborting the run.
@@ -142,7 +142,7 @@ namespace Velocity.Engine
             };
         }
 
-        private ArchiveResult UploadSingle(string temp, string dateFolder, string fileName, string fullPath,
+        private ArchiveResult UploadSingle(string tempArchive, string dateFolder, string fileName, string fullPath,
                                            int fileCount, long totalBytes, IProgress<EngineProgress>? progress,
                                            CancellationToken ct)
         {
@@ -155,11 +155,11 @@ namespace Velocity.Engine
             });
 
             // The local length is the ground truth the remote copy must match.
-            var localLength = new FileInfo(temp).Length;
+            var localLength = new FileInfo(tempArchive).Length;
 
             using (var upstream = _provider.OpenWrite(fullPath))
             {
-                using (var fs = new FileStream(temp, FileMode.Open, FileAccess.Read, FileShare.Read))
+                using (var fs = new FileStream(tempArchive, FileMode.Open, FileAccess.Read, FileShare.Read))
                     CopyToDestination(fs, upstream, ct);
                 // Commit runs inside the using block, before dispose, so the upload is finalized
                 // before Stat and the read-back.
@@ -196,12 +196,12 @@ namespace Velocity.Engine
         /// the first part becomes the run's headline file.
         /// Local temp parts are deleted on both the success and the failure path.
         /// </summary>
-        private ArchiveResult UploadSplit(string temp, string dateFolder, string fileName,
+        private ArchiveResult UploadSplit(string tempArchive, string dateFolder, string fileName,
                                           IProgress<EngineProgress>? progress, CancellationToken ct)
         {
             // Parts are new local files. The unsplit temp archive is still deleted by Write's
             // finally.
-            var parts = ChunkSplitter.Split(temp, _chunkBytes);
+            var parts = ChunkSplitter.Split(tempArchive, _chunkBytes);
             var chunks = new List<ArchiveChunkInfo>(parts.Count);
             var firstPath = "";
             var firstName = "";
