@@ -352,8 +352,8 @@ namespace Velocity.Reports
                 d.Started = Ts(r, 6); d.Finished = Ts(r, 7); d.Duration = Dur(r, 8); d.Size = Bytes(r, 9);
                 d.Status = Cap(Str(r, 10));
                 string message = Str(r, 11);
-                (string conType, List<string> items) = ParseManifest(Str(r, 12));
-                d.ItemsKind = conType;
+                (string itemsKind, List<string> items) = ParseManifest(Str(r, 12));
+                d.ItemsKind = itemsKind;
                 d.Items = items;
 
                 string status = Str(r, 10);
@@ -642,18 +642,18 @@ namespace Velocity.Reports
             string m = (message ?? "").ToLowerInvariant();
             if (m.Length == 0) return "Unspecified";
 
-            if (H(new[] { "timeout", "timed out" }, m)) return "Timeouts";
-            if (H(new[] { "no space", "disk full", "not enough space", "insufficient disk", "quota" }, m)) return "Disk / quota";
-            if (H(new[] { "login failed", "access is denied", "access denied", "unauthorized", "forbidden",
+            if (ContainsAny(new[] { "timeout", "timed out" }, m)) return "Timeouts";
+            if (ContainsAny(new[] { "no space", "disk full", "not enough space", "insufficient disk", "quota" }, m)) return "Disk / quota";
+            if (ContainsAny(new[] { "login failed", "access is denied", "access denied", "unauthorized", "forbidden",
                           "credential", "bad password", "wrong password" }, m)) return "Auth / permissions";
-            if (H(new[] { "sql", "database", "backup device", "named pipes", "tcp provider", "deadlock" }, m)) return "SQL / database";
+            if (ContainsAny(new[] { "sql", "database", "backup device", "named pipes", "tcp provider", "deadlock" }, m)) return "SQL / database";
             // Matching is by plain substring, so "ftp" also matches inside "sftp". A "snapshot"
             // message mentioning a connection lands here before the VSS test is reached.
-            if (H(new[] { "ftp", "sftp", "ssl", "tls", "connection", "network", "unreachable", "refused",
+            if (ContainsAny(new[] { "ftp", "sftp", "ssl", "tls", "connection", "network", "unreachable", "refused",
                           "socket", "no such host", "could not connect", "resolve" }, m)) return "Network / transport";
-            if (H(new[] { "vss", "shadow copy", "snapshot" }, m)) return "VSS / snapshot";
-            if (H(new[] { "not found", "does not exist", "no such file", "cannot find", "missing" }, m)) return "Missing path / file";
-            if (H(new[] { "7z", "7-zip", "archive", "compress" }, m)) return "Archive / compression";
+            if (ContainsAny(new[] { "vss", "shadow copy", "snapshot" }, m)) return "VSS / snapshot";
+            if (ContainsAny(new[] { "not found", "does not exist", "no such file", "cannot find", "missing" }, m)) return "Missing path / file";
+            if (ContainsAny(new[] { "7z", "7-zip", "archive", "compress" }, m)) return "Archive / compression";
             return "Other";
         }
 
@@ -900,12 +900,12 @@ namespace Velocity.Reports
                 var m = Regex.Match(message ?? "", @"(\d+)\s*file");
                 if (m.Success) return m.Groups[1].Value + " files";
             }
-            (string conType, List<string> items) = ParseManifest(manifest);
+            (string itemsKind, List<string> items) = ParseManifest(manifest);
             if (items.Count > 0)
             {
-                if (conType == "Databases")
+                if (itemsKind == "Databases")
                     return items.Count > 6 ? items.Count + " databases" : string.Join(", ", items);
-                return items.Count + (conType == "Folders" ? " folders" : " files");
+                return items.Count + (itemsKind == "Folders" ? " folders" : " files");
             }
             return kind == "database" ? "Database(s)" : kind == "file" ? "Files / folders" : "";
         }
@@ -1143,10 +1143,10 @@ namespace Velocity.Reports
         /// The substring test is ordinal and case-sensitive, so the message must be lower-cased
         /// before calling, as ClassifyFailure does.
         /// </summary>
-        private static bool H(string[] keys, string m)
+        private static bool ContainsAny(string[] keys, string text)
         {
             foreach (string k in keys)
-                if (m.Contains(k)) return true;
+                if (text.Contains(k)) return true;
             return false;
         }
     }
