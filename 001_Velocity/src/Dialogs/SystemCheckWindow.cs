@@ -97,7 +97,7 @@ public sealed class SystemCheckWindow : Window
                 try { open = overlayOpen != null && overlayOpen(); } catch { open = true; }
                 // Any other visible window counts as a dialog too, so this never opens over a
                 // message box or settings window.
-                if (!open && Application.Current != null && Application.Current.Windows.OfType<Window>().Any((Func<Window, bool>)delegate(Window w) { return w != owner && w.IsVisible; }))
+                if (!open && Application.Current != null && Application.Current.Windows.OfType<Window>().Any(delegate(Window w) { return w != owner && w.IsVisible; }))
                     open = true;          // any other dialog window is up too
                 if (owner.IsLoaded && owner.IsVisible && !open)
                 {
@@ -127,18 +127,18 @@ public sealed class SystemCheckWindow : Window
     private bool _running;
 
     private static readonly Color
-        CText = Color.FromRgb((byte)15, (byte)23, (byte)42), CText2 = Color.FromRgb((byte)51, (byte)65, (byte)85), CText3 = Color.FromRgb((byte)100, (byte)116, (byte)139),
-        CAccent = Color.FromRgb((byte)4, (byte)129, (byte)123), CLine = Color.FromRgb((byte)226, (byte)232, (byte)240),
-        COk = Color.FromRgb((byte)22, (byte)163, (byte)74), CWarn = Color.FromRgb((byte)217, (byte)119, (byte)6),
-        CFail = Color.FromRgb((byte)220, (byte)38, (byte)38), CInfo = Color.FromRgb((byte)59, (byte)130, (byte)246),
-        CSkip = Color.FromRgb((byte)148, (byte)163, (byte)184);
+        CText = Color.FromRgb(15, 23, 42), CText2 = Color.FromRgb(51, 65, 85), CText3 = Color.FromRgb(100, 116, 139),
+        CAccent = Color.FromRgb(4, 129, 123), CLine = Color.FromRgb(226, 232, 240),
+        COk = Color.FromRgb(22, 163, 74), CWarn = Color.FromRgb(217, 119, 6),
+        CFail = Color.FromRgb(220, 38, 38), CInfo = Color.FromRgb(59, 130, 246),
+        CSkip = Color.FromRgb(148, 163, 184);
 
     private SystemCheckWindow(SystemCheckReport initial)
     {
         _initial = initial;
         Title = "Velocity - System check";
         Width = 760d; Height = 520d; MinWidth = 560d; MinHeight = 360d;
-        Background = new SolidColorBrush(Color.FromRgb((byte)227, (byte)241, (byte)239));
+        Background = new SolidColorBrush(Color.FromRgb(227, 241, 239));
         ResizeMode = ResizeMode.CanResizeWithGrip;
         FontFamily = new FontFamily("Segoe UI");
         ShowInTaskbar = true;

@@ -205,7 +205,7 @@ namespace Velocity.Dialogs
             {
                 // An alpha of 34 out of 255 gives a fill of about 13% over the green accent. The
                 // inactive fill uses an alpha of 10, about 4%.
-                header.Background = new SolidColorBrush(Color.FromArgb((byte)34, (byte)0x04, (byte)0x81, (byte)0x7B));
+                header.Background = new SolidColorBrush(Color.FromArgb(34, 0x04, 0x81, 0x7B));
                 header.BorderBrush = BrushFrom("GreenBrush", Color.FromRgb(0x04, 0x81, 0x7B));
                 header.BorderThickness = new Thickness(1);
                 label.Foreground = BrushFrom("TxtBrush", Color.FromRgb(0xEA, 0xEE, 0xF8));
@@ -213,8 +213,8 @@ namespace Velocity.Dialogs
             else
             {
                 // Low-opacity fill + hairline border for inactive tabs.
-                header.Background = new SolidColorBrush(Color.FromArgb((byte)10, (byte)0, (byte)0, (byte)0));
-                header.BorderBrush = BrushFrom("GlassLineBrush", Color.FromArgb((byte)34, (byte)255, (byte)255, (byte)255));
+                header.Background = new SolidColorBrush(Color.FromArgb(10, 0, 0, 0));
+                header.BorderBrush = BrushFrom("GlassLineBrush", Color.FromArgb(34, 255, 255, 255));
                 header.BorderThickness = new Thickness(1);
                 label.Foreground = BrushFrom("Txt3Brush", Color.FromRgb(0x8A, 0x93, 0xA8));
             }

@@ -220,7 +220,7 @@ public sealed class BackupEngine
                         IsDatabase = false,
                         ExecutionId = executionId,
                         BackupType = normalized,
-                        ParentSetId = normalized == "full" ? (long?)null : baseline.BaselineSetId,
+                        ParentSetId = normalized == "full" ? null : baseline.BaselineSetId,
                         ChainId = normalized == "full" ? null : baseline.ChainId,
                         SourceBytes = runTotal,
                         FileCount = readable.Count
@@ -274,7 +274,7 @@ public sealed class BackupEngine
             var manifestJson = manifest.ToJson();
             // A non-full run whose baseline has no chain id gets a fresh one.
             var chainId = normalized == "full" ? System.Guid.NewGuid().ToString("n") : (baseline.ChainId ?? System.Guid.NewGuid().ToString("n"));
-            var parentSetId = normalized == "full" ? (long?)null : baseline.BaselineSetId;
+            var parentSetId = normalized == "full" ? null : baseline.BaselineSetId;
             var partial = skips.Count > 0;
             var skipSummary = partial ? SummariseSkips(skips, archive.FileName) : null;
 

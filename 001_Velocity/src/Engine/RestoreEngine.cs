@@ -326,7 +326,7 @@ public sealed class RestoreEngine
 
         // Present parts keep their original order, so newer parts still overwrite older ones.
         var toApply = partial
-            ? (IReadOnlyList<string>)present
+            ? present
             : archivePaths;
 
         if (partial)

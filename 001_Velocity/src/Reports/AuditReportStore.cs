@@ -348,7 +348,7 @@ SELECT c.id, c.ts, c.execution_id, c.job_id, c.job_name, c.direction, c.backup_t
                     Name = r.IsDBNull(1) ? "" : r.GetString(1),
                     Status = r.IsDBNull(2) ? "" : r.GetString(2),
                     ArchiveName = r.IsDBNull(3) ? null : r.GetString(3),
-                    SizeBytes = r.IsDBNull(4) ? (long?)null : r.GetInt64(4),
+                    SizeBytes = r.IsDBNull(4) ? null : r.GetInt64(4),
                     Message = r.IsDBNull(5) ? null : r.GetString(5),
                     StartedUtc = AuditReport.ParseUtc(r.IsDBNull(6) ? null : r.GetString(6)),
                     FinishedUtc = AuditReport.ParseUtc(r.IsDBNull(7) ? null : r.GetString(7))

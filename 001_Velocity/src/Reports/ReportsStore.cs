@@ -215,7 +215,7 @@ namespace Velocity.Reports
                                 ItemsLabel(direction, kind, Str(r,9), Str(r,10)), Cap(Str(r,11)),
                             };
                         },
-                        r => r.IsDBNull(12) ? (long?)null : r.GetInt64(12)); // execution id for click-through
+                        r => r.IsDBNull(12) ? null : r.GetInt64(12)); // execution id for click-through
 
                 case "backup": // Backup Health
                     // The inner join drops runs that have no job, whereas the activity report
@@ -1038,7 +1038,7 @@ namespace Velocity.Reports
                         parCell,
                     };
                 },
-                r => r.IsDBNull(11) ? (long?)null : r.GetInt64(11));
+                r => r.IsDBNull(11) ? null : r.GetInt64(11));
             tr.Insights = BuildPerfInsights(fromUtc, toUtc);
             return tr;
         }
