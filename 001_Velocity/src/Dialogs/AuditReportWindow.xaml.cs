@@ -417,8 +417,7 @@ public partial class AuditReportWindow : Window
             GenerateButton.IsEnabled = false;
             StatusText.Text = "Reading the operations log…";
 
-            var store = new AuditReportStore(_dbPath);
-            var report = store.Build(filter, null);
+            var report = new AuditReportStore(_dbPath).Build(filter, null);
 
             if (report.Runs.Count == 0)
             {

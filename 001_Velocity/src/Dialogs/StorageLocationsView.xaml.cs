@@ -80,8 +80,7 @@ public partial class StorageLocationsView : DialogControl
         // Reselecting after the reload fires OnSelectLocation, which refills the form from the
         // stored row. An unsaved new location (Id 0) selects nothing.
         var sel = LocationsList.SelectedItem as StorageLocationListItem;
-        long selectId = sel?.Id ?? 0;
-        LoadList(selectId);
+        LoadList(sel?.Id ?? 0);
     }
 
     // ── List + selection ─────────────────────────────────────────────────

@@ -427,10 +427,9 @@ namespace Velocity.Dialogs
                 };
                 Grid.SetColumn(name, 1);
 
-                var initial = ThemeColors.AppHex(mode, key);
                 var box = new TextBox
                 {
-                    Text = initial, Width = 96,
+                    Text = ThemeColors.AppHex(mode, key), Width = 96,
                     Tag = key,
                     FontFamily = (FontFamily)FindResource("FontMono"),
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
@@ -706,8 +705,7 @@ namespace Velocity.Dialogs
             var wsDb = VelocityPaths.WorkspaceDb;
 
             // worker.max — 1..5, single digit.
-            int maxW = ClampWorkers(TxtMaxWorkers.Text);
-            SettingsStore.Set(wsDb, "worker.max", maxW.ToString());
+            SettingsStore.Set(wsDb, "worker.max", ClampWorkers(TxtMaxWorkers.Text).ToString());
 
             ViewModel.Save(wsDb);
 

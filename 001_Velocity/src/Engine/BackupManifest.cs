@@ -47,10 +47,9 @@ public sealed class BackupManifest
     {
         try
         {
-            var t = File.GetLastWriteTimeUtc(path);
             // Returns 0 on any error; the file then counts as changed unless the stored value is
             // also 0.
-            return t.Ticks;
+            return File.GetLastWriteTimeUtc(path).Ticks;
         }
         catch { return 0; }
     }

@@ -91,8 +91,7 @@ public sealed class FtpStorageProvider : IStorageProvider, IDisposable
     /// </summary>
     public Stream OpenWrite(string path)
     {
-        string temp = TempFile();
-        return new UploadOnCloseStream(temp, Client(), path);
+        return new UploadOnCloseStream(TempFile(), Client(), path);
     }
 
     public void Delete(string path)

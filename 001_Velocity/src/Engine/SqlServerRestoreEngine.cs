@@ -503,10 +503,9 @@ public sealed class SqlServerRestoreEngine
                 // Bounded, so cleanup cannot hang while the original error waits to propagate.
                 cmd.CommandTimeout = 60;
                 cmd.Parameters.Add(new SqlParameter("@db", System.Data.SqlDbType.NVarChar, 128) { Value = database });
-                object? status = cmd.ExecuteScalar();
                 // A non-string result, such as NULL when the database no longer exists, becomes ""
                 // and is reported as "unknown".
-                string statusText = status as string ?? "";
+                string statusText = cmd.ExecuteScalar() as string ?? "";
                 if (string.Equals(statusText, "ONLINE", StringComparison.OrdinalIgnoreCase))
                 {
                     log.Warn("restore",

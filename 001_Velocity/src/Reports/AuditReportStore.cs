@@ -386,8 +386,7 @@ SELECT c.id, c.ts, c.execution_id, c.job_id, c.job_name, c.direction, c.backup_t
         s.DaysWithActivity = runs.Select(r => (AuditReport.ToIst(r.StartedUtc) ?? r.RecordedIst).Date)
             .Distinct().Count();
         // Runs without a duration add zero to the total.
-        long dur = runs.Sum(r => (long)(r.Duration?.TotalMilliseconds ?? 0));
-        s.TotalDuration = TimeSpan.FromMilliseconds(dur);
+        s.TotalDuration = TimeSpan.FromMilliseconds(runs.Sum(r => (long)(r.Duration?.TotalMilliseconds ?? 0)));
         return s;
     }
 
