@@ -205,7 +205,7 @@ namespace Velocity.Dialogs
             {
                 // An alpha of 34 out of 255 gives a fill of about 13% over the green accent. The
                 // inactive fill uses an alpha of 10, about 4%.
-                header.Background = new SolidColorBrush(Color.FromArgb((byte)34, (byte)0x04, (byte)0x81, (byte)0x7B));
+                header.Background = new SolidColorBrush(Color.FromArgb(34, 0x04, 0x81, 0x7B));
                 header.BorderBrush = BrushFrom("GreenBrush", Color.FromRgb(0x04, 0x81, 0x7B));
                 header.BorderThickness = new Thickness(1);
                 label.Foreground = BrushFrom("TxtBrush", Color.FromRgb(0xEA, 0xEE, 0xF8));
@@ -213,8 +213,8 @@ namespace Velocity.Dialogs
             else
             {
                 // Low-opacity fill + hairline border for inactive tabs.
-                header.Background = new SolidColorBrush(Color.FromArgb((byte)10, (byte)0, (byte)0, (byte)0));
-                header.BorderBrush = BrushFrom("GlassLineBrush", Color.FromArgb((byte)34, (byte)255, (byte)255, (byte)255));
+                header.Background = new SolidColorBrush(Color.FromArgb(10, 0, 0, 0));
+                header.BorderBrush = BrushFrom("GlassLineBrush", Color.FromArgb(34, 255, 255, 255));
                 header.BorderThickness = new Thickness(1);
                 label.Foreground = BrushFrom("Txt3Brush", Color.FromRgb(0x8A, 0x93, 0xA8));
             }
@@ -427,10 +427,9 @@ namespace Velocity.Dialogs
                 };
                 Grid.SetColumn(name, 1);
 
-                var initial = ThemeColors.AppHex(mode, key);
                 var box = new TextBox
                 {
-                    Text = initial, Width = 96,
+                    Text = ThemeColors.AppHex(mode, key), Width = 96,
                     Tag = key,
                     FontFamily = (FontFamily)FindResource("FontMono"),
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
@@ -478,15 +477,15 @@ namespace Velocity.Dialogs
         /// </summary>
         private void PreviewApply()
         {
-            var branch = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            var overrides = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var (key, row) in _appColorRows)
             {
                 var text = (row.Box.Text ?? "").Trim();
-                if (IsValidHex(text)) branch[key] = text;
+                if (IsValidHex(text)) overrides[key] = text;
             }
             // This writes to the process-wide resources on every keystroke. OnCancel undoes it by
             // reloading the persisted palette, and Save makes it permanent.
-            try { ThemeColors.ApplyPalette(_previewMode, branch); } catch { }
+            try { ThemeColors.ApplyPalette(_previewMode, overrides); } catch { }
         }
 
         /// <summary>
@@ -706,8 +705,7 @@ namespace Velocity.Dialogs
             var wsDb = VelocityPaths.WorkspaceDb;
 
             // worker.max — 1..5, single digit.
-            int maxW = ClampWorkers(TxtMaxWorkers.Text);
-            SettingsStore.Set(wsDb, "worker.max", maxW.ToString());
+            SettingsStore.Set(wsDb, "worker.max", ClampWorkers(TxtMaxWorkers.Text).ToString());
 
             ViewModel.Save(wsDb);
 

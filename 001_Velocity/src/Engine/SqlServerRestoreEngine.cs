@@ -503,10 +503,9 @@ public sealed class SqlServerRestoreEngine
                 // Bounded, so cleanup cannot hang while the original error waits to propagate.
                 cmd.CommandTimeout = 60;
                 cmd.Parameters.Add(new SqlParameter("@db", System.Data.SqlDbType.NVarChar, 128) { Value = database });
-                object? status = cmd.ExecuteScalar();
                 // A non-string result, such as NULL when the database no longer exists, becomes ""
                 // and is reported as "unknown".
-                string statusText = status as string ?? "";
+                string statusText = cmd.ExecuteScalar() as string ?? "";
                 if (string.Equals(statusText, "ONLINE", StringComparison.OrdinalIgnoreCase))
                 {
                     log.Warn("restore",
@@ -547,10 +546,10 @@ public sealed class SqlServerRestoreEngine
         {
             // A plain case-insensitive name comparison; no address or domain is checked.
             string me = Environment.MachineName;
-            string? mn = ServerProp(connStr, "MachineName");
+            string? machineName = ServerProp(connStr, "MachineName");
             // On a failover cluster MachineName is the virtual server name, so the physical
             // NetBIOS name is tried next.
-            if (!string.IsNullOrWhiteSpace(mn) && string.Equals(mn.Trim(), me, StringComparison.OrdinalIgnoreCase)) return true;
+            if (!string.IsNullOrWhiteSpace(machineName) && string.Equals(machineName.Trim(), me, StringComparison.OrdinalIgnoreCase)) return true;
             string? physical = ServerProp(connStr, "ComputerNamePhysicalNetBIOS");
             return !string.IsNullOrWhiteSpace(physical) && string.Equals(physical.Trim(), me, StringComparison.OrdinalIgnoreCase);
         }
