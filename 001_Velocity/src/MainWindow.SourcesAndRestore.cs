@@ -403,8 +403,7 @@ public partial class MainWindow : Window
         CloseMenus();
         // This window is opened directly as a modal child of this window, not through the shared
         // dialog host.
-        var win = new Velocity.Dialogs.RemoteTasksWindow { Owner = this };
-        win.ShowDialog();
+        new Velocity.Dialogs.RemoteTasksWindow { Owner = this }.ShowDialog();
     }
 
     // Restore backup from server. Reuses the saved-locations dialog in picker mode and browses the

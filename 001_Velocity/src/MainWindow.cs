@@ -54,8 +54,7 @@ public partial class MainWindow : Window
             var loc = asm.Location;
             if (!string.IsNullOrEmpty(loc))
             {
-                var fvi = FileVersionInfo.GetVersionInfo(loc);
-                var f = fvi.FileVersion;
+                var f = FileVersionInfo.GetVersionInfo(loc).FileVersion;
                 if (!string.IsNullOrWhiteSpace(f)) return f!;
             }
 

@@ -158,8 +158,7 @@ namespace Velocity
             try
             {
                 var (from, to) = RangeUtc();
-                var st = new ReportsStore(null);
-                var allData = st.GetPerformanceSeries(from, to);
+                var allData = new ReportsStore(null).GetPerformanceSeries(from, to);
                 // RefreshGraphPage and the subtitle order depend on this newest-first order.
                 allData.Reverse();          // newest first — page 1 is always most recent
                 _graphAllData = allData;

@@ -96,8 +96,7 @@ namespace Velocity
                 // The main window is hidden, so the dialog carries the only taskbar entry while
                 // locked.
                 var dlg = new AppLockWindow { ShowInTaskbar = true };
-                bool ok = dlg.ShowDialog() == true;
-                if (ok)
+                if (dlg.ShowDialog() == true)
                 {
                     Show();
                     // Unlock always returns the window to Normal, even if it was maximized before

@@ -53,8 +53,7 @@ public partial class SplashWindow
             ShimmerShift.BeginAnimation(TranslateTransform.XProperty, glide);
 
             // Fade the window in.
-            var fade = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(280));
-            BeginAnimation(OpacityProperty, fade);
+            BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(280)));
         }
         catch { /* cosmetic only */ }
     }

@@ -362,8 +362,7 @@ public static class EnvironmentProbe
             {
                 string fx = Path.Combine(root, "shared", "Microsoft.WindowsDesktop.App");
                 if (!Directory.Exists(fx)) continue;
-                string[] dirs = Directory.GetDirectories(fx);
-                foreach (string d in dirs)
+                foreach (string d in Directory.GetDirectories(fx))
                     if (Path.GetFileName(d).StartsWith(want, StringComparison.Ordinal)) return true;
             }
             return false;
