@@ -113,7 +113,7 @@ public partial class MainWindow : Window
             WeekdaysMask = mask,
             MonthDaysCsv = string.Join(",", System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(vm.MonthDays, d => d.IsOn), d => d.Label)),
             Ordinal = freq == "nth_weekday" ? vm.Ordinal.ToLowerInvariant() : null,
-            NthWeekday = freq == "nth_weekday" ? (nth < 0 ? 0 : nth) : (int?)null,
+            NthWeekday = freq == "nth_weekday" ? (nth < 0 ? 0 : nth) : null,
             Email = string.IsNullOrWhiteSpace(vm.Email) ? null : vm.Email,
             Times = System.Linq.Enumerable.ToList(vm.Times),
         };
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
         // Every digit in the string is joined, wherever it sits. For example, "1,000 MB/s" → 1000.
         // No digits, or a value too large for an int, returns null.
         var d = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Where(s ?? "", char.IsDigit)));
-        return int.TryParse(d, out var n) ? n : (int?)null;
+        return int.TryParse(d, out var n) ? n : null;
     }
 
     // ---- small helpers

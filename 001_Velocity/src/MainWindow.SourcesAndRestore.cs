@@ -211,7 +211,7 @@ public partial class MainWindow : Window
         cmd.CommandText = "UPDATE jobs SET zip_secret_blob=$blob WHERE id=$id;";
         // An empty password is stored as NULL, not as a zero-length blob, so ReadJobZipSecret sees
         // it as unset.
-        cmd.Parameters.AddWithValue("$blob", string.IsNullOrEmpty(password) ? (object)DBNull.Value
+        cmd.Parameters.AddWithValue("$blob", string.IsNullOrEmpty(password) ? DBNull.Value
                                                 : System.Text.Encoding.UTF8.GetBytes(password));
         cmd.Parameters.AddWithValue("$id", jobId);
         cmd.ExecuteNonQuery();
