@@ -42,32 +42,32 @@ public partial class MainWindow : Window
     {
         // A source with no config still opens the dialog, with every field at its empty default.
         var d = cfg.source?.config ?? new System.Collections.Generic.Dictionary<string, string>();
-        var v = new Velocity.Dialogs.SourcePickerView();
-        var sp = v.ViewModel;
-        sp.IsDatabaseMode = true;
-        v.LockMode(databaseMode: true);
+        var dlg = new Velocity.Dialogs.SourcePickerView();
+        var picker = dlg.ViewModel;
+        picker.IsDatabaseMode = true;
+        dlg.LockMode(databaseMode: true);
 
         // Parsing ignores case. An engine or auth value that does not parse leaves the picker's
         // own default selected.
         if (System.Enum.TryParse<Velocity.Models.DatabaseEngine>(Cfg(d, "engine", ""), true, out var eng))
-            sp.SelectedEngine = eng;
-        sp.Host = Cfg(d, "host", "");
-        sp.Port = Cfg(d, "port", "");
-        sp.Instance = Cfg(d, "instance", "");
+            picker.SelectedEngine = eng;
+        picker.Host = Cfg(d, "host", "");
+        picker.Port = Cfg(d, "port", "");
+        picker.Instance = Cfg(d, "instance", "");
         if (System.Enum.TryParse<Velocity.Models.DbAuthMode>(Cfg(d, "auth", ""), true, out var auth))
-            sp.SelectedAuthMode = auth;
-        sp.Username = Cfg(d, "username", "");
-        sp.SelectedBackupType = ReverseMapBackupType(Cfg(d, "backuptype", ""));
+            picker.SelectedAuthMode = auth;
+        picker.Username = Cfg(d, "username", "");
+        picker.SelectedBackupType = ReverseMapBackupType(Cfg(d, "backuptype", ""));
         // Compression defaults to on. Only an explicit "false" turns it off, so a missing key
         // reads as enabled.
-        sp.UseCompression = !string.Equals(Cfg(d, "compression", ""), "false", System.StringComparison.OrdinalIgnoreCase);
+        picker.UseCompression = !string.Equals(Cfg(d, "compression", ""), "false", System.StringComparison.OrdinalIgnoreCase);
         // Select-all is the opposite: only an explicit "true" enables it.
-        sp.SelectAllDatabases = string.Equals(Cfg(d, "selectAll", ""), "true", System.StringComparison.OrdinalIgnoreCase);
-        sp.Preselect.Clear();
+        picker.SelectAllDatabases = string.Equals(Cfg(d, "selectAll", ""), "true", System.StringComparison.OrdinalIgnoreCase);
+        picker.Preselect.Clear();
         // The database list is CSV, with entries trimmed and empty entries dropped. For example,
         // "a, ,b" preselects "a" and "b".
         foreach (var name in Cfg(d, "databases", "").Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries))
-            sp.Preselect.Add(name);
+            picker.Preselect.Add(name);
 
         // The password is prefilled only when a credential reference exists and the store returns
         // a non-empty value. Otherwise the field stays blank.
@@ -75,15 +75,15 @@ public partial class MainWindow : Window
         if (!string.IsNullOrEmpty(credRef))
         {
             var pwd = Velocity.Services.CredentialStore.Get(credRef);
-            if (!string.IsNullOrEmpty(pwd)) v.PrefillPassword(pwd);
+            if (!string.IsNullOrEmpty(pwd)) dlg.PrefillPassword(pwd);
         }
 
-        ShowDialog(v, ok =>
+        ShowDialog(dlg, ok =>
         {
             // A cancelled or closed dialog saves nothing. A save failure is shown to the user and
             // not rethrown.
             if (ok != true) return;
-            try { _vm.SaveSource(jobId, FromSource(sp)); }
+            try { _vm.SaveSource(jobId, FromSource(picker)); }
             catch (System.Exception ex) { ShowError("Edit source", ex); }
         });
     }

@@ -201,20 +201,20 @@ public partial class MainWindow
         // `archivePath` for the file mode, and for the folder mode the listing's full path
         // in `restoreFolder` with `archivePath` cleared so a stale single-archive pointer
         // cannot shadow the picked folder.
-        var provider2 = (row.ProviderId ?? "").Trim().ToLowerInvariant();
-        Dictionary<string, string> ftpCfg;
-        if (provider2 == "datomidrive")
+        var providerId = (row.ProviderId ?? "").Trim().ToLowerInvariant();
+        Dictionary<string, string> remoteCfg;
+        if (providerId == "datomidrive")
         {
-            ftpCfg = new Dictionary<string, string>
+            remoteCfg = new Dictionary<string, string>
             {
                 ["sourceKind"] = "datomidrive",
                 ["repositoryRoot"] = Cfg(cfg, "repositoryRoot", ""),
                 ["paths"] = "[]",
             };
         }
-        else if (provider2 is "gdrive" or "googledrive")
+        else if (providerId is "gdrive" or "googledrive")
         {
-            ftpCfg = new Dictionary<string, string>
+            remoteCfg = new Dictionary<string, string>
             {
                 ["sourceKind"] = "gdrive",
                 ["folder"] = Cfg(cfg, "folder", ""),
@@ -229,7 +229,7 @@ public partial class MainWindow
             // FTP defaults: port 21, user falls back to "username", root to "path" and then "/",
             // encryption "Auto". An empty "paths" list drops entries left by a previous local
             // source.
-            ftpCfg = new Dictionary<string, string>
+            remoteCfg = new Dictionary<string, string>
             {
                 ["sourceKind"] = "ftp",
                 ["host"] = Cfg(cfg, "host", ""),
@@ -244,18 +244,18 @@ public partial class MainWindow
         }
         if (isDatabase)
         {
-            ftpCfg["restoreFolder"] = chosen;
-            ftpCfg["archivePath"] = "";
+            remoteCfg["restoreFolder"] = chosen;
+            remoteCfg["archivePath"] = "";
             // A different folder's database selection no longer applies.
-            ftpCfg["restoreDatabases"] = "";
+            remoteCfg["restoreDatabases"] = "";
         }
         else
         {
-            ftpCfg["archivePath"] = chosen;
+            remoteCfg["archivePath"] = chosen;
         }
         try
         {
-            _vm.MergeEndpointConfig(jobId, "source", ftpCfg);
+            _vm.MergeEndpointConfig(jobId, "source", remoteCfg);
             _vm.Reload(jobId);
         }
         catch (Exception ex) { ShowError("Save restore source", ex); return; }

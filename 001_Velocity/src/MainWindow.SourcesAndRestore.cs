@@ -117,18 +117,18 @@ public partial class MainWindow : Window
     private void RunRestoreJob(JobViewModel job)
     {
         var cfg = _vm.GetConfig(job.Id);
-        var scfgD = cfg.source?.config;
-        bool localRestore = scfgD != null && scfgD.TryGetValue("restoreFolder", out var rf)
+        var sourceConfig = cfg.source?.config;
+        bool localRestore = sourceConfig != null && sourceConfig.TryGetValue("restoreFolder", out var rf)
                             && !string.IsNullOrWhiteSpace(rf);
         // Remote restore (FTP / Google Drive): restores from its own location, not the legacy local source.
-        bool remoteRestore = scfgD != null && scfgD.TryGetValue("sourceKind", out var rk)
+        bool remoteRestore = sourceConfig != null && sourceConfig.TryGetValue("sourceKind", out var rk)
                             && (string.Equals(rk, "ftp", StringComparison.OrdinalIgnoreCase)
                                 || string.Equals(rk, "gdrive", StringComparison.OrdinalIgnoreCase)
                                 || string.Equals(rk, "datomidrive", StringComparison.OrdinalIgnoreCase));
 
         // Remote restore with an archive already browsed to.
-        bool hasBrowsed = remoteRestore && scfgD != null
-                          && scfgD.TryGetValue("archivePath", out var bl) && !string.IsNullOrWhiteSpace(bl);
+        bool hasBrowsed = remoteRestore && sourceConfig != null
+                          && sourceConfig.TryGetValue("archivePath", out var browsedArchivePath) && !string.IsNullOrWhiteSpace(browsedArchivePath);
         string? archivePath = localRestore || remoteRestore ? null : ResolveRestoreArchive(ReadSourceEntries(cfg));
         // When restoreFolder or a remote sourceKind is set, the legacy source entries are never
         // resolved. A remote job then needs a browsed archivePath, and a local-folder job needs
@@ -182,7 +182,7 @@ public partial class MainWindow : Window
         }
 
         // Remote browsed archive: ask for its password too (blank = unencrypted).
-        if (remoteRestore && scfgD != null && scfgD.TryGetValue("archivePath", out var ap) &&
+        if (remoteRestore && sourceConfig != null && sourceConfig.TryGetValue("archivePath", out var ap) &&
             !string.IsNullOrWhiteSpace(ap) && ap.EndsWith(".7z", StringComparison.OrdinalIgnoreCase))
         {
             var rdlg = new Velocity.Dialogs.PasswordPromptDialog(

@@ -277,7 +277,7 @@ namespace Velocity
             // These flags guard the later divisions by maxMbps and maxMb. A page whose values are
             // all zero draws no throughput line and flat process-RAM bars.
             bool hasTpt = maxMbps > 0;
-            bool hasHist = maxMb > 0;
+            bool hasProcRam = maxMb > 0;
 
             // Two stacked panels. CPU on top, RAM below — each in its own
             // 0–100% frame.
@@ -378,15 +378,15 @@ namespace Velocity
                     $"Machine RAM  {d.SysRam:0}%  —  {d.Job} · {d.Started}");
                 // Process MB is relative to the largest reading on this page. The same MB value
                 // can draw at different heights on different pages.
-                DrawBar(canvas, gx + barW + gap, ramY, barW, panelH, hasHist ? d.ProcRamMb / maxMb : 0, ramP,
+                DrawBar(canvas, gx + barW + gap, ramY, barW, panelH, hasProcRam ? d.ProcRamMb / maxMb : 0, ramP,
                     $"Proc RAM  {d.ProcRamMb:0} MB  —  {d.Job} · {d.Started}");
 
                 // Names over 11 characters become 10 characters plus "…", which is 11 in total. A
                 // name of exactly 11 is kept whole.
-                string shortId = d.Job.Length > 11 ? d.Job[..10] + "…" : d.Job;
+                string shortJob = d.Job.Length > 11 ? d.Job[..10] + "…" : d.Job;
                 var jobLbl = new TextBlock
                 {
-                    Text = shortId, FontFamily = mono, FontSize = 8.5,
+                    Text = shortJob, FontFamily = mono, FontSize = 8.5,
                     Foreground = txt, TextAlignment = TextAlignment.Center, Width = groupW
                 };
                 // Each label is as wide as its group and centred, so it lines up under that run's

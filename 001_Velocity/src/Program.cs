@@ -277,7 +277,7 @@ public static class Program
             // The id carries the UTC time to the second, so runs in different seconds produce
             // different ids. Null start and end leave the window open on both sides, which
             // --announcement-status prints as "always -> never".
-            var p = new AnnouncementRecord
+            var announcement = new AnnouncementRecord
             {
                 AnnouncementId = "ANN-TEST-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss"),
                 Headline       = "Velocity 1.1 is on the way",
@@ -287,9 +287,9 @@ public static class Program
                 EndsAtUtc      = null,
                 LinkUrl        = "https://vendor.example"
             };
-            var ok = AnnouncementStore.Upsert(VelocityPaths.WorkspaceDb, p);
+            var ok = AnnouncementStore.Upsert(VelocityPaths.WorkspaceDb, announcement);
             Say(ok
-                ? $"Seeded announcement {p.AnnouncementId}. Restart Velocity to see the banner."
+                ? $"Seeded announcement {announcement.AnnouncementId}. Restart Velocity to see the banner."
                 : "Failed to seed announcement - check that migration 0017 has been applied.");
             return ok;
         }
@@ -324,7 +324,7 @@ public static class Program
             if (!File.Exists(db)) { Say("STOP: no workspace database. Run Velocity once first."); return false; }
 
             // -1 stands for "no version recorded".
-            var hasTable = false; var user = -1;
+            var hasTable = false; var schemaVersion = -1;
             try
             {
                 using var conn = VelocityDb.Open(db);
@@ -341,15 +341,15 @@ public static class Program
                 {
                     // The highest migration version recorded as applied.
                     cmd.CommandText = "SELECT MAX(version) FROM schema_migrations;";
-                    var uv = cmd.ExecuteScalar();
+                    var maxVersion = cmd.ExecuteScalar();
                     // MAX over an empty schema_migrations yields NULL, read as DBNull and reported
                     // as -1.
-                    user = uv is null or DBNull ? -1 : Convert.ToInt32(uv);
+                    schemaVersion = maxVersion is null or DBNull ? -1 : Convert.ToInt32(maxVersion);
                 }
             }
             catch (Exception ex) { Say("STOP: could not open the workspace database: " + ex.Message); return false; }
 
-            Say("Schema version      : " + user);
+            Say("Schema version      : " + schemaVersion);
             Say("announcements table : " + (hasTable ? "PRESENT" : "MISSING"));
             if (!hasTable)
             {

@@ -105,18 +105,18 @@ namespace Velocity.ViewModels
             // A default start time is the "no clock running" marker shared with StageElapsed,
             // TickStage and ClearStage.
             if (_stageStartUtc == default) return "";
-            var e = DateTime.UtcNow - _stageStartUtc;
-            if (e < TimeSpan.Zero) e = TimeSpan.Zero;      // system clock moved backwards
+            var elapsed = DateTime.UtcNow - _stageStartUtc;
+            if (elapsed < TimeSpan.Zero) elapsed = TimeSpan.Zero;      // system clock moved backwards
             if (string.Equals(_stageKey, "compress", StringComparison.Ordinal)
-                && _progress >= 4 && _progress < 100 && e.TotalSeconds >= 2)
+                && _progress >= 4 && _progress < 100 && elapsed.TotalSeconds >= 2)
             {
                 // Linear extrapolation from the stage's own rate. Example: 30 s elapsed at 20%
                 // gives 30 × 80 / 20 = 120 s, shown as "~2:00 left". The floor of 4 also keeps the
                 // divisor away from zero.
-                var remaining = e.TotalSeconds * (100 - _progress) / _progress;
+                var remaining = elapsed.TotalSeconds * (100 - _progress) / _progress;
                 return "~" + Fmt(TimeSpan.FromSeconds(Math.Max(0, remaining))) + " left";
             }
-            return Fmt(e);
+            return Fmt(elapsed);
         }
 
         /// <summary>
