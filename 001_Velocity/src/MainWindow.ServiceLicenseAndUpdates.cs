@@ -281,7 +281,7 @@ public partial class MainWindow
 
     // ── Footer actions ─────────────────────────────────────────────────────────────────────
 
-    private void OnSeeWebLog(object sender, MouseButtonEventArgs e)
+    private void OnSeeLog(object sender, MouseButtonEventArgs e)
     {
         // Opens the log for the job currently selected in the sidebar; falls back to the
         // app-wide log only when no job is selected at all.

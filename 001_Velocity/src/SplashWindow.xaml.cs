@@ -14,7 +14,7 @@ namespace Velocity;
 /// </summary>
 public partial class SplashWindow
 {
-    private readonly DispatcherTimerSafe _timer;
+    private readonly OneShotDispatcherTimer _timer;
     public event Action? Finished;
 
     public SplashWindow(int dwellMs = 3000, string? versionText = null)
@@ -28,7 +28,7 @@ public partial class SplashWindow
         Loaded += (_, __) => StartShimmer();
         // The dwell is clamped to at least 300 ms, so 0 or a negative value gives 300. The timer
         // is built here but only started in OnSourceInitialized.
-        _timer = new DispatcherTimerSafe(TimeSpan.FromMilliseconds(Math.Max(300, dwellMs)), () => Finished?.Invoke());
+        _timer = new OneShotDispatcherTimer(TimeSpan.FromMilliseconds(Math.Max(300, dwellMs)), () => Finished?.Invoke());
     }
 
     protected override void OnSourceInitialized(EventArgs e)
@@ -84,12 +84,12 @@ public partial class SplashWindow
     }
 
     // Minimal dispatcher timer wrapper that fires its callback once.
-    private sealed class DispatcherTimerSafe
+    private sealed class OneShotDispatcherTimer
     {
         private readonly System.Windows.Threading.DispatcherTimer _t;
         private readonly Action _cb;
         private bool _fired;
-        public DispatcherTimerSafe(TimeSpan interval, Action callback)
+        public OneShotDispatcherTimer(TimeSpan interval, Action callback)
         {
             _cb = callback;
             _t = new System.Windows.Threading.DispatcherTimer { Interval = interval };
