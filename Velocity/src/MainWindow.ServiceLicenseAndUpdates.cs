@@ -91,16 +91,16 @@ public partial class MainWindow
 
         // The single-source shape: ONE entry in `paths`, sourceKind local, and `archivePath`
         // cleared so a stale remote pointer cannot outlive the switch.
-        var entries2 = new List<SourcePathEntry> { new() { Type = "file", Path = dlg.FileName } };
-        var written2 = new Dictionary<string, string>
+        var fileEntries = new List<SourcePathEntry> { new() { Type = "file", Path = dlg.FileName } };
+        var fileConfig = new Dictionary<string, string>
         {
             ["sourceKind"] = "local",
-            ["paths"] = JsonSerializer.Serialize(entries2),
+            ["paths"] = JsonSerializer.Serialize(fileEntries),
             ["archivePath"] = "",
         };
         try
         {
-            _vm.MergeEndpointConfig(jobId, "source", written2);
+            _vm.MergeEndpointConfig(jobId, "source", fileConfig);
             _vm.Reload(jobId);
         }
         catch (Exception ex) { ShowError("Save restore source", ex); }

@@ -121,9 +121,9 @@ public sealed class ScheduledRunner
       if (!string.IsNullOrEmpty(destProvider) && !destProvider.Equals("files", StringComparison.OrdinalIgnoreCase) && !destProvider.Equals("local", StringComparison.OrdinalIgnoreCase) && destCfg != null)
       {
         destination = DestinationFactory.Build(destProvider, destCfg, CompressionLevel.Optimal, zipPwd, encryptNames, comp, chunkSizeBytes);
-        destCfg.TryGetValue("root", out var r0);
+        destCfg.TryGetValue("root", out var destRoot);
         // Here root is only a label for the log, e.g. "ftp:/backups". A blank root shows as "/".
-        root = destProvider + ":" + (string.IsNullOrWhiteSpace(r0) ? "/" : r0);
+        root = destProvider + ":" + (string.IsNullOrWhiteSpace(destRoot) ? "/" : destRoot);
       }
       else
       {
@@ -336,7 +336,7 @@ public sealed class ScheduledRunner
 
       // The value is lower-cased. Only "differential", "log" and "incremental" are treated as
       // deltas; every other value follows the full path.
-      dbBackupType = srcCfg.TryGetValue("backuptype", out var b0) && !string.IsNullOrWhiteSpace(b0) ? b0.Trim().ToLowerInvariant() : "full";
+      dbBackupType = srcCfg.TryGetValue("backuptype", out var requestedType) && !string.IsNullOrWhiteSpace(requestedType) ? requestedType.Trim().ToLowerInvariant() : "full";
       // Compression is on unless the value is "false" (trimmed, any case). A missing key means on.
       bool compression = !srcCfg.TryGetValue("compression", out var ce) || !"false".Equals(ce?.Trim(), StringComparison.OrdinalIgnoreCase);
       string sqlServer = srcCfg.TryGetValue("host", out var inst) ? (inst ?? "") : "";
@@ -455,31 +455,31 @@ public sealed class ScheduledRunner
         // The checks run in order, and each runs only while no reason has been found. The
         // server-base check applies to log and incremental as well as differential. The
         // foreign-full check applies only to differential.
-        foreach (var db0 in pending)
+        foreach (var pendingDb in pending)
         {
           string? reason = null;
-          string? fullName = recorder.GetLatestFullArchiveFile(jobId, db0);
+          string? fullName = recorder.GetLatestFullArchiveFile(jobId, pendingDb);
           if (fullName == null)
             reason = "Velocity holds no full backup of it yet";
           else if (PresentArchives() is { } fullNames && !fullNames.Contains(fullName))
             reason = "its full backup \"" + fullName + "\" is no longer present at the destination";
           // SQL Server keeps the differential base per database, so BACKUP DIFFERENTIAL can
           // fail after a restore/reattach/recreate even when the destination still holds a full.
-          if (reason == null && srcConnString.Length > 0 && !SqlServerProbe.HasDifferentialBase(srcConnString, db0))
+          if (reason == null && srcConnString.Length > 0 && !SqlServerProbe.HasDifferentialBase(srcConnString, pendingDb))
             reason = "the server has no differential base for it (it was restored, reattached or recreated since the last full)";
           // A full made outside this job becomes the server's differential base, although
           // Velocity holds no full to restore it from.
           if (reason == null && dbBackupType == "differential" && srcConnString.Length > 0)
           {
-            string? foreignFull = SqlServerProbe.ForeignDifferentialBase(srcConnString, db0, jobId);
+            string? foreignFull = SqlServerProbe.ForeignDifferentialBase(srcConnString, pendingDb, jobId);
             if (foreignFull != null)
               reason = "the server's current differential base is a full backup made outside this job (\"" + foreignFull + "\"), so a differential taken now could not be restored from Velocity's backups";
           }
 
           if (reason != null)
           {
-            promoted.Add(db0);
-            runLog.Warn("db", $"[{db0}]: a {dbBackupType} backup is not possible because {reason}. A FULL backup will be taken instead.", executionId, jobId);
+            promoted.Add(pendingDb);
+            runLog.Warn("db", $"[{pendingDb}]: a {dbBackupType} backup is not possible because {reason}. A FULL backup will be taken instead.", executionId, jobId);
           }
         }
         // Run-wide promotion: when ANY database cannot take the requested base, the whole
@@ -1360,28 +1360,28 @@ public sealed class ScheduledRunner
               var steps = new List<(string, string)>();
               foreach (var cp in chain)
               {
-                string stageDir2;
+                string partDir;
                 // The part that is the current archive reuses its extracted folder. Every other
                 // part is fetched into its own unique folder.
                 if (string.Equals(cp.ArchiveKey, archivePath, StringComparison.OrdinalIgnoreCase))
-                { stageDir2 = extractDir; }
+                { partDir = extractDir; }
                 else
                 {
-                  stageDir2 = Path.Combine(stageDir, $"chain_{steps.Count}_{Guid.NewGuid():n}");
-                  Directory.CreateDirectory(stageDir2);
-                  stagesToCleanup.Add(stageDir2);
-                  var partBundle = Path.Combine(stageDir2, "bundle" + Path.GetExtension(cp.ArchiveName));
+                  partDir = Path.Combine(stageDir, $"chain_{steps.Count}_{Guid.NewGuid():n}");
+                  Directory.CreateDirectory(partDir);
+                  stagesToCleanup.Add(partDir);
+                  var partBundle = Path.Combine(partDir, "bundle" + Path.GetExtension(cp.ArchiveName));
                   var ext = Path.GetExtension(cp.ArchiveName);
-                  if (string.IsNullOrEmpty(ext)) partBundle = Path.Combine(stageDir2, "bundle" + archiver.Extension);
+                  if (string.IsNullOrEmpty(ext)) partBundle = Path.Combine(partDir, "bundle" + archiver.Extension);
                   if (src != null) { using var ps = src.OpenRead(cp.ArchiveKey); using var po = File.Create(partBundle); ps.CopyTo(po, 1048576); }
                   else File.Copy(cp.ArchiveKey, partBundle, true);
-                  stageDir2 = Path.Combine(stageDir2, "x");
-                  archiver.Extract(partBundle, stageDir2, zipPwd);
+                  partDir = Path.Combine(partDir, "x");
+                  archiver.Extract(partBundle, partDir, zipPwd);
                   runLog.Info("restore", "Fetched chain part " + cp.ArchiveName, executionId, jobId);
                 }
                 string? partMember = null;
-                foreach (var pm in ReadBundleMembers(stageDir2))
-                  if (string.Equals(pm.dbName, dbName, StringComparison.OrdinalIgnoreCase)) { partMember = Path.Combine(stageDir2, pm.nameInBundle); break; }
+                foreach (var pm in ReadBundleMembers(partDir))
+                  if (string.Equals(pm.dbName, dbName, StringComparison.OrdinalIgnoreCase)) { partMember = Path.Combine(partDir, pm.nameInBundle); break; }
                 // A part missing this database fails this database only.
                 if (partMember == null) throw new InvalidOperationException("chain part " + cp.ArchiveName + " does not contain " + dbName);
                 // Steps keep chain order, each paired with its part type.
