@@ -233,5 +233,17 @@ public sealed class EngineTests : EngineTestBase
         again.Enumerate();
         var skip = Assert.Single(again.Skipped);
         Assert.Equal((SrcPath("pics"), true, "scan"), (skip.Path, skip.IsDirectory, skip.Stage));
+        // A second folder and a second file of the same names, from elsewhere, keep paths of their own.
+        var other = NewDir("other/docs");
+        File.WriteAllText(Path.Combine(Dir, "other", "note.txt"), "other note");
+        var both = new MultiPathSource(new List<MultiPathSource.Entry>
+        {
+            new() { Path = SrcPath("docs") }, new() { Path = other },
+            new() { Type = "file", Path = SrcPath("_files/note.txt") }, new() { Type = "file", Path = Path.Combine(Dir, "other", "note.txt") },
+        });
+        File.WriteAllText(Path.Combine(other, "a.txt"), "other alpha");
+        Assert.Equal(new[] { "_files/note (2).txt", "_files/note.txt", "docs (2)/a.txt", "docs/a.txt" },
+            both.Enumerate().Select(i => i.RelativePath).Where(r => r.EndsWith("a.txt") || r.StartsWith("_files/")).Order(StringComparer.Ordinal));
+        Assert.True(both.TryMap(Path.Combine(Dir, "other", "note.txt"), out var fileRel) && fileRel == "_files/note (2).txt");
     }
 }

@@ -128,7 +128,7 @@ public sealed class ThemedMessageBox : Window
                 FontFamily = Font("FontDisplay"),
                 FontWeight = FontWeights.SemiBold,
                 FontSize   = 15,
-                Foreground = Brush("TxtBrush", Color.FromRgb(0xEA, 0xEE, 0xF8))
+                Foreground = Brush("TxtBrush", Color.FromRgb(0x0F, 0x17, 0x2A))
             });
         }
         // The header is added only when it holds a glyph or a caption, so a bare message has no
@@ -142,7 +142,7 @@ public sealed class ThemedMessageBox : Window
             TextWrapping = TextWrapping.Wrap,
             FontSize = 12.5,
             LineHeight = 18,
-            Foreground = Brush("Txt2Brush", Color.FromRgb(0xB9, 0xC2, 0xD6)),
+            Foreground = Brush("Txt2Brush", Color.FromRgb(0x33, 0x41, 0x55)),
             Margin = new Thickness(0, 0, 0, 16),
             MaxWidth = 420
         });
@@ -273,7 +273,7 @@ public sealed class ThemedMessageBox : Window
             VerticalAlignment = VerticalAlignment.Center,
             Foreground = primary
                 ? new SolidColorBrush(Colors.White)
-                : Brush("Txt2Brush", Color.FromRgb(0xB9, 0xC2, 0xD6))
+                : Brush("Txt2Brush", Color.FromRgb(0x33, 0x41, 0x55))
         };
 
         Brush idleBg, hoverBg;

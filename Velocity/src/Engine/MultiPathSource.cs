@@ -5,7 +5,8 @@ namespace Velocity.Engine;
 
 // backup source made of several independent paths (folders and/or single files). Each path is
 // stored at the top level of the archive: a folder becomes "<FolderName>/<contents>", a file
-// becomes "_files/<FileName>". Include/Exclude globs filter the final archive path:
+// becomes "_files/<FileName>"; a later folder or file whose name an earlier one of its kind already
+// took gets " (2)", " (3)"…, so two sources never share an archive path. Include/Exclude globs filter the final archive path:
 // exclude wins, and a non-empty include list means "only these".
 public sealed class MultiPathSource : IBackupSource
 {
@@ -56,7 +57,7 @@ public sealed class MultiPathSource : IBackupSource
                 var pruned = ExcludesFor(entry); // precomputed in the constructor (perf)
                 // A blank folder name is replaced with "root", so the archive path never starts
                 // with "/".
-                var rootName = Safe(new DirectoryInfo(entry.Path).Name);
+                var rootName = TopName(entry);
                 ResilientWalk.Files(entry.Path, file =>
                 {
                     // Separators are always '/'. For example, D:\Docs\a\b.txt under the entry
@@ -77,14 +78,24 @@ public sealed class MultiPathSource : IBackupSource
                     _skipped.Add(new SourceSkip { Path = entry.Path, Reason = "configured source file not found", Stage = "scan", IsDirectory = false });
                     continue;
                 }
-                // Files with the same name from different folders both map to "_files/<name>" and
-                // are both added.
-                var rel = "_files/" + Path.GetFileName(entry.Path);
+                var rel = "_files/" + TopName(entry);
                 if (Excluded(rel) || !Included(rel)) continue;
                 items.Add(Make(entry.Path, rel));
             }
         }
         return items;
+    }
+
+    // The entry's top-level name in the archive, numbered after the earlier entries of its kind
+    // that have the same name (compared case-insensitively).
+    private string TopName(Entry entry)
+    {
+        static string NameOf(Entry e) => e.Type == "folder" ? Safe(new DirectoryInfo(e.Path).Name) : Path.GetFileName(e.Path);
+        var name = NameOf(entry);
+        var n = _entries.TakeWhile(e => !ReferenceEquals(e, entry))
+                        .Count(e => (e.Type == "folder") == (entry.Type == "folder") && string.Equals(NameOf(e), name, StringComparison.OrdinalIgnoreCase));
+        if (n == 0) return name;
+        return entry.Type == "folder" ? $"{name} ({n + 1})" : $"{Path.GetFileNameWithoutExtension(name)} ({n + 1}){Path.GetExtension(name)}";
     }
 
     private static SourceItem Make(string abs, string rel)
@@ -108,7 +119,7 @@ public sealed class MultiPathSource : IBackupSource
             {
                 if (!IsUnder(entry.Path, absPath)) continue;
                 if (IsPruned(ExcludesFor(entry), absPath)) return false;
-                var rel = Safe(new DirectoryInfo(entry.Path).Name) + "/" + Path.GetRelativePath(entry.Path, absPath).Replace('\\', '/');
+                var rel = TopName(entry) + "/" + Path.GetRelativePath(entry.Path, absPath).Replace('\\', '/');
                 if (Excluded(rel) || !Included(rel)) return false;
                 relPath = rel;
                 return true;
@@ -117,7 +128,7 @@ public sealed class MultiPathSource : IBackupSource
             // above. Full paths are compared case-insensitively.
             if (string.Equals(Path.GetFullPath(entry.Path), Path.GetFullPath(absPath), StringComparison.OrdinalIgnoreCase))
             {
-                var rel = "_files/" + Path.GetFileName(entry.Path);
+                var rel = "_files/" + TopName(entry);
                 if (Excluded(rel) || !Included(rel)) return false;
                 relPath = rel;
                 return true;

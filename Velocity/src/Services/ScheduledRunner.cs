@@ -439,9 +439,9 @@ public sealed class ScheduledRunner
           {
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // The listing is recursive. Names are compared without their folder,
-            // case-insensitively, and only ".7z" names are collected.
+            // case-insensitively, and only names with the active archiver's extension are collected.
             foreach (var entry in provider!.List(root, true))
-              if (!entry.IsDirectory && entry.Name.EndsWith(".7z", StringComparison.OrdinalIgnoreCase)) names.Add(entry.Name);
+              if (!entry.IsDirectory && entry.Name.EndsWith(archiver.Extension, StringComparison.OrdinalIgnoreCase)) names.Add(entry.Name);
             presentArchives = names;
           }
           catch (Exception lex)
