@@ -6,8 +6,8 @@ namespace Velocity.Engine;
 // backup source made of several independent paths (folders and/or single files). Each path is
 // stored at the top level of the archive: a folder becomes "<FolderName>/<contents>", a file
 // becomes "_files/<FileName>"; a later folder or file whose name an earlier one of its kind already
-// took gets " (2)", " (3)"…, so two sources never share an archive path. Include/Exclude globs filter the final archive path:
-// exclude wins, and a non-empty include list means "only these".
+// took gets " (2)", " (3)"…, so two sources never share an archive path. Include/Exclude globs
+// filter the final archive path: exclude wins, and a non-empty include list means "only these".
 public sealed class MultiPathSource : IBackupSource
 {
     private readonly IReadOnlyList<Entry> _entries;
